@@ -1,4 +1,3 @@
-using MainApp.Components;
 using MainApp.Dialogs;
 using System;
 using System.ComponentModel;
