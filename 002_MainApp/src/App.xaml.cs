@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.Windows;
 using MainApp.Services;
 
@@ -35,8 +36,7 @@ namespace MainApp
             window.OpenPage(page ?? "Gamepads");
             if (topmost) window.Activate();
 
-            await TranslationManager.Instance.InitializeAsync();
-            await SignalR.ConnectAsync();
+            await Task.WhenAll(TranslationManager.Instance.InitializeAsync(), SignalR.ConnectAsync());
         }
 
         private async void Application_Exit(object sender, ExitEventArgs e)

@@ -25,6 +25,7 @@ namespace MainApp
             ["TdpSettings_MultiTdp"] = () => new MultiTdpPage(),
             ["GeneralSettings_General"] = () => new GeneralSettingsPage(),
             ["GeneralSettings_ExternalTools"] = () => new ExternalToolsPage(),
+            ["Info"] = () => new InfoPage(),
         };
 
         public MainWindow()
@@ -50,11 +51,6 @@ namespace MainApp
             {
                 ContentFrame.Navigate(create());
             }
-        }
-
-        private void Info_Click(object sender, RoutedEventArgs e)
-        {
-            ContentFrame.Navigate(new InfoPage());
         }
     }
 }

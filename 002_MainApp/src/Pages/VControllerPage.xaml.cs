@@ -26,6 +26,7 @@ public partial class VControllerPage : Page
     {
         InitializeComponent();
         Loaded += VControllerPage_Loaded;
+        Unloaded += VControllerPage_Unloaded;
     }
 
     private async void VControllerPage_Loaded(object sender, RoutedEventArgs e)

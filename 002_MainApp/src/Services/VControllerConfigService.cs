@@ -198,14 +198,14 @@ namespace MainApp.Services {
             config.SourceGroups.Add(new InputSourceGroup {
                 Name = "Keyboard", Icon = "\uE765",
                 Sources = new List<VControllerInputSource> {
-                    new VControllerInputSource { Id = "Keyboard", Name = "System Keyboard", Type = "Keyboard", Icon = "\uE765", IsEnabled = true, IsConnected = true },
+                    new VControllerInputSource { Id = "System Keyboard", Name = "System Keyboard", Type = "Keyboard", Icon = "\uE765", IsEnabled = true, IsConnected = true },
                 }
             });
 
             config.SourceGroups.Add(new InputSourceGroup {
                 Name = "Mouse", Icon = "\uE962",
                 Sources = new List<VControllerInputSource> {
-                    new VControllerInputSource { Id = "Mouse", Name = "System Mouse", Type = "Mouse", Icon = "\uE962", IsEnabled = true, IsConnected = true },
+                    new VControllerInputSource { Id = "System Mouse", Name = "System Mouse", Type = "Mouse", Icon = "\uE962", IsEnabled = true, IsConnected = true },
                 }
             });
             
