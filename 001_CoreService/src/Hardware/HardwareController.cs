@@ -19,6 +19,7 @@ namespace CoreService.Hardware
     /// readings to ryzenadj.exe. Network and storage are left off so each sensor sweep only touches
     /// what the overlay shows.
     /// </summary>
+    [Microsoft.AspNetCore.Mvc.NonController]
     public class HardwareController : IHardwareController, IDisposable
     {
         private readonly ILogger<HardwareController> _logger;

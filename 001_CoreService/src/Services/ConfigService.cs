@@ -29,6 +29,7 @@ public class ConfigService : IDisposable
         _configPath = Path.Combine(folder, "config.json");
         _lockPath = Path.Combine(folder, "running.lock");
         _safeModePath = Path.Combine(folder, "safemode.lock");
+        Directory.CreateDirectory(folder);
         
         // Order matters: the crash check must set IsSafeMode before LoadConfig runs, or the saved
         // settings that may have caused the crash would be applied.

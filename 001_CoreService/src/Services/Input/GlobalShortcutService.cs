@@ -233,7 +233,7 @@ namespace CoreService.Services.Input
             return true;
         }
 
-        private bool TryParseKey(string key, out int vk)
+        internal static bool TryParseKey(string key, out int vk)
         {
             // Handle specific modifiers
             key = key.ToUpper();

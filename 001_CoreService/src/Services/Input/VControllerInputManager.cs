@@ -1054,10 +1054,10 @@ namespace CoreService.Services.Input
             // ---------------------------------------------------------
             // ActivateGyro = On/Off Switch, IsGyroActive = Actual Injection Status
             // IsGyroActive should be TRUE only if ActivateGyro is TRUE AND Gyro Source is Enabled.
-            bool gyroSrc = _configManager.IsSourceActive("Gyroscope");
+            bool gyroSrcActive = _configManager.IsSourceActive("Gyroscope");
             // Kept separate from ActivateGyro so the output reports whether gyro values could
             // actually be injected this frame.
-            output.IsGyroActive = output.ActivateGyro &&gyroSrc;
+            output.IsGyroActive = output.ActivateGyro &&gyroSrcActive;
 
             if (output.IsGyroActive != _lastGeneratedGyroActive)
             {
