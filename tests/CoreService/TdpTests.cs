@@ -1,0 +1,141 @@
+using CoreService.Hardware;
+using CoreService.Hubs;
+using CoreService.Models;
+using CoreService.Services;
+using CoreService.Services.Tdp;
+using CoreService.Services.Tdp.Modes;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Suite.Tests.CoreService;
+
+[Collection(CoreServiceFiles.Name)]
+public class TdpTests
+{
+    /// <summary>
+    /// Builds TdpControlService with its six modes, as Program.cs registers them, on a fresh
+    /// default profile list.
+    /// </summary>
+    private static (TdpControlService Service, TdpProfileManager Profiles) BuildTdp(ConfigService config, IHardwareController hardware)
+    {
+        config.Config.TdpProfiles = new List<TdpProfileConfig>();
+        var profiles = new TdpProfileManager(config);
+        var machineInfo = new MachineInfoService(NullLogger<MachineInfoService>.Instance,
+            new DeviceDictionaryService(NullLogger<DeviceDictionaryService>.Instance, new RecordingHubContext<TelemetryHub>()));
+        var modes = new ITdpController[]
+        {
+            new FixedTdpMode(hardware, profiles),
+            new SmartTdpMode(hardware, profiles),
+            new GradientTdpMode(hardware, profiles, config),
+            new AdaptiveTdpMode(hardware, profiles, NullLogger<AdaptiveTdpMode>.Instance, config, machineInfo),
+            new PkgFollowTdpMode(hardware, profiles, NullLogger<PkgFollowTdpMode>.Instance, config),
+            new MultiTdpMode(hardware, profiles, config, NullLogger<MultiTdpMode>.Instance)
+        };
+        var service = new TdpControlService(modes, NullLogger<TdpControlService>.Instance, hardware, machineInfo, config);
+        return (service, profiles);
+    }
+
+    [Fact]
+    public async Task Modes_compute_limits_and_apply_them_to_the_hardware()
+    {
+        using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+        var hardware = new RecordingHardware();
+        var (tdp, _) = BuildTdp(config, hardware);
+
+        // No mode is active yet: the first value switches to Fixed, which applies it as it is.
+        tdp.SetTdp(20000);
+        Assert.Equal("Fixed", tdp.CurrentModeName);
+        Assert.Equal((20000, 20000, 20000, 0), hardware.PowerLimits.Last());
+
+        // Turbo doubles the fast limit.
+        tdp.SetBenefitProfile("Turbo");
+        Assert.Equal((20000, 40000, 20000, 0), hardware.PowerLimits.Last());
+
+        // Smart: 20 W of 5-30 W lies in the Balanced band, fast x1.5 and the GPU capped at 1200 MHz.
+        await tdp.SetModeAsync("Smart");
+        Assert.Equal("Smart", tdp.CurrentModeName);
+        Assert.Equal((20000, 30000, 20000, 0), hardware.PowerLimits.Last());
+        Assert.Equal(1200, hardware.GpuFrequencies.Last());
+        Assert.True(hardware.Boost.Last());
+    }
+
+    [Fact]
+    public void Targets_are_clamped_to_the_range_and_eco_bands_lower_stapm_and_boost()
+    {
+        using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+        var hardware = new RecordingHardware();
+        var (tdp, profiles) = BuildTdp(config, hardware);
+
+        tdp.SetTdp(50000);
+        Assert.Equal(30000, tdp.UserTargetTdp);
+        Assert.Equal((30000, 30000, 30000, 0), hardware.PowerLimits.Last());
+
+        new SmartTdpMode(hardware, profiles).UpdateSettings(1000, 5000, 30000);
+        // 5 W is the floor of the range and falls in Super Eco: STAPM at 70 %, 400 MHz, no boost.
+        Assert.Equal((3500, 5000, 5000, 0), hardware.PowerLimits.Last());
+        Assert.Equal(400, hardware.GpuFrequencies.Last());
+        Assert.False(hardware.Boost.Last());
+    }
+
+    [Fact]
+    public void Gradient_blends_the_start_and_end_ratios_by_position_in_the_range()
+    {
+        using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+        var hardware = new RecordingHardware();
+        var (_, profiles) = BuildTdp(config, hardware);
+        config.Config.GradientSettings.StartProfile = new TdpProfileConfig { StapmRatio = 0.8, SlowRatio = 1.0, FastRatio = 1.2 };
+        config.Config.GradientSettings.EndProfile = new TdpProfileConfig { StapmRatio = 1.0, SlowRatio = 1.0, FastRatio = 2.0 };
+
+        new GradientTdpMode(hardware, profiles, config).UpdateSettings(17500, 5000, 30000);
+
+        // Halfway: STAPM x0.9, fast x1.6; slow is raised to STAPM when below it.
+        Assert.Equal((15750, 28000, 17500, 0), hardware.PowerLimits.Last());
+    }
+
+    [Fact]
+    public void Profile_manager_fills_defaults_when_the_list_is_empty()
+    {
+        using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+        config.Config.TdpProfiles = new List<TdpProfileConfig>();
+
+        var profiles = new TdpProfileManager(config);
+
+        Assert.Equal(new[] { "Super Eco", "Eco", "Balanced", "Performance", "Turbo" }, profiles.GetProfiles().Select(p => p.Name));
+        Assert.Equal("Balanced", profiles.GetProfileForTdp(20000, 5000, 30000).Name);
+        Assert.Equal(17625, profiles.GetDefaultTdpForProfile("Balanced", 5000, 30000));
+        // Unknown names get neutral ratios.
+        Assert.Equal(1.0, profiles.GetProfileBehavior("Balanceado").FastRatio);
+    }
+
+    [Fact]
+    public void Profile_manager_replaces_broken_known_profiles_and_keeps_custom_ones()
+    {
+        using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+        var custom = new TdpProfileConfig { Name = "Mine", StapmRatio = 2.0, SlowRatio = 1.0, FastRatio = 1.0 };
+        config.Config.TdpProfiles = new List<TdpProfileConfig>
+        {
+            new TdpProfileConfig { Name = "Eco", StapmRatio = 0, SlowRatio = 1.0, FastRatio = 1.25 },
+            new TdpProfileConfig { Name = "Turbo", StapmRatio = 1.0, SlowRatio = 1.5, FastRatio = 1.2 },
+            custom
+        };
+
+        var profiles = new TdpProfileManager(config).GetProfiles();
+
+        Assert.Equal(0.85, profiles[0].StapmRatio);
+        Assert.Equal(2.0, profiles[1].FastRatio);
+        Assert.Same(custom, profiles[2]);
+    }
+
+    [Fact]
+    public async Task Hardware_api_rejects_tdp_outside_5_to_50_watts()
+    {
+        var hardware = new RecordingHardware();
+        var controller = new global::CoreService.Controllers.HardwareController(hardware, NullLogger<global::CoreService.Controllers.HardwareController>.Instance);
+
+        Assert.IsType<BadRequestObjectResult>(await controller.SetTdp(4));
+        Assert.IsType<BadRequestObjectResult>(await controller.SetTdp(51));
+        Assert.IsType<OkObjectResult>(await controller.SetTdp(15));
+
+        Assert.Equal(new[] { 15 }, hardware.TdpWatts);
+    }
+}
