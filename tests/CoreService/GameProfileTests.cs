@@ -3,8 +3,6 @@ using CoreService.Hardware;
 using CoreService.Hubs;
 using CoreService.Models;
 using CoreService.Services;
-using CoreService.Services.Tdp;
-using CoreService.Services.Tdp.Modes;
 using CoreService.Services.Tools;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -19,11 +17,7 @@ public class GameProfileTests
         using var config = new ConfigService(NullLogger<ConfigService>.Instance);
         var hardware = new RecordingHardware();
         var telemetryHub = new RecordingHubContext<TelemetryHub>();
-        var profileManager = new TdpProfileManager(config);
-        var machineInfo = new MachineInfoService(NullLogger<MachineInfoService>.Instance,
-            new DeviceDictionaryService(NullLogger<DeviceDictionaryService>.Instance, telemetryHub));
-        var tdp = new TdpControlService(new ITdpController[] { new FixedTdpMode(hardware, profileManager) },
-            NullLogger<TdpControlService>.Instance, hardware, machineInfo, config);
+        var (tdp, _) = TdpTests.BuildTdp(config, hardware);
         var tools = new ExternalToolsManager(NullLogger<ExternalToolsManager>.Instance, config, new MagpieConfigInjector(NullLogger<MagpieConfigInjector>.Instance));
         var games = new GameProfileManager(NullLogger<GameProfileManager>.Instance, tools);
         // Its constructor opens Core Audio, which this machine lacks; SettingsService only keeps it.

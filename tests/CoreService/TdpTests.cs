@@ -16,7 +16,7 @@ public class TdpTests
     /// Builds TdpControlService with its six modes, as Program.cs registers them, on a fresh
     /// default profile list.
     /// </summary>
-    private static (TdpControlService Service, TdpProfileManager Profiles) BuildTdp(ConfigService config, IHardwareController hardware)
+    internal static (TdpControlService Service, TdpProfileManager Profiles) BuildTdp(ConfigService config, IHardwareController hardware)
     {
         config.Config.TdpProfiles = new List<TdpProfileConfig>();
         var profiles = new TdpProfileManager(config);
