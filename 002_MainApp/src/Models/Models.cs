@@ -40,8 +40,8 @@ namespace MainApp.Models
     public class PerformanceConfig
     {
         public string CpuBoostMode { get; set; } = "Auto"; // Auto, Aggressive, Disabled
-        /// <summary>CPU load (0-100) above which boost is allowed.</summary>
-        public int BoostThreshold { get; set; } = 50;
+        /// <summary>Position in the TDP range, 0 to 100, above which Auto boost turns the CPU boost on.</summary>
+        public int BoostThreshold { get; set; } = 70;
         /// <summary>Lets the TDP editors change the slow limit apart from STAPM.</summary>
         public bool IsSlowEditable { get; set; } = false;
 
@@ -94,7 +94,7 @@ namespace MainApp.Models
         public int GpuBottleneckTimeMs { get; set; } = 2000;
         public int MaxGpuFreq { get; set; } = 2200; // MHz
         public int PollingIntervalMs { get; set; } = 1000;
-        public int PersistenceIntervalMs { get; set; } = 5000;
+        public int PersistenceIntervalMs { get; set; } = 4000;
 
         [JsonExtensionData]
         public Dictionary<string, object>? ExtensionData { get; set; }
@@ -102,8 +102,8 @@ namespace MainApp.Models
 
     public class GradientConfig
     {
-        public TdpProfileConfig StartProfile { get; set; } = new TdpProfileConfig { Name = "Start", StapmRatio = 1.0, SlowRatio = 1.0, FastRatio = 1.25, ApuRatio = 1.3 };
-        public TdpProfileConfig EndProfile { get; set; } = new TdpProfileConfig { Name = "End", StapmRatio = 1.0, SlowRatio = 1.0, FastRatio = 2.0, ApuRatio = 2.0 };
+        public TdpProfileConfig StartProfile { get; set; } = new TdpProfileConfig { Name = "Start", StapmRatio = 0.85, SlowRatio = 1.00, FastRatio = 1.25, TempLimit = 80, GpuFreq = 0, ApuRatio = 1.3 };
+        public TdpProfileConfig EndProfile { get; set; } = new TdpProfileConfig { Name = "End", StapmRatio = 1.00, SlowRatio = 1.00, FastRatio = 2.00, TempLimit = 95, GpuFreq = 0, ApuRatio = 2.0 };
 
         [JsonExtensionData]
         public Dictionary<string, object>? ExtensionData { get; set; }
@@ -117,15 +117,15 @@ namespace MainApp.Models
         public float HighLoadThreshold { get; set; } = 90f;
         public float LowLoadThreshold { get; set; } = 60f;
         public int HighLoadTimeMs { get; set; } = 1000;
-        public int LowLoadTimeMs { get; set; } = 3000;
+        public int LowLoadTimeMs { get; set; } = 5000;
         public int RecalibrationCooldownMs { get; set; } = 10000;
-        public int StabilizationTimeMs { get; set; } = 3000;
+        public int StabilizationTimeMs { get; set; } = 2000;
         public int SmoothingWindow { get; set; } = 5;
         public float StabilityThreshold { get; set; } = 1.0f;
-        public int MinRecalibrationDistance { get; set; } = 3000; // mW above the user minimum
-        public int MinRecalibrationChange { get; set; } = 2000; // mW
+        public int MinRecalibrationDistance { get; set; } = 2000; // mW above the user minimum
+        public int MinRecalibrationChange { get; set; } = 1000; // mW
         public int MinMaxDistance { get; set; } = 2000; // mW below the user maximum
-        public int ShortCooldownMs { get; set; } = 2000;
+        public int ShortCooldownMs { get; set; } = 3000;
         public int LoopIntervalMs { get; set; } = 500;
         public float GpuBottleneckThreshold { get; set; } = 85f;
         public int GpuBottleneckTimeMs { get; set; } = 2000;
@@ -137,10 +137,10 @@ namespace MainApp.Models
 
     public class MultiTdpConfig
     {
-        /// <summary>Steps in watts; null means none stored yet.</summary>
-        public List<int>? TdpSteps { get; set; }
-        public float DownThreshold { get; set; } = 40f;
-        public float UpThreshold { get; set; } = 80f;
+        /// <summary>Steps in watts.</summary>
+        public List<int>? TdpSteps { get; set; } = new List<int> { 8, 15, 25 };
+        public float DownThreshold { get; set; } = 50f;
+        public float UpThreshold { get; set; } = 85f;
         public int UpTimeMs { get; set; } = 2000;
         public int DownTimeMs { get; set; } = 5000;
         public bool ScaleStepsWithSlider { get; set; } = false;
