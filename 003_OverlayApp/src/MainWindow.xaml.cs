@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Threading.Tasks;
 using OverlayApp.Services;
 using OverlayApp.Models;
-using OverlayApp.Controls;
 using OverlayApp.Pages;
 using System.Collections.ObjectModel;
 using System.Windows.Input;

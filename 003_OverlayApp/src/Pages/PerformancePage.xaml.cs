@@ -183,7 +183,7 @@ namespace OverlayApp.Pages
                     _isGameProfileActive = gEnabled;
                     _settingsManager.IsGameProfileActive = _isGameProfileActive;
                     
-                    LogManager.Instance.Info($"[PERF] Profile switch detected: {pName}, enabled={_isGameProfileActive}");
+                    AppLogger.Log($"[PERF] Profile switch detected: {pName}, enabled={_isGameProfileActive}");
                     
                     if (_isGameProfileActive)
                     {
@@ -193,7 +193,7 @@ namespace OverlayApp.Pages
                             try
                             {
                                 await _settingsManager.RefreshFromBackendAsync();
-                                LogManager.Instance.Info("[PERF] Refreshed from backend, updating UI");
+                                AppLogger.Log("[PERF] Refreshed from backend, updating UI");
                                 
                                 Application.Current?.Dispatcher?.Invoke(() =>
                                 {
@@ -206,7 +206,7 @@ namespace OverlayApp.Pages
                             }
                             catch (Exception ex)
                             {
-                                LogManager.Instance.Error($"[PERF] Failed to refresh from backend: {ex.Message}");
+                                AppLogger.Log($"[PERF] Failed to refresh from backend: {ex.Message}");
                                 Application.Current?.Dispatcher?.Invoke(() =>
                                 {
                                     _settingsManager.SuspendSaving = false;
@@ -218,7 +218,7 @@ namespace OverlayApp.Pages
                     else
                     {
                         // Returning to global: reload global.json directly (no P-state recovery)
-                        LogManager.Instance.Info("[PERF] Returning to global profile, reloading global.json");
+                        AppLogger.Log("[PERF] Returning to global profile, reloading global.json");
                         _settingsManager.LoadGlobalSettings();
                         
                         LoadCurrentSettings();
@@ -230,7 +230,7 @@ namespace OverlayApp.Pages
                 }
                 catch (Exception ex)
                 {
-                    LogManager.Instance.Error($"[PERF] Sync Error: {ex.Message}");
+                    AppLogger.Log($"[PERF] Sync Error: {ex.Message}");
                     // After the first sync, IsUpdating stays as it was, so a failing later switch
                     // cannot unlock the boost combo while a reload is half applied.
                     if (!_hasSyncedOnce) IsUpdating = false;

@@ -7,6 +7,9 @@ namespace OverlayApp.Services
     public class AppSettings
     {
         public bool CaptureHomeButton { get; set; } = false;
+        // Release feed the Setup page checks for updates (latest release: tag_name, body, assets).
+        // Empty means no update source is configured.
+        public string UpdateFeedUrl { get; set; } = "";
     }
 
     /// <summary>
