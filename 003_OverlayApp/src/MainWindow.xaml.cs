@@ -193,7 +193,7 @@ namespace OverlayApp
                 {
                     if (pageConfig.IsVisible)
                     {
-                        var item = _allSidebarItems.FirstOrDefault(i => i.Id == pageConfig.PageId);
+                        var item = _allSidebarItems.FirstOrDefault(i => i.Id == ViewManager.GetSidebarId(pageConfig));
                         if (item != null)
                         {
                             item.IsVisible = true;
@@ -383,22 +383,8 @@ namespace OverlayApp
                         TranslationManager.Instance.T("Voice Command"), 
                         $"{TranslationManager.Instance.T("Executing")}: {status.LastAppCommand}", 
                         "🎤");
-                    
-                    // Unlike the SignalR AppCommand handler, voice commands also accept ExitApp.
-                    switch (status.LastAppCommand)
-                    {
-                        case "ShowPanel": 
-                            this.Show();
-                            break;
-                        case "HidePanel": 
-                            this.Hide();
-                            break;
-                        case "TogglePanel": 
-                            if (this.IsVisible) this.Hide();
-                            else this.Show();
-                            break;
-                        case "ExitApp": Application.Current.Shutdown(); break;
-                    }
+                    // App's VoiceStatusReceived handler runs the command itself through
+                    // ActionDispatcher; acting here as well would toggle the panel twice.
                 });
             }
         }
@@ -611,6 +597,8 @@ namespace OverlayApp
                 Dispatcher.Invoke(() => UpdateVoiceIndicator());
             };
             UpdateVoiceIndicator();
+            // Loads the voice settings so the sidebar's voice dot shows before the Voice page opens.
+            _ = VoiceStore.Instance.InitializeAsync();
             
             this.Deactivated += (s, e) => 
             {

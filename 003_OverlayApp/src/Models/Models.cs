@@ -141,6 +141,10 @@ namespace OverlayApp.Models
         public bool PitchInverted { get; set; } = false;
         public bool YawInverted { get; set; } = false;
         public bool RollInverted { get; set; } = false;
+
+        // Keeps what the other apps store here (MainApp's GyroProfiles) when the overlay saves.
+        [JsonExtensionData]
+        public Dictionary<string, object>? ExtensionData { get; set; }
     }
 
     public class BatteryConfig

@@ -10,8 +10,9 @@ namespace OverlayApp.Models
         public double MaxPct { get; set; }
         public double StapmRatio { get; set; }
         public double SlowRatio { get; set; }
-        public double FastOffsetRatio { get; set; }
+        public double FastRatio { get; set; }
         public int TempLimit { get; set; }
         public int GpuFreq { get; set; }
+        public double ApuRatio { get; set; }
     }
 }

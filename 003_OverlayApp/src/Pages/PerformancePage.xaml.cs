@@ -60,6 +60,8 @@ namespace OverlayApp.Pages
             
             // Load initial settings from local store
             LoadCurrentSettings();
+            // Hardware limits, and on the first visit of the session the defaults pushed to the backend
+            LoadSettings();
             
             Unloaded += OnUnloaded;
 

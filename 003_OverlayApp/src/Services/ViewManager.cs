@@ -162,6 +162,14 @@ namespace OverlayApp.Services
             return view;
         }
 
+        /// <summary>
+        /// The sidebar and navigation id of a view's page. MainApp's view editor stores the simple
+        /// Performance page as PageId "Performance" with Variant "Simple"; here it is
+        /// "PerformanceSimple".
+        /// </summary>
+        public static string GetSidebarId(PageConfig page) =>
+            page.PageId == "Performance" && page.Variant == "Simple" ? "PerformanceSimple" : page.PageId;
+
         public ViewConfiguration GetCurrentView()
         {
             var config = ConfigService.Instance.Config;
