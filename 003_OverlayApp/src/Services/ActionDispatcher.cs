@@ -70,9 +70,12 @@ namespace OverlayApp.Services
             {
                 // Subscribers have already received "ExitApp" through OnAction before shutdown
                 // starts.
-                System.Windows.Application.Current.Shutdown();
+                ShutdownApplication();
             }
         }
+
+        // Kept out of Execute so that Execute loads no WPF assembly until ExitApp is dispatched.
+        private static void ShutdownApplication() => System.Windows.Application.Current.Shutdown();
 
         private void SendKeys(string keys)
         {

@@ -31,9 +31,12 @@ namespace OverlayApp.Services
         public bool IsSavePending => _savePending;
         public DateTime LastSaveRequestTime => _lastSaveRequestTime;
 
-        private VoiceStore()
+        private VoiceStore() : this(new Uri("http://localhost:5000/")) { }
+
+        // The address is a parameter only so tests can point a store at their own server.
+        internal VoiceStore(Uri baseAddress)
         {
-            _httpClient = new HttpClient { BaseAddress = new Uri("http://localhost:5000/") };
+            _httpClient = new HttpClient { BaseAddress = baseAddress };
             CurrentSettings = new VoiceSettings { IsEnabled = false, WakeWord = "Jarvis" };
             // Fire-and-forget loop that runs for the life of the process and checks for a pending
             // save every 100 ms.
