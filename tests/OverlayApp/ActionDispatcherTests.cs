@@ -3,7 +3,7 @@ using global::OverlayApp.Services;
 namespace Suite.Tests.OverlayApp;
 
 // Key: macros read SendKeysDelayMs from the shared config.
-[Collection("OverlayConfig")]
+[Collection(global::Suite.Tests.CoreService.CoreServiceFiles.Name)]
 public class ActionDispatcherTests
 {
     private static List<string> Dispatch(params string[] commands)

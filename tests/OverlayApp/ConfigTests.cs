@@ -5,10 +5,34 @@ using global::OverlayApp.Services;
 
 namespace Suite.Tests.OverlayApp;
 
-// These classes share config.json and overlay_settings.json under ApplicationData, so they run one
-// after another.
-[CollectionDefinition("OverlayConfig")]
-public class OverlayConfigCollection { }
+/// <summary>
+/// The overlay shares config.json under ApplicationData with CoreService and MainApp, so these
+/// classes join CoreService's file collection (no two at once), and each test puts back the files
+/// it found.
+/// </summary>
+public abstract class OverlayConfigTest : IDisposable
+{
+    private readonly Dictionary<string, string?> _before = new();
+
+    protected OverlayConfigTest()
+    {
+        Directory.CreateDirectory(OverlayConfigFiles.Folder);
+        foreach (var name in new[] { "config.json", "config.json.bak", "overlay_settings.json" })
+        {
+            string path = Path.Combine(OverlayConfigFiles.Folder, name);
+            _before[path] = File.Exists(path) ? File.ReadAllText(path) : null;
+        }
+    }
+
+    public void Dispose()
+    {
+        foreach (var (path, text) in _before)
+        {
+            if (text == null) File.Delete(path);
+            else File.WriteAllText(path, text);
+        }
+    }
+}
 
 internal static class OverlayConfigFiles
 {
@@ -24,8 +48,8 @@ internal static class OverlayConfigFiles
     }
 }
 
-[Collection("OverlayConfig")]
-public class ConfigServiceTests
+[Collection(global::Suite.Tests.CoreService.CoreServiceFiles.Name)]
+public class ConfigServiceTests : OverlayConfigTest
 {
     [Fact]
     public void Save_KeepsTheOtherAppsFields()
@@ -72,8 +96,8 @@ public class ConfigServiceTests
     }
 }
 
-[Collection("OverlayConfig")]
-public class SettingsManagerTests
+[Collection(global::Suite.Tests.CoreService.CoreServiceFiles.Name)]
+public class SettingsManagerTests : OverlayConfigTest
 {
     [Fact]
     public void OverlaySettings_RoundTrip_AndABadFileGivesDefaults()
@@ -92,8 +116,8 @@ public class SettingsManagerTests
     }
 }
 
-[Collection("OverlayConfig")]
-public class UnifiedSettingsManagerTests
+[Collection(global::Suite.Tests.CoreService.CoreServiceFiles.Name)]
+public class UnifiedSettingsManagerTests : OverlayConfigTest
 {
     [Fact]
     public void GlobalSave_ReachesConfigFile_AndLoadGlobalSettingsReadsItBack()

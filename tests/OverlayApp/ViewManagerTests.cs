@@ -3,8 +3,8 @@ using global::OverlayApp.Services;
 
 namespace Suite.Tests.OverlayApp;
 
-[Collection("OverlayConfig")]
-public class ViewManagerTests
+[Collection(global::Suite.Tests.CoreService.CoreServiceFiles.Name)]
+public class ViewManagerTests : OverlayConfigTest
 {
     private static List<string> SidebarIds(ViewConfiguration view) =>
         view.Pages.Where(p => p.IsVisible).Select(ViewManager.GetSidebarId).ToList();
