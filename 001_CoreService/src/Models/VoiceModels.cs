@@ -11,11 +11,12 @@ public class VoiceSettings
     public bool UseWakeWord { get; set; } = true;
     public string WakeWord { get; set; } = "Jarvis";
     public float WakeWordConfidence { get; set; } = 0.75f;
+    public bool ShowToastNotification { get; set; } = true;
 }
 
 public class VoiceCommand
 {
-    public string Id { get; set; } = "";
+    public string Id { get; set; } = Guid.NewGuid().ToString();
     public string Phrase { get; set; } = "";
     public string ActionType { get; set; } = ""; // Launch, Hotkey, SendKeys, MediaControl, AppCommand
     public string ActionParameter { get; set; } = "";

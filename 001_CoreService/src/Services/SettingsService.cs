@@ -142,6 +142,33 @@ namespace CoreService.Services
             _tdpControlService.SetCpuBoostMode(metrics.CpuBoostMode);
         }
 
+        public PerformanceMetrics GetPerformance()
+        {
+            var profile = _profileManager.GetActiveProfile() ?? _profileManager.GetGlobalProfile();
+            return new PerformanceMetrics
+            {
+                TdpLimit = profile.Performance.Tdp,
+                TdpMode = profile.Performance.TdpMode,
+                CpuBoostMode = profile.Performance.CpuBoostMode
+            };
+        }
+
+        public DisplaySettings GetDisplay()
+        {
+            var display = (_profileManager.GetActiveProfile() ?? _profileManager.GetGlobalProfile()).Display;
+            return new DisplaySettings
+            {
+                FpsLimit = display.FpsLimit,
+                IsFpsLimitEnabled = display.IsFpsLimitEnabled,
+                ScalingMode = display.ScalingMode,
+                IsMagpieScalingEnabled = display.IsMagpieScalingEnabled,
+                MagpieScaleMode = display.MagpieScaleMode,
+                MagpieQuality = display.MagpieQuality,
+                IsMagpie3DModeEnabled = display.IsMagpie3DModeEnabled,
+                Brightness = _systemControl.GetBrightness()
+            };
+        }
+
         public void SetDisplay(DisplaySettings settings)
         {
             var profile = _profileManager.GetActiveProfile() ?? _profileManager.GetGlobalProfile();
