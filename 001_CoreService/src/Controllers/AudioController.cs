@@ -103,7 +103,7 @@ public class AudioController : ControllerBase
     {
         if (string.IsNullOrEmpty(request.ProcessName))
             return BadRequest("ProcessName is required");
-        _systemControl.SetAppMute(request.ProcessName, request.Mute);
+        _systemControl.SetAppMute(request.ProcessName, request.IsMuted);
         return Ok();
     }
 
@@ -208,5 +208,5 @@ public class AppVolumeRequest
 public class AppMuteRequest
 {
     public string ProcessName { get; set; } = "";
-    public bool Mute { get; set; }
+    public bool IsMuted { get; set; }
 }

@@ -95,7 +95,7 @@ public class GameDetectionService
             _logger.LogInformation($"Detected foreground app: {name} (Title: {process.MainWindowTitle})");
             
             LastValidGameStatus = status;
-            _profileManager.HandleGameChange(name);
+            _profileManager.HandleGameChange(name, exePath);
             GameChanged?.Invoke(this, status);
             
             return status;
