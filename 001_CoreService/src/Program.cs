@@ -73,6 +73,7 @@ builder.Services.AddSingleton(sp => new VControllerInputManager(
 
 builder.Services.AddHostedService<TrayIconManager>();
 builder.Services.AddHostedService<GamepadWorker>();
+builder.Services.AddHostedService<TelemetryWorker>();
 
 var app = builder.Build();
 

@@ -30,19 +30,7 @@ public class AudioController : ControllerBase
     [HttpGet("settings")]
     public ActionResult<AudioSettings> GetSettings()
     {
-        // Each field is a separate call, so the snapshot is not atomic if audio state changes
-        // between calls.
-        var settings = new AudioSettings
-        {
-            Volume = _systemControl.GetVolume(),
-            MicrophoneVolume = _systemControl.GetMicrophoneVolume(),
-            IsMuted = _systemControl.GetMuteState(),
-            IsMicrophoneMuted = _systemControl.GetMicrophoneMuteState(),
-            OutputDevice = _systemControl.GetOutputDeviceName(),
-            InputDevice = _systemControl.GetInputDeviceName()
-        };
-
-        return Ok(settings);
+        return Ok(_systemControl.GetAudioSettings());
     }
 
     /// <summary>

@@ -34,6 +34,16 @@ public class HardwareTelemetry
     public float BatteryEnergy { get; set; }
     public float BatteryVoltage { get; set; }
     public int BatteryPercent { get; set; }
+
+    // Filled in by TelemetryWorker before each broadcast: the TDP limit in use (mW) and mode from
+    // TdpControlService with the MultiTDP step lists, and Windows' power status (runtime in minutes,
+    // 0 while unknown).
+    public int TdpLimit { get; set; }
+    public string TdpMode { get; set; } = "";
+    public List<float>? StepPercentages { get; set; }
+    public List<int>? StepWatts { get; set; }
+    public bool IsCharging { get; set; }
+    public float EstimatedRuntime { get; set; }
 }
 
 public enum FanControlMode

@@ -40,6 +40,20 @@ public class SystemControlService
         }
     }
 
+    /// <summary>
+    /// Each field is a separate call, so the snapshot is not atomic if audio state changes between
+    /// calls.
+    /// </summary>
+    public CoreService.Models.AudioSettings GetAudioSettings() => new()
+    {
+        Volume = GetVolume(),
+        MicrophoneVolume = GetMicrophoneVolume(),
+        IsMuted = GetMuteState(),
+        IsMicrophoneMuted = GetMicrophoneMuteState(),
+        OutputDevice = GetOutputDeviceName(),
+        InputDevice = GetInputDeviceName()
+    };
+
     public void SetVolume(int volume)
     {
         try

@@ -14,6 +14,17 @@ public class TranslationRepository
     private readonly string _filePath;
     private readonly object _lock = new();
     private TranslationFile _data = new();
+    /// <summary>
+    /// The file's text as last read or written, so the watcher can skip this service's own writes.
+    /// </summary>
+    private string _lastJson = "";
+    private FileSystemWatcher? _watcher;
+
+    /// <summary>
+    /// Raised after the translations change, by new keys or by an edit of the file; the argument
+    /// tells whether the language list changed too.
+    /// </summary>
+    public event Action<bool>? Changed;
 
     public TranslationRepository(ILogger<TranslationRepository> logger)
     {
@@ -21,6 +32,7 @@ public class TranslationRepository
         var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         _filePath = Path.Combine(appData, "AmdHandheldControl", "translations.json");
         Load();
+        Watch();
     }
 
     public Dictionary<string, string[]> GetAllTranslations()
@@ -63,6 +75,7 @@ public class TranslationRepository
             if (added.Count == 0) return;
             _logger.LogInformation("[Translation] {App} reported {Count} new texts", app, added.Count);
             Save();
+            Changed?.Invoke(false);
         }
     }
 
@@ -70,22 +83,7 @@ public class TranslationRepository
     {
         try
         {
-            if (File.Exists(_filePath))
-            {
-                var loaded = JsonSerializer.Deserialize<TranslationFile>(File.ReadAllText(_filePath));
-                if (loaded != null)
-                {
-                    _data = loaded;
-                    // Pads arrays written when fewer languages were listed, so every key has one
-                    // entry per language.
-                    foreach (var key in _data.Translations.Keys.ToList())
-                    {
-                        var values = _data.Translations[key] ?? Array.Empty<string>();
-                        if (values.Length < _data.Languages.Count)
-                            _data.Translations[key] = values.Concat(Enumerable.Repeat("", _data.Languages.Count - values.Length)).ToArray();
-                    }
-                }
-            }
+            if (File.Exists(_filePath)) Parse(File.ReadAllText(_filePath));
         }
         catch (Exception ex)
         {
@@ -94,12 +92,75 @@ public class TranslationRepository
         }
     }
 
+    private void Parse(string json)
+    {
+        var loaded = JsonSerializer.Deserialize<TranslationFile>(json);
+        if (loaded == null) return;
+        // Pads arrays written when fewer languages were listed, so every key has one entry per
+        // language.
+        foreach (var key in loaded.Translations.Keys.ToList())
+        {
+            var values = loaded.Translations[key] ?? Array.Empty<string>();
+            if (values.Length < loaded.Languages.Count)
+                loaded.Translations[key] = values.Concat(Enumerable.Repeat("", loaded.Languages.Count - values.Length)).ToArray();
+        }
+        _data = loaded;
+        _lastJson = json;
+    }
+
+    /// <summary>
+    /// Picks up edits of translations.json made outside this service (a translator filling in
+    /// texts or adding a language).
+    /// </summary>
+    private void Watch()
+    {
+        try
+        {
+            var folder = Path.GetDirectoryName(_filePath)!;
+            Directory.CreateDirectory(folder);
+            _watcher = new FileSystemWatcher(folder, Path.GetFileName(_filePath));
+            _watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName;
+            _watcher.Changed += (_, _) => Reload();
+            _watcher.Created += (_, _) => Reload();
+            _watcher.Renamed += (_, _) => Reload();
+            _watcher.EnableRaisingEvents = true;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "[Translation] Failed to watch {Path}", _filePath);
+        }
+    }
+
+    private void Reload()
+    {
+        try
+        {
+            var json = File.ReadAllText(_filePath);
+            bool languagesChanged;
+            lock (_lock)
+            {
+                if (json == _lastJson) return;
+                var languages = _data.Languages;
+                Parse(json);
+                languagesChanged = !languages.SequenceEqual(_data.Languages);
+            }
+            Changed?.Invoke(languagesChanged);
+        }
+        catch (Exception ex)
+        {
+            // A file caught half-written is read again at its next change.
+            _logger.LogWarning("[Translation] Could not reload {Path}: {Message}", _filePath, ex.Message);
+        }
+    }
+
     private void Save()
     {
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-            File.WriteAllText(_filePath, JsonSerializer.Serialize(_data, new JsonSerializerOptions { WriteIndented = true }));
+            var json = JsonSerializer.Serialize(_data, new JsonSerializerOptions { WriteIndented = true });
+            File.WriteAllText(_filePath, json);
+            _lastJson = json;
         }
         catch (Exception ex)
         {
