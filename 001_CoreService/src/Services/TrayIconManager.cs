@@ -77,6 +77,9 @@ namespace CoreService.Services
                     // loop runs until Application.Exit is called.
                     using (var trayWindow = new TrayWindow(_logger, () => _appLifetime.StopApplication(), _hubContext, _translationRepo, _configService))
                     {
+                        // A start in safe mode is told at once; the form offers to open MainApp,
+                        // where it is unlocked.
+                        if (_configService.IsSafeMode) new SafeModeAlertForm().Show();
                         Application.Run();
                     }
                 }
