@@ -30,19 +30,7 @@ public class AudioController : ControllerBase
     [HttpGet("settings")]
     public ActionResult<AudioSettings> GetSettings()
     {
-        // Each field is a separate call, so the snapshot is not atomic if audio state changes
-        // between calls.
-        var settings = new AudioSettings
-        {
-            Volume = _systemControl.GetVolume(),
-            MicrophoneVolume = _systemControl.GetMicrophoneVolume(),
-            IsMuted = _systemControl.GetMuteState(),
-            IsMicrophoneMuted = _systemControl.GetMicrophoneMuteState(),
-            OutputDevice = _systemControl.GetOutputDeviceName(),
-            InputDevice = _systemControl.GetInputDeviceName()
-        };
-
-        return Ok(settings);
+        return Ok(_systemControl.GetAudioSettings());
     }
 
     /// <summary>
@@ -103,7 +91,7 @@ public class AudioController : ControllerBase
     {
         if (string.IsNullOrEmpty(request.ProcessName))
             return BadRequest("ProcessName is required");
-        _systemControl.SetAppMute(request.ProcessName, request.Mute);
+        _systemControl.SetAppMute(request.ProcessName, request.IsMuted);
         return Ok();
     }
 
@@ -208,5 +196,5 @@ public class AppVolumeRequest
 public class AppMuteRequest
 {
     public string ProcessName { get; set; } = "";
-    public bool Mute { get; set; }
+    public bool IsMuted { get; set; }
 }
