@@ -70,6 +70,9 @@ builder.Services.AddSingleton(sp => new VControllerInputManager(
     sp.GetRequiredService<SoundService>(),
     sp.GetRequiredService<VControllerConfigManager>(),
     sp.GetRequiredService<KeyboardHookService>()));
+// The input pipeline: one instance serves the input hub and runs as a hosted service.
+builder.Services.AddSingleton<InputPipelineWorker>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<InputPipelineWorker>());
 
 builder.Services.AddHostedService<TrayIconManager>();
 builder.Services.AddHostedService<GamepadWorker>();

@@ -59,3 +59,17 @@ public class ImuVector
     public float Z { get; set; }
     public float Magnitude => MathF.Sqrt(X * X + Y * Y + Z * Z);
 }
+
+/// <summary>
+/// An input provider as the apps list it (GetInputSources, GetGamepads).
+/// </summary>
+public class InputSource
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string DisplayName => Name;
+    public string Type { get; set; } = "";
+    public bool IsEnabled { get; set; }
+    public bool IsConnected { get; set; }
+    public bool HasMotion { get; set; }
+}

@@ -26,6 +26,11 @@ namespace CoreService.Services.Input
 
         // Public Getter
         public VControllerConfig Config => _config;
+        /// <summary>
+        /// The config with the names of vcontroller_config.json (PascalCase), as the overlay reads
+        /// it (SourceGroups, OutputMappings); the hub's own JSON would camelCase them.
+        /// </summary>
+        public JsonElement ConfigJson => JsonSerializer.SerializeToElement(_config);
         public event Action ConfigReloaded;
         public event EventHandler ConfigChanged;
 
@@ -278,6 +283,11 @@ new InputMapping { VControlId = "Accel_Tap", AccelValue = "Tap" },
                 }
             }
 
+            // The apps reload their source lists on this message and push their config back
+            // (UpdateVControllerConfig, SetActiveSources), so it goes out only when the set really
+            // changed. Fire-and-forget: a send failure is not seen here.
+            if (!validSources.SetEquals(ActiveSources)) _hubContext.Clients.All.SendAsync("InputSourcesChanged");
+
             // The set is replaced with a new instance, not cleared in place, so callers holding
             // the old reference keep seeing the earlier state.
             ActiveSources = validSources;
@@ -287,9 +297,6 @@ new InputMapping { VControlId = "Accel_Tap", AccelValue = "Tap" },
         private void NotifyConfigChanged()
         {
             ConfigChanged?.Invoke(this, EventArgs.Empty);
-            // The hub message is fire-and-forget; the returned task is not awaited, so a send
-            // failure is not seen here.
-            _hubContext.Clients.All.SendAsync("InputConfigChanged");
         }
 
         public void SetActiveGyroProfile(string profileId)
@@ -334,7 +341,7 @@ new InputMapping { VControlId = "Accel_Tap", AccelValue = "Tap" },
                     // do not change the profile's own list.
                     _config.OutputMappings = new List<OutputMapping>(defaultProfile.Mappings);
                     SaveConfig(); // Persist selection
-                    _hubContext.Clients.All.SendAsync("VControllerConfigUpdated", _config);
+                    _hubContext.Clients.All.SendAsync("VControllerConfigUpdated", ConfigJson);
                 }
                 return;
             }
@@ -348,7 +355,7 @@ new InputMapping { VControlId = "Accel_Tap", AccelValue = "Tap" },
                 SaveConfig(); // Persist
                 
                 // Broadcast change to ensure FE picks it up immediately
-                _hubContext.Clients.All.SendAsync("VControllerConfigUpdated", _config);
+                _hubContext.Clients.All.SendAsync("VControllerConfigUpdated", ConfigJson);
             }
         }
 
@@ -510,7 +517,7 @@ new InputMapping { VControlId = "Accel_Tap", AccelValue = "Tap" },
             Console.WriteLine($"[VControllerConfigManager] Gyro Toggled state set to: {enabled}");
             SaveConfig();
             
-            _hubContext.Clients.All.SendAsync("VControllerConfigUpdated", _config);
+            _hubContext.Clients.All.SendAsync("VControllerConfigUpdated", ConfigJson);
         }
 
         public void SetAccelQuickActions(string tapAction, string shakeAction)
@@ -550,7 +557,7 @@ new InputMapping { VControlId = "Accel_Tap", AccelValue = "Tap" },
            UpdateOutput("Accel_Shake", shakeAction);
            
            SaveConfig();
-           _hubContext.Clients.All.SendAsync("VControllerConfigUpdated", _config);
+           _hubContext.Clients.All.SendAsync("VControllerConfigUpdated", ConfigJson);
         }
 
         private bool RepairConfig(VControllerConfig config)

@@ -1,0 +1,196 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using CoreService.GestureMapping;
+using CoreService.Hubs;
+using CoreService.Models;
+using HidSharp;
+using Microsoft.AspNetCore.SignalR;
+
+namespace CoreService.Services.Input;
+
+/// <summary>
+/// The input pipeline: keeps one input provider per DS4 HID device, polls them about every 16 ms,
+/// runs the first connected and enabled one through VControllerInputManager, hands the result to
+/// the show-panel shortcuts, and pushes the frames to the input hub's clients at about 30 Hz.
+/// </summary>
+public class InputPipelineWorker : BackgroundService
+{
+    private const int UpdateIntervalMs = 16; // ~60Hz for input processing
+    private const int BroadcastIntervalMs = 32; // ~30Hz for SignalR broadcast
+    private const int VendorSony = 0x054C;
+
+    private readonly ILogger<InputPipelineWorker> _logger;
+    private readonly VControllerInputManager _inputManager;
+    private readonly GlobalShortcutService _shortcuts;
+    private readonly GamepadConfigService _gamepadConfig;
+    private readonly IHubContext<InputHub> _hubContext;
+    private readonly ILogger<GestureEngine> _gestureLogger;
+    private readonly ConcurrentDictionary<string, IInputProvider> _providers = new();
+    // One engine per provider: an engine keeps the history of a single sensor stream.
+    private readonly ConcurrentDictionary<string, GestureEngine> _gestures = new();
+    private DateTime _lastBroadcast = DateTime.MinValue;
+
+    /// <summary>
+    /// The axis mapping the apps set for the sensor they show (SetSensorMapping); null keeps the
+    /// providers' own axes.
+    /// </summary>
+    public GyroAxisMapping? SensorMapping { get; set; }
+
+    public InputPipelineWorker(
+        ILogger<InputPipelineWorker> logger,
+        VControllerInputManager inputManager,
+        GlobalShortcutService shortcuts,
+        GamepadConfigService gamepadConfig,
+        IHubContext<InputHub> hubContext,
+        ILogger<GestureEngine> gestureLogger)
+    {
+        _logger = logger;
+        _inputManager = inputManager;
+        _shortcuts = shortcuts;
+        _gamepadConfig = gamepadConfig;
+        _hubContext = hubContext;
+        _gestureLogger = gestureLogger;
+    }
+
+    public List<InputSource> GetInputSources() => _providers.Values.Select(p => new InputSource
+    {
+        Id = p.Id,
+        Name = p.Name,
+        Type = "Gamepad",
+        IsEnabled = _inputManager.IsDeviceIdActive(p.Id),
+        IsConnected = p.Poll().IsConnected,
+        HasMotion = p.HasMotion
+    }).ToList();
+
+    public void AddProvider(IInputProvider provider)
+    {
+        _providers[provider.Id] = provider;
+        _hubContext.Clients.All.SendAsync("InputSourcesChanged");
+    }
+
+    private void RemoveProvider(string id)
+    {
+        if (!_providers.TryRemove(id, out var provider)) return;
+        _gestures.TryRemove(id, out _);
+        provider.Dispose();
+        _hubContext.Clients.All.SendAsync("InputSourcesChanged");
+    }
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        ScanDevices();
+        try
+        {
+            DeviceList.Local.Changed += (_, _) => ScanDevices();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "HID device changes are not watched");
+        }
+
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            try
+            {
+                await ProcessFrameAsync();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error in input pipeline loop");
+            }
+
+            try
+            {
+                await Task.Delay(UpdateIntervalMs, stoppingToken);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+        }
+
+        foreach (var id in _providers.Keys) RemoveProvider(id);
+    }
+
+    /// <summary>
+    /// Opens a DS4InputProvider for each Sony HID device not yet known and drops those that are
+    /// gone.
+    /// </summary>
+    private void ScanDevices()
+    {
+        List<HidDevice> devices;
+        try
+        {
+            devices = DeviceList.Local.GetHidDevices(VendorSony).ToList();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "HID devices could not be listed");
+            return;
+        }
+
+        foreach (var device in devices.Where(d => !_providers.ContainsKey(d.DevicePath)))
+            AddProvider(new DS4InputProvider(device, _gamepadConfig));
+        foreach (var id in _providers.Keys.Where(id => devices.All(d => d.DevicePath != id)))
+            RemoveProvider(id);
+    }
+
+    /// <summary>
+    /// One poll of every provider. The broadcasts (each provider's raw frame to its sensor
+    /// subscribers, the active raw frame and the mapped vController to all) go out at most every
+    /// BroadcastIntervalMs.
+    /// </summary>
+    public async Task ProcessFrameAsync()
+    {
+        bool broadcast = (DateTime.Now - _lastBroadcast).TotalMilliseconds >= BroadcastIntervalMs;
+        if (broadcast) _lastBroadcast = DateTime.Now;
+
+        vController? active = null;
+        foreach (var provider in _providers.Values)
+        {
+            var raw = ReadFrame(provider);
+            if (broadcast) await _hubContext.Clients.Group(provider.Id).SendAsync("ReceiveSensorData", provider.Id, raw);
+            if (active == null && raw.IsConnected && _inputManager.IsDeviceIdActive(provider.Id)) active = raw;
+        }
+
+        var output = _inputManager.Process(active);
+        _shortcuts.Check(new List<vController> { output });
+
+        if (!broadcast) return;
+        if (active != null) await _hubContext.Clients.All.SendAsync("ReceiveInputState", active);
+        await _hubContext.Clients.All.SendAsync("ReceiveVControllerState", output);
+    }
+
+    /// <summary>
+    /// A copy of the provider's frame (Poll hands out the instance its reader thread keeps
+    /// writing), with the sensor axes remapped and tap and shake detected from its motion.
+    /// </summary>
+    private vController ReadFrame(IInputProvider provider)
+    {
+        var raw = JsonSerializer.Deserialize<vController>(JsonSerializer.SerializeToUtf8Bytes(provider.Poll()))!;
+        var s = raw.Sensors;
+        if (!provider.HasMotion || s == null) return raw;
+
+        var mapping = SensorMapping;
+        if (mapping != null)
+        {
+            // X, Y and Z are the provider's own pitch, yaw and roll axes.
+            float Axis(string axis, bool inverted)
+            {
+                float value = axis?.ToUpper() switch { "X" => s.Pitch, "Y" => s.Yaw, "Z" => s.Roll, _ => 0f };
+                return inverted ? -value : value;
+            }
+            (s.Pitch, s.Yaw, s.Roll) = (Axis(mapping.PitchAxis, mapping.PitchInverted), Axis(mapping.YawAxis, mapping.YawInverted), Axis(mapping.RollAxis, mapping.RollInverted));
+        }
+
+        var engine = _gestures.GetOrAdd(provider.Id, _ => new GestureEngine(_gestureLogger));
+        var gestures = engine.DetectGestures(new ImuData
+        {
+            Acceleration = new ImuVector { X = s.AccelX, Y = s.AccelY, Z = s.AccelZ },
+            AngularVelocity = new ImuVector { X = s.Pitch, Y = s.Yaw, Z = s.Roll }
+        });
+        raw.IsTap = s.IsTap = gestures.Contains(GestureType.SingleTap) || gestures.Contains(GestureType.DoubleTap);
+        raw.IsShake = s.IsShake = gestures.Contains(GestureType.Shake);
+        return raw;
+    }
+}
