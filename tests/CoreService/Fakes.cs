@@ -40,6 +40,10 @@ public class RecordingHardware : IHardwareController
 public class RecordingHubContext<THub> : IHubContext<THub>, IHubClients, IClientProxy where THub : Hub
 {
     public List<(string Method, object?[] Args)> Sent { get; } = new();
+    /// <summary>
+    /// The groups that messages were addressed to.
+    /// </summary>
+    public List<string> SentToGroups { get; } = new();
 
     public IHubClients Clients => this;
     public IGroupManager Groups => throw new NotSupportedException();
@@ -48,7 +52,7 @@ public class RecordingHubContext<THub> : IHubContext<THub>, IHubClients, IClient
     public IClientProxy AllExcept(IReadOnlyList<string> excludedConnectionIds) => this;
     public IClientProxy Client(string connectionId) => this;
     IClientProxy IHubClients<IClientProxy>.Clients(IReadOnlyList<string> connectionIds) => this;
-    public IClientProxy Group(string groupName) => this;
+    public IClientProxy Group(string groupName) { lock (Sent) SentToGroups.Add(groupName); return this; }
     public IClientProxy GroupExcept(string groupName, IReadOnlyList<string> excludedConnectionIds) => this;
     IClientProxy IHubClients<IClientProxy>.Groups(IReadOnlyList<string> groupNames) => this;
     public IClientProxy User(string userId) => this;

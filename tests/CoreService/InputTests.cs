@@ -1,0 +1,265 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Security.Claims;
+using System.Text.Json;
+using CoreService.GestureMapping;
+using CoreService.Hubs;
+using CoreService.Models;
+using CoreService.Services;
+using CoreService.Services.Audio;
+using CoreService.Services.Input;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Suite.Tests.CoreService;
+
+/// <summary>
+/// The input hub and pipeline, joined as Program.cs joins them, with a fake provider for the
+/// DS4 device and recording fakes for SignalR.
+/// </summary>
+[Collection(CoreServiceFiles.Name)]
+public class InputTests : IDisposable
+{
+    private readonly ConfigService _config = new(NullLogger<ConfigService>.Instance);
+    private readonly RecordingHubContext<InputHub> _sent = new();
+    private readonly RecordingGroups _groups = new();
+    private readonly VControllerConfigManager _manager;
+    private readonly GlobalShortcutService _shortcuts;
+    private readonly InputPipelineWorker _pipeline;
+    private readonly InputHub _hub;
+
+    public InputTests()
+    {
+        // The keyboard combo of the defaults would poll user32; a gamepad-only combo does not.
+        _config.Config.ShowPanelCombo1 = "Gamepad_Back+Gamepad_Start";
+        _manager = new VControllerConfigManager(NullLogger.Instance, _sent);
+        // Each test starts from the default config, whatever an earlier one saved.
+        _manager.UpdateConfig(new VControllerConfig());
+        var inputManager = InputManagerWithoutWpf(_manager);
+        _shortcuts = new GlobalShortcutService(_config, _sent, NullLogger<GlobalShortcutService>.Instance);
+        _pipeline = new InputPipelineWorker(NullLogger<InputPipelineWorker>.Instance, inputManager, _shortcuts,
+            new GamepadConfigService(), _sent, NullLogger<GestureEngine>.Instance);
+        _hub = new InputHub(_manager, _pipeline) { Context = new Caller(), Groups = _groups };
+        _sent.Sent.Clear();
+    }
+
+    public void Dispose() => _config.Dispose();
+
+    /// <summary>
+    /// VControllerInputManager's constructor makes a cache keyed by WPF's Key, which needs the
+    /// Windows Desktop runtime; so the manager is made without it and given what the constructor
+    /// sets. Its Process needs no WPF type while no custom control or keyboard source is in play
+    /// (see FrameConfig).
+    /// </summary>
+    private static VControllerInputManager InputManagerWithoutWpf(VControllerConfigManager manager)
+    {
+        var inputManager = (VControllerInputManager)RuntimeHelpers.GetUninitializedObject(typeof(VControllerInputManager));
+        void Set(string field, object value) =>
+            typeof(VControllerInputManager).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(inputManager, value);
+        Set("_configManager", manager);
+        Set("_soundService", new SoundService(NullLogger<SoundService>.Instance));
+        Set("_lastActiveCustoms", new HashSet<string>());
+        return inputManager;
+    }
+
+    /// <summary>
+    /// A config for frames through Process: an enabled Gamepad group and the mappings that repair
+    /// adds, without the default custom control (its activator parsing reads WPF keys).
+    /// </summary>
+    private void FrameConfig() => _manager.UpdateConfig(new VControllerConfig
+    {
+        Mappings = new List<InputMapping> { new() { VControlId = "Button_A", GamepadValue = "Button_A" } },
+        SourceGroups = new List<InputSourceGroup> { new() { Name = "Gamepad", IsEnabled = true } }
+    });
+
+    private int Count(string method) => _sent.Sent.Count(m => m.Method == method);
+    private T Last<T>(string method) => (T)_sent.Sent.Last(m => m.Method == method).Args.Last()!;
+
+    [Fact]
+    public void Output_profiles_are_saved_activated_and_deleted_over_the_hub()
+    {
+        var profile = new OutputProfile
+        {
+            Id = Guid.NewGuid().ToString(),
+            Name = "Racing",
+            Mappings = new List<OutputMapping> { new OutputMapping { TriggerId = "Button_A", KeyboardAction = "Space" } }
+        };
+
+        _hub.SaveOutputProfile(profile);
+        _hub.SetActiveOutputProfile(profile.Id);
+
+        Assert.Contains(_hub.GetOutputProfiles(), p => p.Id == profile.Id);
+        Assert.Equal(profile.Id, _manager.Config.ActiveOutputProfileId);
+        // The overlay reads the broadcast config by its file's names (OutputMappings, TriggerId).
+        var update = Last<JsonElement>("VControllerConfigUpdated");
+        Assert.Equal("Space", update.GetProperty("OutputMappings")[0].GetProperty("KeyboardAction").GetString());
+        // Both the profile and the choice are kept on disk.
+        var reloaded = new VControllerConfigManager(NullLogger.Instance, _sent);
+        Assert.Equal(profile.Id, reloaded.Config.ActiveOutputProfileId);
+
+        _hub.DeleteOutputProfile(profile.Id);
+
+        Assert.DoesNotContain(_hub.GetOutputProfiles(), p => p.Id == profile.Id);
+        // The active profile falls back to an existing one (a Default profile is made if needed).
+        Assert.Contains(_hub.GetOutputProfiles(), p => p.Id == _manager.Config.ActiveOutputProfileId);
+    }
+
+    [Fact]
+    public void Sources_and_groups_set_over_the_hub_decide_the_active_sources()
+    {
+        var config = new VControllerConfig();
+        config.SourceGroups.Add(new InputSourceGroup
+        {
+            Name = "Pads", IsEnabled = true,
+            Sources = new List<VControllerInputSource> { new() { Id = "pad-1", Type = "Gamepad", IsEnabled = true } }
+        });
+        config.SourceGroups.Add(new InputSourceGroup
+        {
+            Name = "Keyboard",
+            Sources = new List<VControllerInputSource> { new() { Id = "System Keyboard", Type = "Keyboard", IsEnabled = true } }
+        });
+        _hub.UpdateVControllerConfig(config);
+
+        _hub.SetActiveSources(new List<string> { "pad-1" });
+        Assert.Contains("pad-1", _manager.ActiveSources);
+        Assert.Equal(1, Count("InputSourcesChanged"));
+
+        // The apps answer InputSourcesChanged by pushing the same sources back: no new message.
+        _hub.SetActiveSources(new List<string> { "pad-1" });
+        Assert.Equal(1, Count("InputSourcesChanged"));
+
+        _hub.SetSourceEnabled("pad-1", false);
+        Assert.DoesNotContain("pad-1", _manager.ActiveSources);
+        _hub.SetGroupEnabled("Keyboard", true);
+        Assert.Contains("System Keyboard", _manager.ActiveSources);
+        Assert.Equal(3, Count("InputSourcesChanged"));
+
+        // The overlay reads SourceGroups, Name and IsEnabled by these names.
+        var groups = _hub.GetVControllerConfig().GetProperty("SourceGroups").EnumerateArray();
+        Assert.Contains(groups, g => g.GetProperty("Name").GetString() == "Keyboard" && g.GetProperty("IsEnabled").GetBoolean());
+    }
+
+    [Fact]
+    public void Gyro_and_accelerometer_settings_are_set_over_the_hub()
+    {
+        _hub.SetGroupEnabled("Gyroscope", true);
+        _hub.SetGyroAlwaysOn(true);
+        Assert.True(_manager.Config.GyroAlwaysOn);
+        Assert.True(Last<JsonElement>("VControllerConfigUpdated").GetProperty("GyroAlwaysOn").GetBoolean());
+
+        _hub.SetGyroEnabled(false);
+        Assert.False(_manager.Config.SourceGroups.Single(g => g.Name == "Gyroscope").IsEnabled);
+
+        _hub.SetAccelQuickActions("Button_A", "None");
+        Assert.Equal("Button_A", _manager.Config.OutputMappings.Single(m => m.TriggerId == "Accel_Tap").GamepadAction);
+        Assert.DoesNotContain(_manager.Config.OutputMappings, m => m.TriggerId == "Accel_Shake");
+
+        var gyroProfile = new OutputProfile
+        {
+            Id = Guid.NewGuid().ToString(), Name = "Aim",
+            Mappings = new List<OutputMapping> { new() { TriggerId = "Gyro_Yaw+", MouseAction = "MoveRight" } }
+        };
+        _hub.SaveOutputProfile(gyroProfile);
+        Assert.Contains(_hub.GetGyroReadyProfiles(), p => p.Id == gyroProfile.Id);
+        _hub.DeleteOutputProfile(gyroProfile.Id);
+    }
+
+    [Fact]
+    public async Task A_subscribed_sensor_gets_its_frames_remapped_with_tap_detected()
+    {
+        FrameConfig();
+        _sent.Sent.Clear();
+        var pad = new FakeProvider("pad-motion");
+        pad.Frame.Sensors = new vSensors { Pitch = 10, Yaw = 20, Roll = 30, AccelZ = 3f };
+        _pipeline.AddProvider(pad);
+        Assert.Equal(1, Count("InputSourcesChanged"));
+        var source = Assert.Single(_hub.GetGamepads());
+        Assert.Equal(("pad-motion", true), (source.Id, source.HasMotion));
+
+        await _hub.SubscribeToSensor("pad-motion");
+        _hub.SetSensorMapping(new GyroAxisMapping { PitchAxis = "Z", YawAxis = "X", RollAxis = "Y", PitchInverted = true });
+        await _pipeline.ProcessFrameAsync();
+
+        Assert.Contains(("conn-1", "pad-motion"), _groups.Added);
+        Assert.Contains("pad-motion", _sent.SentToGroups);
+        var data = _sent.Sent.Single(m => m.Method == "ReceiveSensorData");
+        Assert.Equal("pad-motion", data.Args[0]);
+        var sensors = ((vController)data.Args[1]!).Sensors!;
+        Assert.Equal((-30f, 10f, 20f), (sensors.Pitch, sensors.Yaw, sensors.Roll));
+        // 3 g is a spike past the tap threshold.
+        Assert.True(sensors.IsTap);
+        // The provider's own frame is left as it was.
+        Assert.Equal(10f, pad.Frame.Sensors.Pitch);
+    }
+
+    [Fact]
+    public async Task The_pipeline_maps_a_provider_frame_broadcasts_it_and_sends_the_shortcut()
+    {
+        _shortcuts.UpdateConfig();
+        FrameConfig();
+        var pad = new FakeProvider("Gamepad_Test");
+        pad.Frame.ButtonA = true;
+        pad.Frame.Back = true;
+        pad.Frame.Start = true;
+        _pipeline.AddProvider(pad);
+        _hub.SetActiveSources(new List<string> { "Gamepad_Test" });
+
+        await _pipeline.ProcessFrameAsync();
+
+        Assert.True(Last<vController>("ReceiveInputState").ButtonA);
+        var mapped = Last<vController>("ReceiveVControllerState");
+        Assert.True(mapped.ButtonA && mapped.Back && mapped.Start);
+        Assert.Equal("TogglePanel", Last<string>("AppCommand"));
+    }
+
+    [Fact]
+    public async Task A_provider_that_is_not_enabled_does_not_drive_the_vcontroller()
+    {
+        FrameConfig();
+        var pad = new FakeProvider("Gamepad_Off");
+        pad.Frame.ButtonA = true;
+        _pipeline.AddProvider(pad);
+
+        await _pipeline.ProcessFrameAsync();
+
+        Assert.Equal(0, Count("ReceiveInputState"));
+        Assert.False(Last<vController>("ReceiveVControllerState").ButtonA);
+    }
+
+    private sealed class FakeProvider(string id) : IInputProvider
+    {
+        public string Id => id;
+        public string Name => "Test pad";
+        public bool HasMotion => true;
+        public vController Frame { get; } = new() { IsConnected = true };
+        public vController Poll() => Frame;
+        public void Dispose() { }
+    }
+
+    private sealed class RecordingGroups : IGroupManager
+    {
+        public List<(string Connection, string Group)> Added { get; } = new();
+        public Task AddToGroupAsync(string connectionId, string groupName, CancellationToken cancellationToken = default)
+        {
+            Added.Add((connectionId, groupName));
+            return Task.CompletedTask;
+        }
+        public Task RemoveFromGroupAsync(string connectionId, string groupName, CancellationToken cancellationToken = default)
+        {
+            Added.Remove((connectionId, groupName));
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class Caller : HubCallerContext
+    {
+        public override string ConnectionId => "conn-1";
+        public override string? UserIdentifier => null;
+        public override ClaimsPrincipal? User => null;
+        public override IDictionary<object, object?> Items { get; } = new Dictionary<object, object?>();
+        public override IFeatureCollection Features { get; } = new FeatureCollection();
+        public override CancellationToken ConnectionAborted => CancellationToken.None;
+        public override void Abort() { }
+    }
+}
