@@ -8,7 +8,6 @@ public enum UserIndex { One = 1, Two = 2, Three = 3, Four = 4 }
 [Flags]
 public enum GamepadButtonFlags : short
 {
-    None = 0,
     DPadUp = 0x0001,
     DPadDown = 0x0002,
     DPadLeft = 0x0004,
@@ -25,7 +24,7 @@ public enum GamepadButtonFlags : short
     Y = unchecked((short)0x8000)
 }
 
-public enum BatteryDeviceType { Gamepad, Headset }
+public enum BatteryDeviceType { Gamepad }
 
 public enum BatteryLevel { Empty, Low, Medium, Full }
 
@@ -44,7 +43,6 @@ public struct Gamepad
 
 public struct State
 {
-    public int PacketNumber;
     public Gamepad Gamepad;
 }
 
