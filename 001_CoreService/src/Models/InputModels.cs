@@ -67,7 +67,6 @@ public class InputSource
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
-    public string DisplayName => Name;
     public string Type { get; set; } = "";
     public bool IsEnabled { get; set; }
     public bool IsConnected { get; set; }

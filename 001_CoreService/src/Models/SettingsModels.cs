@@ -33,15 +33,8 @@ public class AudioSettings
 }
 
 /// <summary>
-/// A fan curve: fan percentage at each temperature point, in ascending temperature.
+/// The fan curve api/hardware/fan hands to the hardware, which ignores it (it only logs the mode).
 /// </summary>
 public class FanCurve
 {
-    public List<FanCurvePoint> Points { get; set; } = new();
-}
-
-public class FanCurvePoint
-{
-    public int Temperature { get; set; }
-    public int FanPercent { get; set; }
 }

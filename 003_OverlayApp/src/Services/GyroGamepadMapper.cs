@@ -8,14 +8,6 @@ namespace OverlayApp.Services
     /// </summary>
     public class GyroGamepadMapper : IDisposable
     {
-        /// <summary>
-        /// Fixed values, not read from any sensor or service.
-        /// </summary>
-        public bool IsGyroAvailable => true; // Assumed available if service running
-        public bool IsAccelAvailable => true; 
-        public uint CurrentGyroFrequency => 60; // Estimated standard
-        public uint CurrentAccelFrequency => 60;
-
         public event Action<float, float, float>? GyroDataReceived;
         
         // Event with SourceId for filtering
@@ -26,20 +18,7 @@ namespace OverlayApp.Services
         private bool? _lastGyroActive;
 
         private bool _isEnabled = false;
-        /// <summary>
-        /// When null or empty, only InputStateReceived is used. When set, only SensorDataReceived
-        /// events with exactly this id (ordinal, case-sensitive) are processed.
-        /// </summary>
-        private string? _targetSensorId; // Device ID to listen to
         private Models.GyroAxisMapping _axisMapping = new Models.GyroAxisMapping(); // Default axis mapping
-
-        /// <summary>
-        /// Sets the target sensor ID to listen to. If null, listens to all sensors.
-        /// </summary>
-        public void SetTargetSensor(string? id)
-        {
-            _targetSensorId = id;
-        }
 
         /// <summary>
         /// Sets the axis mapping configuration for Pitch/Yaw/Roll calculation.
@@ -61,7 +40,6 @@ namespace OverlayApp.Services
             if (App.SignalR != null)
             {
                 App.SignalR.InputStateReceived += OnInputReceived;
-                App.SignalR.SensorDataReceived += OnSensorDataReceived;
                 App.SignalR.VControllerStateReceived += OnVControllerStateReceived;
             }
             _isEnabled = true;
@@ -74,21 +52,9 @@ namespace OverlayApp.Services
             if (App.SignalR != null)
             {
                 App.SignalR.InputStateReceived -= OnInputReceived;
-                App.SignalR.SensorDataReceived -= OnSensorDataReceived;
                 App.SignalR.VControllerStateReceived -= OnVControllerStateReceived;
             }
             _isEnabled = false;
-        }
-
-        /// <summary>
-        /// Called when SensorDataReceived event fires
-        /// </summary>
-        private void OnSensorDataReceived(string id, object state)
-        {
-            // Only the target sensor ID is processed
-            if (id != _targetSensorId) return;
-            
-            ProcessInput(state);
         }
 
         /// <summary>
@@ -111,11 +77,7 @@ namespace OverlayApp.Services
         /// </summary>
         private void OnInputReceived(object state)
         {
-            // Only processed when no target is set
-            if (string.IsNullOrEmpty(_targetSensorId))
-            {
-                ProcessInput(state);
-            }
+            ProcessInput(state);
         }
 
         /// <summary>
