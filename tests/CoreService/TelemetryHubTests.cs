@@ -106,18 +106,28 @@ public class TelemetryHubTests
     }
 
     [Fact]
-    public void A_game_profile_is_enabled_and_disabled_over_the_hub()
+    public void A_game_profile_is_enabled_applied_and_disabled_over_the_hub()
     {
         using var core = new CoreJoin();
         var hub = core.Hub(new RecordingHubContext<TelemetryHub>());
         var game = "game-" + Guid.NewGuid().ToString("N");
 
         hub.EnableGameProfile(game);
-        Assert.Equal(game, core.ActiveProfile.ProcessName);
-        Assert.True(core.ActiveProfile.IsGameProfileEnabled);
+
+        var profile = Assert.Single(core.Games.GetProfilesForGame(game));
+        Assert.True(profile.IsGameProfileEnabled);
+        Assert.Equal(profile.Id, core.ActiveProfile.Id);
+        // SettingsService applied it: TDP in milliwatts to the hardware, and the apps were told.
+        Assert.Equal(profile.Performance.Tdp * 1000, core.Hardware.PowerLimits.Last().Stapm);
+        Assert.Contains(core.TelemetryHub.Sent, m => m.Method == "ProfileLoaded" && ((GameProfile)m.Args[0]!).Id == profile.Id);
 
         hub.DisableGameProfile(game);
+
+        Assert.False(core.Games.GetProfile(profile.Id).IsGameProfileEnabled);
         Assert.Equal("", core.ActiveProfile.ProcessName);
-        Assert.False(Assert.Single(core.Games.GetProfilesForGame(game)).IsGameProfileEnabled);
+
+        // A disabled profile is not applied when its game comes to the front.
+        core.Games.HandleGameChange(game);
+        Assert.Equal("", core.ActiveProfile.ProcessName);
     }
 }
