@@ -141,6 +141,21 @@ public class InputTests : IDisposable
     }
 
     [Fact]
+    public void MainApp_output_switches_sent_over_the_hub_stay_in_the_file_it_reads()
+    {
+        // MainApp's client sends its config camelCased; the hub binds it case-insensitively.
+        var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+        var sent = JsonSerializer.Serialize(new global::MainApp.Models.VControllerConfig { IsEnabled = false, EnableKeyboard = false }, web);
+        _hub.UpdateVControllerConfig(JsonSerializer.Deserialize<VControllerConfig>(sent, web)!);
+
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl", "vcontroller_config.json");
+        var read = JsonSerializer.Deserialize<global::MainApp.Models.VControllerConfig>(File.ReadAllText(file))!;
+        Assert.False(read.IsEnabled);
+        Assert.False(read.EnableKeyboard);
+        Assert.True(read.EnableMouse);
+    }
+
+    [Fact]
     public void Gyro_and_accelerometer_settings_are_set_over_the_hub()
     {
         _hub.SetGroupEnabled("Gyroscope", true);

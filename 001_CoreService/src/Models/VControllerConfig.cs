@@ -11,6 +11,14 @@ public class VControllerConfig
     public string ActiveGyroProfileId { get; set; } = "";
     public string ActiveOutputProfileId { get; set; } = "";
     public bool GyroAlwaysOn { get; set; }
+    /// <summary>
+    /// The output switches MainApp's output mapping page sets; kept here so that saving this file
+    /// does not lose them.
+    /// </summary>
+    public bool IsEnabled { get; set; } = true;
+    public bool EnableKeyboard { get; set; } = true;
+    public bool EnableMouse { get; set; } = true;
+    public bool EnableCustom { get; set; } = true;
     public List<InputSourceGroup> SourceGroups { get; set; } = new();
     public List<CustomControl> CustomControls { get; set; } = new();
     /// <summary>
