@@ -15,4 +15,17 @@ public class VControllerConfigServiceTests
             .SelectMany(g => g.Sources).Where(s => s.IsEnabled).Select(s => s.Id).ToList();
         Assert.Equal(new[] { "Gamepad_Any", "Gyro_Any", "Accel_Any", "System Keyboard", "System Mouse" }, enabled);
     }
+
+    [Fact]
+    public void The_gyro_profiles_are_read_from_the_config_the_service_keeps_them_in()
+    {
+        // Load hands these on to the service with the rest of the config, so a list read from
+        // elsewhere would replace the service's own.
+        var file = Path.Combine(Isolated.NewFolder(), "vcontroller_config.json");
+        File.WriteAllText(file, """{ "GyroProfiles": [ { "Id": "aim", "Mappings": { "Gyro_Yaw+": "MouseRight" } } ] }""");
+
+        var profiles = Isolated.Create<GyroProfileManager>("_profilesPath", file).LoadProfiles();
+
+        Assert.Equal("MouseRight", Assert.Single(profiles, p => p.Id == "aim").Mappings["Gyro_Yaw+"]);
+    }
 }

@@ -7,8 +7,8 @@ using MainApp.Models;
 namespace MainApp.Services
 {
     /// <summary>
-    /// Reads the gyro profiles (gyro input to virtual control) kept beside the virtual controller
-    /// config. A missing or unreadable file gives an empty list.
+    /// Reads the gyro profiles (gyro input to virtual control) that the service keeps in the virtual
+    /// controller config, vcontroller_config.json. A missing or unreadable file gives an empty list.
     /// </summary>
     public class GyroProfileManager
     {
@@ -20,7 +20,7 @@ namespace MainApp.Services
         private GyroProfileManager()
         {
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl");
-            _profilesPath = Path.Combine(folder, "gyro_profiles.json");
+            _profilesPath = Path.Combine(folder, "vcontroller_config.json");
         }
 
         public List<GyroProfile> LoadProfiles()
@@ -28,7 +28,11 @@ namespace MainApp.Services
             try
             {
                 if (File.Exists(_profilesPath))
-                    return JsonSerializer.Deserialize<List<GyroProfile>>(File.ReadAllText(_profilesPath)) ?? new List<GyroProfile>();
+                {
+                    using var doc = JsonDocument.Parse(File.ReadAllText(_profilesPath));
+                    if (doc.RootElement.TryGetProperty("GyroProfiles", out var profiles))
+                        return profiles.Deserialize<List<GyroProfile>>() ?? new List<GyroProfile>();
+                }
             }
             catch (Exception ex)
             {
