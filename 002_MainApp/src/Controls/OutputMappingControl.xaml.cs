@@ -243,11 +243,12 @@ namespace MainApp.Controls
                     {
                         // A matching Sensors entry overrides the level read above; without one
                         // that level stands.
-                        if (root.TryGetProperty("Sensors", out JsonElement sensors) && sensors.ValueKind == JsonValueKind.Object)
+                        if ((root.TryGetProperty("Sensors", out JsonElement sensors) || root.TryGetProperty("sensors", out sensors)) && sensors.ValueKind == JsonValueKind.Object)
                         {
-                            // Example: "Gyro_Yaw-" looks up "Yaw-" with its sign kept, "Accel_X"
-                            // looks up "AccelX" and "Accel_Y_Norm" looks up "LinearAccelY".
-                            string sensorKey = key.Replace("Gyro_", "").Replace("Accel_", "");
+                            // Example: "Gyro_Yaw-" looks up "Yaw" (the sign picks the direction
+                            // below), "Accel_X" looks up "AccelX" and "Accel_Y_Norm" looks up
+                            // "LinearAccelY"; each as written, then camelCase.
+                            string sensorKey = key.Replace("Gyro_", "").Replace("Accel_", "").TrimEnd('+', '-');
                         
                         if (key == "Accel_Tap") sensorKey = "IsTap";
                         else if (key == "Accel_Shake") sensorKey = "IsShake";
@@ -261,7 +262,7 @@ namespace MainApp.Controls
                             sensorKey = "Accel" + key.Replace("Accel_", "");
                         }
                         
-                        if (sensors.TryGetProperty(sensorKey, out JsonElement sVal))
+                        if (sensors.TryGetProperty(sensorKey, out JsonElement sVal) || sensors.TryGetProperty(char.ToLower(sensorKey[0]) + sensorKey.Substring(1), out sVal))
                         {
                             if (sVal.ValueKind == JsonValueKind.True) val = 1.0;
                             else if (sVal.ValueKind == JsonValueKind.Number)
