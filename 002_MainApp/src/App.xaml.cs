@@ -33,10 +33,12 @@ namespace MainApp
             MainWindow = window;
             window.Topmost = topmost;
             window.Show();
+
+            // The pages read their lists (pads, sensors, languages) from the service once, as they
+            // are built, so the first one opens after the hubs are up.
+            await Task.WhenAll(TranslationManager.Instance.InitializeAsync(), SignalR.ConnectAsync());
             window.OpenPage(page ?? "Gamepads");
             if (topmost) window.Activate();
-
-            await Task.WhenAll(TranslationManager.Instance.InitializeAsync(), SignalR.ConnectAsync());
         }
 
         private async void Application_Exit(object sender, ExitEventArgs e)
