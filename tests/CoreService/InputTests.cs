@@ -229,6 +229,26 @@ public class InputTests : IDisposable
     }
 
     [Fact]
+    public void A_combo_another_app_saves_in_config_json_is_the_one_checked()
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl", "config.json");
+        var before = File.Exists(file) ? File.ReadAllText(file) : null;
+        try
+        {
+            File.WriteAllText(file, """{ "ShowPanelCombo1": "Gamepad_Guide" }""");
+            _config.LoadConfig();
+
+            _shortcuts.Check(new List<vController> { new() { IsConnected = true, Guide = true } });
+
+            Assert.Equal("TogglePanel", Last<string>("AppCommand"));
+        }
+        finally
+        {
+            if (before == null) File.Delete(file); else File.WriteAllText(file, before);
+        }
+    }
+
+    [Fact]
     public async Task A_provider_that_is_not_enabled_does_not_drive_the_vcontroller()
     {
         FrameConfig();

@@ -38,8 +38,9 @@ namespace CoreService.Services.Input
             _hubContext = hubContext;
             _logger = logger;
             
-            // Initial Load
+            // Initial Load, and again on each reload (the apps edit the combos in config.json)
             UpdateConfig();
+            configService.ConfigUpdated += UpdateConfig;
         }
 
         /// <summary>
