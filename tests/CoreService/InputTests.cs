@@ -141,6 +141,21 @@ public class InputTests : IDisposable
     }
 
     [Fact]
+    public void MainApp_output_switches_sent_over_the_hub_stay_in_the_file_it_reads()
+    {
+        // MainApp's client sends its config camelCased; the hub binds it case-insensitively.
+        var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+        var sent = JsonSerializer.Serialize(new global::MainApp.Models.VControllerConfig { IsEnabled = false, EnableKeyboard = false }, web);
+        _hub.UpdateVControllerConfig(JsonSerializer.Deserialize<VControllerConfig>(sent, web)!);
+
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl", "vcontroller_config.json");
+        var read = JsonSerializer.Deserialize<global::MainApp.Models.VControllerConfig>(File.ReadAllText(file))!;
+        Assert.False(read.IsEnabled);
+        Assert.False(read.EnableKeyboard);
+        Assert.True(read.EnableMouse);
+    }
+
+    [Fact]
     public void Gyro_and_accelerometer_settings_are_set_over_the_hub()
     {
         _hub.SetGroupEnabled("Gyroscope", true);
@@ -211,6 +226,26 @@ public class InputTests : IDisposable
         var mapped = Last<vController>("ReceiveVControllerState");
         Assert.True(mapped.ButtonA && mapped.Back && mapped.Start);
         Assert.Equal("TogglePanel", Last<string>("AppCommand"));
+    }
+
+    [Fact]
+    public void A_combo_another_app_saves_in_config_json_is_the_one_checked()
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl", "config.json");
+        var before = File.Exists(file) ? File.ReadAllText(file) : null;
+        try
+        {
+            File.WriteAllText(file, """{ "ShowPanelCombo1": "Gamepad_Guide" }""");
+            _config.LoadConfig();
+
+            _shortcuts.Check(new List<vController> { new() { IsConnected = true, Guide = true } });
+
+            Assert.Equal("TogglePanel", Last<string>("AppCommand"));
+        }
+        finally
+        {
+            if (before == null) File.Delete(file); else File.WriteAllText(file, before);
+        }
     }
 
     [Fact]
