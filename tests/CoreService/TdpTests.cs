@@ -42,10 +42,11 @@ public class TdpTests
         var hardware = new RecordingHardware();
         var (tdp, _) = BuildTdp(config, hardware);
 
-        // No mode is active yet: the first value switches to Fixed, which applies it as it is.
+        // No mode is active yet: the first value switches to Fixed, under the default Balanced
+        // profile (fast x1.5).
         tdp.SetTdp(20000);
         Assert.Equal("Fixed", tdp.CurrentModeName);
-        Assert.Equal((20000, 20000, 20000, 0), hardware.PowerLimits.Last());
+        Assert.Equal((20000, 30000, 20000, 0), hardware.PowerLimits.Last());
 
         // Turbo doubles the fast limit.
         tdp.SetBenefitProfile("Turbo");
@@ -68,7 +69,7 @@ public class TdpTests
 
         tdp.SetTdp(50000);
         Assert.Equal(30000, tdp.UserTargetTdp);
-        Assert.Equal((30000, 30000, 30000, 0), hardware.PowerLimits.Last());
+        Assert.Equal((30000, 45000, 30000, 0), hardware.PowerLimits.Last());
 
         new SmartTdpMode(hardware, profiles).UpdateSettings(1000, 5000, 30000);
         // 5 W is the floor of the range and falls in Super Eco: STAPM at 70 %, 400 MHz, no boost.

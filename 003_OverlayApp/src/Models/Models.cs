@@ -100,7 +100,7 @@ namespace OverlayApp.Models
     {
         public int TdpLimit { get; set; } = 15; 
         public string TdpMode { get; set; } = "Fixed"; // Fixed, RangeMin, RangeMax
-        public string ActiveProfile { get; set; } = "Balanceado";
+        public string ActiveProfile { get; set; } = "Balanced";
         
         public bool EpdEnabled { get; set; } = true;
         public int EpdValue { get; set; } = 50;
@@ -316,7 +316,7 @@ public class MachineInfo
         public bool IsFpsLimitEnabled { get; set; }
         public int GpuClock { get; set; }
         public bool ScalingEnabled { get; set; }
-        public string ActiveProfile { get; set; } = "Balanceado";
+        public string ActiveProfile { get; set; } = "Balanced";
         public string ActiveLayout { get; set; } = ""; // e.g. Quick, Advanced, Pro, or a Profile ID
         public string CpuBoostMode { get; set; } = "Auto"; // Auto, On, Off
         

@@ -28,7 +28,7 @@ namespace OverlayApp.Pages
 
         private bool _suppressSave;
 
-        private string _currentProfile = "Balanceado";
+        private string _currentProfile = "Balanced";
         private System.Windows.Media.Brush _currentForegroundBrush = Brushes.White;
         private PerformanceMetrics _currentSettings = new();
         private string _currentTdpMode = "Fixed"; // Default
@@ -529,7 +529,7 @@ namespace OverlayApp.Pages
             {
                 _isInitialized = true;
                 _currentTdpMode = "Fixed";
-                _currentProfile = "Balanceado";
+                _currentProfile = "Balanced";
 
                 int startTdp = _cachedUserMax / 2;
                 if (startTdp < 5) startTdp = 5;

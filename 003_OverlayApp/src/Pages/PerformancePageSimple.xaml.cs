@@ -198,7 +198,7 @@ namespace OverlayApp.Pages
             _settingsManager.SaveSetting("GameProfile", "Performance.TdpMode", "Adaptive");
 
             // Ensure Adaptive profile is saved into the Game Profile override
-            _settingsManager.SaveSetting("GameProfile", "Performance.ActiveProfile", "Balanceado");
+            _settingsManager.SaveSetting("GameProfile", "Performance.ActiveProfile", "Balanced");
 
             TdpSlider.IsEnabled = true; // Keep enabled for editing
         }

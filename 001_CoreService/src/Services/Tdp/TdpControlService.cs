@@ -40,7 +40,7 @@ namespace CoreService.Services.Tdp
         public int MinTdp { get; private set; } = 5000;  // Default 5W
         public int MaxTdp { get; private set; } = 30000; // Default 30W
         public string CurrentModeName => _activeController?.Name ?? "Fixed"; // Expose current mode
-        public string CurrentBenefitProfile { get; private set; } = "Balanceado";
+        public string CurrentBenefitProfile { get; private set; } = "Balanced";
         public string CurrentCpuBoostMode { get; private set; } = "Auto";
 
         private readonly IHardwareController _hardware;  // Hardware Abstraction Layer

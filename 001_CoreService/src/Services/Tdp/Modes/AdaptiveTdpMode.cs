@@ -50,7 +50,7 @@ namespace CoreService.Services.Tdp.Modes
         private DateTime _lastApplyTime = DateTime.MinValue;
         
         // Config
-        public string CurrentBenefitProfile { get; set; } = "Balanceado";
+        public string CurrentBenefitProfile { get; set; } = "Balanced";
         
         public string Name => "Adaptive";
         public event EventHandler<TdpStatusEventArgs>? StatusUpdated;

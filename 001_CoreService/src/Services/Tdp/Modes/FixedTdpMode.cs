@@ -17,7 +17,7 @@ namespace CoreService.Services.Tdp.Modes
         public string Name => "Fixed";
         public event EventHandler<TdpStatusEventArgs>? StatusUpdated;
         
-        private string _benefitProfile = "Balanceado";
+        private string _benefitProfile = "Balanced";
         public string CurrentBenefitProfile 
         { 
             get => _benefitProfile;

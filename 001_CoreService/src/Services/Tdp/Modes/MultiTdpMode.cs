@@ -346,7 +346,7 @@ namespace CoreService.Services.Tdp.Modes
             // cap in place.
             if (profileConfig.Name == "Super Eco") gpuFreq = 400;
             else if (profileConfig.Name == "Eco") gpuFreq = 800;
-            else if (profileConfig.Name == "Balanceado") gpuFreq = 1200;
+            else if (profileConfig.Name == "Balanced") gpuFreq = 1200;
             
             if (gpuFreq > 0 && gpuFreq != _lastAppliedGpuFreq)
             {

@@ -22,7 +22,7 @@ namespace CoreService.Services.Tdp.Modes
 
         // State
         public string Name => "PkgFollow";
-        public string CurrentBenefitProfile { get; set; } = "Balanceado";
+        public string CurrentBenefitProfile { get; set; } = "Balanced";
         private CancellationTokenSource? _loopCts;
         private Task? _loopTask;
         private int _maxTdpUser;
