@@ -652,7 +652,7 @@ namespace OverlayApp.Pages
                 {
                     // Power profiles apply only in these four modes. In Gradient and MultiTDP the
                     // profile row is disabled and dimmed.
-                    bool isManualEnabled = (mode == "Fixed" || mode == "Adaptive" || mode == "PkgFollow" || mode == "Manual");
+                    bool isManualEnabled = (mode == "Fixed" || mode == "Adaptive" || mode == "PkgFollow" || mode == "Smart");
                     ProfileButtonGrid.IsEnabled = isManualEnabled;
                     ProfileButtonGrid.Opacity = isManualEnabled ? 1.0 : 0.5;
                     
