@@ -29,6 +29,7 @@ public partial class App : System.Windows.Application
     public static bool IsDebugMode { get; set; } = false;
 
     private Mutex? _mutex;
+    private DateTime _lastVoiceCommandTime = DateTime.Now;
 
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -114,6 +115,12 @@ public partial class App : System.Windows.Application
             // A null or empty command is ignored, so status updates without a command do nothing.
             if (!string.IsNullOrEmpty(status.LastAppCommand))
             {
+                // The service sends its voice status again on every change (wake word, listening,
+                // settings) with the last command still in it: only a recognition newer than the
+                // last one (or than this start) acts. The tray's messages carry no time and always
+                // act.
+                if (status.LastRecognizedTime != default && status.LastRecognizedTime <= _lastVoiceCommandTime) return;
+                if (status.LastRecognizedTime != default) _lastVoiceCommandTime = status.LastRecognizedTime;
                 // Execute the command locally
                 ActionDispatcher.Instance.Execute(status.LastAppCommand);
             }
