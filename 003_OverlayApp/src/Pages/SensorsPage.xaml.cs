@@ -542,7 +542,7 @@ namespace OverlayApp.Pages
                                 string gp = GetVal("GamepadValue");
                                 string kb = GetVal("KeyboardValue");
                                 string ms = GetVal("MouseValue");
-                                string cu = GetVal("CustomValue");
+                                string cu = GetVal("CustomControlValue");
 
                                 // Prioritize Gamepad if present
                                 if (!string.IsNullOrEmpty(gp)) activeId = gp;
