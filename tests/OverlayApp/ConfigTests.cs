@@ -59,7 +59,9 @@ public class ConfigServiceTests : OverlayConfigTest
               "UiScale": 1.0,
               "CoreOnlySetting": { "PollMs": 250 },
               "TdpProfiles": [ { "Name": "Eco", "StapmRatio": 0.85, "FastRatio": 1.25, "ApuRatio": 1.3 } ],
-              "Gyroscope": { "Sensitivity": 40, "GyroProfiles": { "BMI260": { "PitchAxis": "Y" } } }
+              "Gyroscope": { "Sensitivity": 40, "GyroProfiles": { "BMI260": { "PitchAxis": "Y" } } },
+              "Performance": { "CpuBoostMode": "Auto", "BoostThreshold": 60 },
+              "AdaptiveSettings": { "StepUp": 3000, "SafetyMargin": 3500 }
             }
             """);
 
@@ -74,6 +76,8 @@ public class ConfigServiceTests : OverlayConfigTest
         Assert.Equal(1.3, eco["ApuRatio"]!.GetValue<double>());
         Assert.Equal(40, saved["Gyroscope"]!["Sensitivity"]!.GetValue<int>());
         Assert.Equal("Y", saved["Gyroscope"]!["GyroProfiles"]!["BMI260"]!["PitchAxis"]!.GetValue<string>());
+        Assert.Equal(60, saved["Performance"]!["BoostThreshold"]!.GetValue<int>());
+        Assert.Equal(3500, saved["AdaptiveSettings"]!["SafetyMargin"]!.GetValue<int>());
     }
 
     [Fact]

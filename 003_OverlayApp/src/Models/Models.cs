@@ -108,6 +108,10 @@ namespace OverlayApp.Models
         public string FanMode { get; set; } = "Auto"; // Auto, Manual
         public int FanSpeedPercent { get; set; } = 50; 
         public string CpuBoostMode { get; set; } = "Auto"; // Auto, Aggressive, Disabled
+
+        // Keeps what the other apps store here (BoostThreshold, IsSlowEditable) when the overlay saves.
+        [JsonExtensionData]
+        public Dictionary<string, object>? ExtensionData { get; set; }
     }
 
     public class AccelerometerSettings
@@ -169,6 +173,10 @@ namespace OverlayApp.Models
         public float GpuBottleneckThreshold { get; set; } = 85.0f; // EPP threshold
         public int GpuBottleneckTimeMs { get; set; } = 2000; // Time before ceding power to CPU
         public int MaxGpuFreq { get; set; } = 2200; // MHz
+
+        // Keeps what the other apps store here (SafetyMargin, polling and persistence intervals).
+        [JsonExtensionData]
+        public Dictionary<string, object>? ExtensionData { get; set; }
     }
 
     public class SoundEventsConfig
