@@ -79,6 +79,23 @@ public class TdpTests
     }
 
     [Fact]
+    public void Boost_modes_the_apps_name_Enabled_and_Disabled_turn_the_boost_on_and_off()
+    {
+        using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+        var hardware = new RecordingHardware();
+        var (tdp, _) = BuildTdp(config, hardware);
+
+        // 30 W is the top of the range, where Auto turns the boost on.
+        tdp.SetTdp(30000);
+        tdp.SetCpuBoostMode("Disabled");
+        Assert.False(hardware.Boost.Last());
+
+        tdp.SetTdp(5000);
+        tdp.SetCpuBoostMode("Enabled");
+        Assert.True(hardware.Boost.Last());
+    }
+
+    [Fact]
     public void Gradient_blends_the_start_and_end_ratios_by_position_in_the_range()
     {
         using var config = new ConfigService(NullLogger<ConfigService>.Instance);

@@ -49,7 +49,9 @@ namespace CoreService.Services.Tdp
 
         public void SetCpuBoostMode(string mode)
         {
-            CurrentCpuBoostMode = mode;
+            // The apps' boost lists name On and Off "Enabled" and "Disabled"; the modes read On, Off
+            // and anything else as Auto.
+            CurrentCpuBoostMode = mode switch { "Enabled" => "On", "Disabled" => "Off", _ => mode };
             _activeController?.UpdateSettings(_userTargetTdp, MinTdp, MaxTdp, CurrentCpuBoostMode);
         }
 
