@@ -42,10 +42,11 @@ public class TdpTests
         var hardware = new RecordingHardware();
         var (tdp, _) = BuildTdp(config, hardware);
 
-        // No mode is active yet: the first value switches to Fixed, which applies it as it is.
+        // No mode is active yet: the first value switches to Fixed, under the default Balanced
+        // profile (fast x1.5).
         tdp.SetTdp(20000);
         Assert.Equal("Fixed", tdp.CurrentModeName);
-        Assert.Equal((20000, 20000, 20000, 0), hardware.PowerLimits.Last());
+        Assert.Equal((20000, 30000, 20000, 0), hardware.PowerLimits.Last());
 
         // Turbo doubles the fast limit.
         tdp.SetBenefitProfile("Turbo");
@@ -68,13 +69,30 @@ public class TdpTests
 
         tdp.SetTdp(50000);
         Assert.Equal(30000, tdp.UserTargetTdp);
-        Assert.Equal((30000, 30000, 30000, 0), hardware.PowerLimits.Last());
+        Assert.Equal((30000, 45000, 30000, 0), hardware.PowerLimits.Last());
 
         new SmartTdpMode(hardware, profiles).UpdateSettings(1000, 5000, 30000);
         // 5 W is the floor of the range and falls in Super Eco: STAPM at 70 %, 400 MHz, no boost.
         Assert.Equal((3500, 5000, 5000, 0), hardware.PowerLimits.Last());
         Assert.Equal(400, hardware.GpuFrequencies.Last());
         Assert.False(hardware.Boost.Last());
+    }
+
+    [Fact]
+    public void Boost_modes_the_apps_name_Enabled_and_Disabled_turn_the_boost_on_and_off()
+    {
+        using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+        var hardware = new RecordingHardware();
+        var (tdp, _) = BuildTdp(config, hardware);
+
+        // 30 W is the top of the range, where Auto turns the boost on.
+        tdp.SetTdp(30000);
+        tdp.SetCpuBoostMode("Disabled");
+        Assert.False(hardware.Boost.Last());
+
+        tdp.SetTdp(5000);
+        tdp.SetCpuBoostMode("Enabled");
+        Assert.True(hardware.Boost.Last());
     }
 
     [Fact]

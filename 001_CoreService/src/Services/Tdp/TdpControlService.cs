@@ -40,7 +40,7 @@ namespace CoreService.Services.Tdp
         public int MinTdp { get; private set; } = 5000;  // Default 5W
         public int MaxTdp { get; private set; } = 30000; // Default 30W
         public string CurrentModeName => _activeController?.Name ?? "Fixed"; // Expose current mode
-        public string CurrentBenefitProfile { get; private set; } = "Balanceado";
+        public string CurrentBenefitProfile { get; private set; } = "Balanced";
         public string CurrentCpuBoostMode { get; private set; } = "Auto";
 
         private readonly IHardwareController _hardware;  // Hardware Abstraction Layer
@@ -49,7 +49,9 @@ namespace CoreService.Services.Tdp
 
         public void SetCpuBoostMode(string mode)
         {
-            CurrentCpuBoostMode = mode;
+            // The apps' boost lists name On and Off "Enabled" and "Disabled"; the modes read On, Off
+            // and anything else as Auto.
+            CurrentCpuBoostMode = mode switch { "Enabled" => "On", "Disabled" => "Off", _ => mode };
             _activeController?.UpdateSettings(_userTargetTdp, MinTdp, MaxTdp, CurrentCpuBoostMode);
         }
 
