@@ -191,6 +191,9 @@ public class InputTests : IDisposable
         Assert.Equal(1, Count("InputSourcesChanged"));
         var source = Assert.Single(_hub.GetGamepads());
         Assert.Equal(("pad-motion", true), (source.Id, source.HasMotion));
+        // MainApp's gamepad list reads each pad's name as displayName.
+        var sent = JsonSerializer.SerializeToElement(source, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+        Assert.Equal("Test pad", sent.GetProperty("displayName").GetString());
 
         await _hub.SubscribeToSensor("pad-motion");
         _hub.SetSensorMapping(new GyroAxisMapping { PitchAxis = "Z", YawAxis = "X", RollAxis = "Y", PitchInverted = true });

@@ -61,12 +61,14 @@ public class ImuVector
 }
 
 /// <summary>
-/// An input provider as the apps list it (GetInputSources, GetGamepads).
+/// An input provider as the apps list it (GetInputSources, GetGamepads; MainApp names the pads by
+/// displayName).
 /// </summary>
 public class InputSource
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
+    public string DisplayName => Name;
     public string Type { get; set; } = "";
     public bool IsEnabled { get; set; }
     public bool IsConnected { get; set; }
