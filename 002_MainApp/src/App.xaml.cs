@@ -41,10 +41,17 @@ namespace MainApp
             if (topmost) window.Activate();
         }
 
-        private async void Application_Exit(object sender, ExitEventArgs e)
+        private void Application_Exit(object sender, ExitEventArgs e)
         {
-            await TranslationManager.Instance.DisposeAsync();
-            await SignalR.DisposeAsync();
+            // Exit runs as the dispatcher stops, so an await here would never resume: the last
+            // flush of new texts and the disposals run on the thread pool and are waited for, at
+            // most a few seconds, since a hub handler still marshalling to this blocked thread
+            // would hold the disposal.
+            Task.Run(async () =>
+            {
+                await TranslationManager.Instance.DisposeAsync();
+                await SignalR.DisposeAsync();
+            }).Wait(TimeSpan.FromSeconds(5));
         }
     }
 }
