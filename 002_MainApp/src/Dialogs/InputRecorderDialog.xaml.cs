@@ -39,7 +39,15 @@ namespace MainApp.Dialogs
 
             bool isModifier = key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift
                 or Key.LeftAlt or Key.RightAlt or Key.LWin or Key.RWin;
-            if (!isModifier) parts.Add(key.ToString());
+            // Digits, Enter and Esc under the names the service's shortcut check reads ("5", not
+            // "D5").
+            if (!isModifier) parts.Add(key switch
+            {
+                >= Key.D0 and <= Key.D9 => ((int)(key - Key.D0)).ToString(),
+                Key.Return => "Enter",
+                Key.Escape => "Esc",
+                _ => key.ToString()
+            });
 
             ComboText.Text = string.Join("+", parts);
             if (!isModifier) ResultCombo = ComboText.Text;
