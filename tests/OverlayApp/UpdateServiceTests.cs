@@ -82,4 +82,34 @@ public class UpdateServiceTests
         await service.DownloadUpdateAsync();
         Assert.StartsWith("Download failed", statuses.Last());
     }
+
+    // Runs each posted callback on the thread pool with itself as the current context, as a UI
+    // thread's context would run it on the UI thread.
+    private sealed class PostingContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            SetSynchronizationContext(this);
+            try { d(state); } finally { SetSynchronizationContext(null); }
+        });
+    }
+
+    [Fact]
+    public async Task BackgroundCheck_AnnouncesUpdateOnTheStartingContext()
+    {
+        using var server = FeedServer("v99.2.0", "bg.bin", null);
+        var service = ServiceFor(server.BaseUrl + "releases/latest", new List<string>());
+        var context = new PostingContext();
+        var announcedOnContext = new TaskCompletionSource<bool>();
+        // SetupPage's handler changes its controls, so it must run on the thread that started the check.
+        service.UpdateAvailable += _ => announcedOnContext.TrySetResult(SynchronizationContext.Current == context);
+
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(context);
+        try { service.StartBackgroundCheck(TimeSpan.FromHours(1)); }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+
+        try { Assert.True(await announcedOnContext.Task.WaitAsync(TimeSpan.FromSeconds(10))); }
+        finally { service.StopBackgroundCheck(); }
+    }
 }

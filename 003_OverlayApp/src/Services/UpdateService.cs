@@ -38,7 +38,10 @@ namespace OverlayApp.Services
         public void StartBackgroundCheck(TimeSpan interval)
         {
             StopBackgroundCheck();
-            _backgroundTimer = new Timer(async _ => await CheckForUpdatesAsync(true), null, TimeSpan.Zero, interval);
+            // Each check runs on the starting (UI) thread's context: SetupPage's UpdateAvailable
+            // handler changes its controls directly.
+            var context = SynchronizationContext.Current ?? new SynchronizationContext();
+            _backgroundTimer = new Timer(_ => context.Post(async _ => await CheckForUpdatesAsync(true), null), null, TimeSpan.Zero, interval);
         }
 
         public void StopBackgroundCheck()
