@@ -580,7 +580,8 @@ namespace OverlayApp
             {
                  this.Hide(); // Start hidden
                  UpdateSidebar();
-                 OverlayApp.Services.NavigationService.Instance.NavigateTo("Performance");
+                 // The view's own Performance page: the Simple view shows PerformanceSimple in its place.
+                 OverlayApp.Services.NavigationService.Instance.NavigateTo(SidebarItems.FirstOrDefault(i => i.Id.StartsWith("Performance"))?.Id ?? "Performance");
                  UpdateTransparency();
                  
                  // Ensure audio resumes if driver was suspended or delayed boot
