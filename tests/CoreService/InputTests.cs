@@ -220,6 +220,7 @@ public class InputTests : IDisposable
         pad.Frame.ButtonA = true;
         pad.Frame.Back = true;
         pad.Frame.Start = true;
+        pad.Frame.LeftThumb = true;
         _pipeline.AddProvider(pad);
         _hub.SetActiveSources(new List<string> { "Gamepad_Test" });
 
@@ -227,7 +228,7 @@ public class InputTests : IDisposable
 
         Assert.True(Last<vController>("ReceiveInputState").ButtonA);
         var mapped = Last<vController>("ReceiveVControllerState");
-        Assert.True(mapped.ButtonA && mapped.Back && mapped.Start);
+        Assert.True(mapped.ButtonA && mapped.Back && mapped.Start && mapped.LeftThumb);
         Assert.Equal("TogglePanel", Last<string>("AppCommand"));
     }
 

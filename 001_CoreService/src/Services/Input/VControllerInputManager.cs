@@ -398,7 +398,9 @@ namespace CoreService.Services.Input
                 case "Start": if (value > 0.5) target.Start = true; break;
                 case "Back": if (value > 0.5) target.Back = true; break;
                 case "Guide": if (value > 0.5) target.Guide = true; break;
+                case "LStick_Click":
                 case "LeftStick_Click": if (value > 0.5) target.LeftThumb = true; break; // Note: Model uses LeftThumb
+                case "RStick_Click":
                 case "RightStick_Click": if (value > 0.5) target.RightThumb = true; break;
                 
                 case "DPad_Up": if (value > 0.5) target.DPadUp = true; break;
@@ -498,7 +500,9 @@ namespace CoreService.Services.Input
                 case "Start": return raw.Start ? 1.0 : 0;
                 case "Back": return raw.Back ? 1.0 : 0;
                 case "Guide": return raw.Guide ? 1.0 : 0;
+                case "LStick_Click":
                 case "LeftStick_Click": return raw.LeftThumb ? 1.0 : 0;
+                case "RStick_Click":
                 case "RightStick_Click": return raw.RightThumb ? 1.0 : 0;
                 case "DPad_Up": return raw.DPadUp ? 1.0 : 0;
                 case "DPad_Down": return raw.DPadDown ? 1.0 : 0;
