@@ -23,7 +23,6 @@ namespace OverlayApp.Pages
         private static int _cachedUserMax = 75;
         private static int _cachedHwLimit = 0;
         private static bool _machineInfoLoaded = false;
-        private static bool _isInitialized = false;
 
 
         private bool _suppressSave;
@@ -60,7 +59,7 @@ namespace OverlayApp.Pages
             
             // Load initial settings from local store
             LoadCurrentSettings();
-            // Hardware limits, and on the first visit of the session the defaults pushed to the backend
+            // Hardware limits, then the saved settings
             LoadSettings();
             
             Unloaded += OnUnloaded;
@@ -524,52 +523,19 @@ namespace OverlayApp.Pages
             TdpMinText.Text = $"{_cachedUserMin}W";
             TdpMaxText.Text = $"{_cachedUserMax}W";
 
-            // 2. ONLY runs ONCE on first page visit: set defaults and push to backend
-            if (!_isInitialized)
+            // 2. Every visit, the first included, shows the saved settings without overwriting them
+            if (metrics != null)
             {
-                _isInitialized = true;
-                _currentTdpMode = "Fixed";
-                _currentProfile = "Balanced";
+                if (!string.IsNullOrEmpty(metrics.TdpMode)) _currentTdpMode = metrics.TdpMode;
+                if (!string.IsNullOrEmpty(metrics.ActiveProfile)) _currentProfile = metrics.ActiveProfile;
 
-                int startTdp = _cachedUserMax / 2;
-                if (startTdp < 5) startTdp = 5;
-                if (startTdp < _cachedUserMin) startTdp = _cachedUserMin;
-                if (startTdp > _cachedUserMax) startTdp = _cachedUserMax;
+                int activeTdp = metrics.TdpLimit;
+                if (activeTdp < _cachedUserMin) activeTdp = _cachedUserMin;
+                if (activeTdp > _cachedUserMax) activeTdp = _cachedUserMax;
 
-                _currentSettings.TdpLimit = startTdp;
-                _currentSettings.TdpMode = _currentTdpMode;
-                _currentSettings.ActiveProfile = _currentProfile;
-
-                TdpSlider.Value = startTdp;
-                TdpTargetText.Text = $"{startTdp}W";
-
-                if (App.SignalR != null)
-                {
-                    await App.SignalR.InvokeAsync("SetTdpValue", startTdp * 1000);
-                    await App.SignalR.InvokeAsync("SetTdpMode", _currentTdpMode);
-                    await App.SignalR.InvokeAsync("SetTdpProfile", _currentProfile);
-
-                    _settingsManager.SaveSetting("GameProfile", "Performance.TdpLimit", startTdp);
-                    _settingsManager.SaveSetting("GameProfile", "Performance.TdpMode", _currentTdpMode);
-                    _settingsManager.SaveSetting("GameProfile", "Performance.ActiveProfile", _currentProfile);
-                }
-            }
-            else
-            {
-                // Page revisit: just load saved settings without overwriting
-                if (metrics != null)
-                {
-                    if (!string.IsNullOrEmpty(metrics.TdpMode)) _currentTdpMode = metrics.TdpMode;
-                    if (!string.IsNullOrEmpty(metrics.ActiveProfile)) _currentProfile = metrics.ActiveProfile;
-
-                    int activeTdp = metrics.TdpLimit;
-                    if (activeTdp < _cachedUserMin) activeTdp = _cachedUserMin;
-                    if (activeTdp > _cachedUserMax) activeTdp = _cachedUserMax;
-
-                    _currentSettings = metrics;
-                    TdpSlider.Value = activeTdp;
-                    TdpTargetText.Text = $"{activeTdp}W";
-                }
+                _currentSettings = metrics;
+                TdpSlider.Value = activeTdp;
+                TdpTargetText.Text = $"{activeTdp}W";
             }
 
             HighlightModeButton(_currentTdpMode);

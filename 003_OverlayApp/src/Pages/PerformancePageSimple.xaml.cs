@@ -13,7 +13,9 @@ namespace OverlayApp.Pages
     public partial class PerformancePageSimple : System.Windows.Controls.Page
     {
         private readonly UnifiedSettingsManager _settingsManager;
-        private bool _isUpdating = false;
+        // Starts true so the slider's changes while the XAML loads are not saved. LoadSettings
+        // clears it.
+        private bool _isUpdating = true;
         private bool _isGameProfileActive = false;
         private IDisposable? _profileLoadedSubscription;
 
@@ -80,11 +82,12 @@ namespace OverlayApp.Pages
 
                         if (TdpSlider != null)
                         {
-                            // Minimum is set before Maximum. Narrowing the range can coerce Value,
-                            // which raises ValueChanged but never DragCompleted, so nothing is
-                            // saved.
+                            // Minimum is set before Maximum. A new range can coerce Value, which
+                            // raises ValueChanged; _isUpdating keeps that from being saved.
+                            _isUpdating = true;
                             TdpSlider.Minimum = minW;
                             TdpSlider.Maximum = maxW;
+                            _isUpdating = false;
                         }
                         if (TdpMinText != null) TdpMinText.Text = $"{minW}W";
                         if (TdpMaxText != null) TdpMaxText.Text = $"{maxW}W";
@@ -213,18 +216,17 @@ namespace OverlayApp.Pages
 
         private void TdpSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            // Only update text while sliding. Do NOT save settings here.
             UpdateTdpText((int)e.NewValue);
+            // Track clicks and keys are saved at once; a thumb drag is saved once, on release.
+            if (System.Windows.Input.Mouse.Captured is not System.Windows.Controls.Primitives.Thumb) SaveTdpLimit(sender, e);
         }
 
         /// <summary>
-        /// Only thumb drags raise DragCompleted; keyboard input and track clicks change Value
-        /// without reaching this save.
+        /// Handles the thumb's DragCompleted, and every other change through ValueChanged.
         /// </summary>
-        private void TdpSlider_DragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
+        private void SaveTdpLimit(object sender, RoutedEventArgs e)
         {
             if (_isUpdating) return;
-            // Commit the setting only when user releases the thumb.
             int tdp = (int)TdpSlider.Value;
             _settingsManager.SaveSetting("GameProfile", "Performance.TdpLimit", tdp);
 
