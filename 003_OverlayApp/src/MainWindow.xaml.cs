@@ -22,7 +22,7 @@ namespace OverlayApp
 
         private List<SidebarItem> _allSidebarItems;
 
-        private DateTime _lastCommandTime;
+        private DateTime _lastCommandTime = DateTime.Now;
 
         public ObservableCollection<SidebarItem> SidebarItems { get; set; } = new ObservableCollection<SidebarItem>();
 
@@ -372,17 +372,18 @@ namespace OverlayApp
             if (!string.IsNullOrEmpty(status.LastAppCommand))
             {
                 // The status can repeat the same command; only a newer recognition time acts. The
-                // field starts at DateTime.MinValue, so the first command always passes.
+                // field starts at the overlay's start, so a command from before it is not repeated.
                 if (status.LastRecognizedTime <= _lastCommandTime) return;
                 _lastCommandTime = status.LastRecognizedTime;
 
                 Dispatcher.Invoke(() => {
                     App.SoundManager?.PlayVoiceCommandAck();
 
-                    NotificationService.Instance.ShowToast(
-                        TranslationManager.Instance.T("Voice Command"), 
-                        $"{TranslationManager.Instance.T("Executing")}: {status.LastAppCommand}", 
-                        "🎤");
+                    if (VoiceStore.Instance.CurrentSettings.ShowToastNotification)
+                        NotificationService.Instance.ShowToast(
+                            TranslationManager.Instance.T("Voice Command"), 
+                            $"{TranslationManager.Instance.T("Executing")}: {status.LastAppCommand}", 
+                            "🎤");
                     // App's VoiceStatusReceived handler runs the command itself through
                     // ActionDispatcher; acting here as well would toggle the panel twice.
                 });

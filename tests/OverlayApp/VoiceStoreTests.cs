@@ -43,18 +43,17 @@ public class VoiceStoreTests
     }
 
     [Fact]
-    public async Task UnreachableSettings_KeepDefaults_AndUpdatesBeforeLoadAreDropped()
+    public async Task UnreachableSettings_KeepDefaults_AndNoUpdateIsSentAfterTheFailedLoad()
     {
         using var server = new LocalHttpServer((method, path) => (500, Array.Empty<byte>()));
         var store = new VoiceStore(new Uri(server.BaseUrl));
 
-        store.Update(s => s.WakeWord = "Early");
-        Assert.Equal("Jarvis", store.CurrentSettings.WakeWord);
-        Assert.False(store.IsSavePending);
-
         await store.InitializeAsync();
+        // A toggle after the failed load would otherwise post these defaults over the service's settings.
+        store.Update(s => s.IsEnabled = true);
 
-        Assert.True(store.IsLoaded);
+        Assert.False(store.IsLoaded);
+        Assert.False(store.IsSavePending);
         Assert.False(store.CurrentSettings.IsEnabled);
         Assert.Equal("Jarvis", store.CurrentSettings.WakeWord);
     }

@@ -45,8 +45,8 @@ namespace OverlayApp.Services
 
         public async Task InitializeAsync()
         {
-            // After one failed fetch, IsLoaded is already true, so this never retries; ReloadAsync
-            // does. A null response leaves IsLoaded false, so the next call tries again.
+            // A failed fetch or a null response leaves IsLoaded false, so Update sends nothing and
+            // the next call (or ReloadAsync) tries again.
             if (IsLoaded) return;
             try
             {
@@ -60,8 +60,7 @@ namespace OverlayApp.Services
             }
             catch (Exception)
             {
-                // On failure, Update still works, but against the defaults set in the constructor.
-                IsLoaded = true; // Mark loaded but with defaults
+                // Not loaded: the defaults set in the constructor are never sent to the backend.
             }
         }
 
