@@ -589,9 +589,7 @@ namespace OverlayApp.Pages
             
             if (InputProfileCombo.SelectedItem is ComboBoxItem item && item.Tag is string targetProfileId)
             {
-                // The global entry carries an empty Tag, and selecting it sends nothing.
-                if (string.IsNullOrEmpty(targetProfileId)) return;
-
+                // The global entry carries an empty Tag, which the service takes as its default.
                 if (App.SignalR != null)
                 {
                     await App.SignalR.InvokeAsync("SetActiveOutputProfile", targetProfileId);
