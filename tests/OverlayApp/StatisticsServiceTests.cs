@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using global::OverlayApp.Models;
 using global::OverlayApp.Services;
 
 namespace Suite.Tests.OverlayApp;
@@ -13,23 +14,25 @@ public class StatisticsServiceTests
             .Invoke(service, new object[] { JsonDocument.Parse(json).RootElement.Clone() });
 
     [Fact]
-    public void Telemetry_FillsBuffersCappedAt600_WithTdpInWatts()
+    public void Telemetry_KeepsThe300sScaleAtTheServiceRate_WithTdpInWatts()
     {
         var service = new StatisticsService();
         int updates = 0;
         service.DataUpdated += () => updates++;
+        // StatisticsPage's largest scale at the default CoreUpdateIntervalMs (100 ms): 3000 samples.
+        int samples = 300 * 1000 / new AppConfig().CoreUpdateIntervalMs;
 
-        for (int i = 0; i < 605; i++)
+        for (int i = 0; i < samples + 5; i++)
             Receive(service, $"{{\"fps\":{i},\"cpuTemp\":55.5,\"tdpLimit\":15000,\"batteryPercent\":80}}");
 
         var fps = service.GetMetricData("FPS");
-        Assert.Equal(600, fps.Count);
+        Assert.Equal(samples, fps.Count);
         Assert.Equal(5, fps[0]);
-        Assert.Equal(604, fps[^1]);
+        Assert.Equal(samples + 4, fps[^1]);
         Assert.Equal(15.0, service.GetMetricData("TDP Actual")[^1]);
         Assert.Equal(55.5, service.GetMetricData("CPU Temp")[^1]);
         Assert.Empty(service.GetMetricData("GPU Temp"));
-        Assert.Equal(605, updates);
+        Assert.Equal(samples + 5, updates);
     }
 
     [Fact]

@@ -15,6 +15,9 @@ namespace OverlayApp.Services
         private readonly Dictionary<string, List<double>> _dataBuffers = new Dictionary<string, List<double>>();
         private readonly object _lock = new object();
         public int TimeScale { get; set; } = 30; // Seconds
+        // StatisticsPage's largest time scale (300 s) at the service's default update interval
+        // (CoreUpdateIntervalMs, 100 ms).
+        private const int MaxSamples = 300 * 1000 / 100;
         
         // Mapping: Telemetry Property Name -> Metric Name
         private readonly Dictionary<string, string> _propertyToMetricMap = new Dictionary<string, string>
@@ -92,13 +95,11 @@ namespace OverlayApp.Services
                                 _dataBuffers[metricName] = new List<double>();
 
                             var buffer = _dataBuffers[metricName];
-                            // Each packet appends one sample per metric present, capped at 600
-                            // with the oldest dropped. At 10 packets a second that is 60 seconds
-                            // of history.
+                            // Each packet appends one sample per metric present, capped at
+                            // MaxSamples with the oldest dropped.
                             buffer.Add(val);
                             
-                            // Keep buffer limited to 600 samples
-                            if (buffer.Count > 600) buffer.RemoveAt(0);
+                            if (buffer.Count > MaxSamples) buffer.RemoveAt(0);
                             
                             anyUpdated = true;
                         }
