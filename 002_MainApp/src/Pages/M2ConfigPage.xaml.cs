@@ -172,9 +172,9 @@ namespace MainApp.Pages
             {
                 foreach (var page in view.Pages)
                 {
-                    // Matching is by PageId alone, and PageIds not in _availableOptions are
+                    // Matching is by PageId and Variant, and pages not in _availableOptions are
                     // dropped.
-                    var match = _availableOptions.FirstOrDefault(o => o.PageId == page.PageId);
+                    var match = _availableOptions.FirstOrDefault(o => o.PageId == page.PageId && o.Variant == page.Variant);
                     if (match != null)
                     {
                         sortedOptions.Add(match);
