@@ -424,7 +424,9 @@ namespace MainApp.Pages
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
-            // Save config immediately on page leave
+            // Save config immediately on page leave; a change still waiting for the timer goes to
+            // the service too
+            if (_saveDebounceTimer?.IsEnabled == true) SyncGyroSettingsToBackend();
             _saveDebounceTimer?.Stop();
             Services.ConfigService.Instance.SaveConfig();
 
@@ -441,6 +443,19 @@ namespace MainApp.Pages
 
         private void OnAutoRotationChanged(object sender, RoutedEventArgs e)
         {
+            if (_isInitializing || _isUpdatingToggle) return;
+            try
+            {
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + AUTO_ROTATION_KEY, "Enable", AutoRotationCard.IsChecked ? 1 : 0, RegistryValueKind.DWord);
+            }
+            catch
+            {
+                // Writing under HKLM needs administrator rights; without them the card shows the
+                // stored state again.
+                _isUpdatingToggle = true;
+                LoadAutoRotationStatus();
+                _isUpdatingToggle = false;
+            }
         }
 
         private void LoadAutoRotationStatus()
