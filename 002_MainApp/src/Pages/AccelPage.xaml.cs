@@ -383,9 +383,9 @@ namespace MainApp.Pages
                          // Fallback for raw values without scale
                          float rawScale = 1.0f / 8192.0f;
                          
-                         // When a field is missing or not a number, GetShort returns 0. If all
-                         // three are missing, the magnitude is 0 and the overlay shows a 1 g
-                         // deviation.
+                         // When a field is missing or not a number, GetShort returns 0. The
+                         // service sends no sensors and zero raw values while no motion source is
+                         // active: a magnitude of 0 is no data and draws no deviation.
                          x = GetShort(el, "AccelX") * rawScale;
                          y = GetShort(el, "AccelY") * rawScale;
                          z = GetShort(el, "AccelZ") * rawScale;
@@ -399,7 +399,7 @@ namespace MainApp.Pages
                       float totalMag = (float)Math.Sqrt(x * x + y * y + z * z);
                       float restMag = 1.0f;
                       // Calculate deviation from 1g (Gravity)
-                      float dynMag = Math.Abs(totalMag - restMag);
+                      float dynMag = totalMag == 0 ? 0 : Math.Abs(totalMag - restMag);
                       
                       // The log runs only for samples that arrive in the first 50 ms of a
                       // wall-clock second, which limits how often large deviations are written.
