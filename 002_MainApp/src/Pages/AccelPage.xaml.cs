@@ -192,7 +192,7 @@ namespace MainApp.Pages
                 
                 AccelStatusText.Text = "Accelerometer: Active";
                 AccelStatusText.Foreground = new SolidColorBrush(
-                    (Color)ColorConverter.ConvertFromString("#55FF55")
+                    (Color)ColorConverter.ConvertFromString("#2E7D32")
                 );
             });
         }
