@@ -37,6 +37,12 @@ public class ExternalToolsManager
     }
 
     /// <summary>
+    /// The Magpie chosen on MainApp's External tools page (relative to this folder), else tools\Magpie
+    /// </summary>
+    private string MagpieExePath => string.IsNullOrEmpty(_configService.Config.ExternalTools.MagpiePath)
+        ? _magpieExePath : Path.GetFullPath(_configService.Config.ExternalTools.MagpiePath, AppDomain.CurrentDomain.BaseDirectory);
+
+    /// <summary>
     /// Check and download external tools if missing
     /// </summary>
     public async Task InitializeAsync()
@@ -172,11 +178,12 @@ public class ExternalToolsManager
 
     private void LaunchMagpieInternal(bool forceRestart)
     {
-        if (File.Exists(_magpieExePath))
+        var magpieExePath = MagpieExePath;
+        if (File.Exists(magpieExePath))
         {
             try
             {
-                var magpieProcessName = Path.GetFileNameWithoutExtension(_magpieExePath);
+                var magpieProcessName = Path.GetFileNameWithoutExtension(magpieExePath);
                 var existing = Process.GetProcessesByName(magpieProcessName);
                 
                 if (existing.Length > 0)
@@ -199,8 +206,8 @@ public class ExternalToolsManager
                 // Start Magpie HIDDEN (No window shown)
                 var psi = new ProcessStartInfo
                 {
-                    FileName = _magpieExePath,
-                    WorkingDirectory = _magpieDir,
+                    FileName = magpieExePath,
+                    WorkingDirectory = Path.GetDirectoryName(magpieExePath),
                     UseShellExecute = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
@@ -215,7 +222,7 @@ public class ExternalToolsManager
         }
         else
         {
-             _logger.LogWarning($"Magpie executable not found at: {_magpieExePath}");
+             _logger.LogWarning($"Magpie executable not found at: {magpieExePath}");
         }
     }
 
@@ -226,7 +233,7 @@ public class ExternalToolsManager
     {
         try 
         {
-            var magpieProcessName = Path.GetFileNameWithoutExtension(_magpieExePath);
+            var magpieProcessName = Path.GetFileNameWithoutExtension(MagpieExePath);
             var existing = Process.GetProcessesByName(magpieProcessName);
             foreach(var p in existing) 
             {
@@ -283,7 +290,8 @@ public class ExternalToolsManager
             }
         }
 
-        if (File.Exists(_magpieExePath))
+        // A Magpie chosen in MainApp is kept; tools\Magpie fills in only when none is set
+        if (File.Exists(_magpieExePath) && string.IsNullOrEmpty(_configService.Config.ExternalTools.MagpiePath))
         {
              string rel = GetRelativePath(_magpieExePath);
             if (!Path.IsPathRooted(rel) && !rel.StartsWith(".")) rel = ".\\" + rel;
