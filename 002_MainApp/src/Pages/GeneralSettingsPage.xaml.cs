@@ -163,12 +163,9 @@ namespace MainApp.Pages
 
                 // Use the current executable directory
                 string? appDir = Process.GetCurrentProcess().MainModule?.FileName;
-                // Launcher.exe is looked for beside the running executable. If it is absent, the
-                // running executable's own path is registered instead.
-                string exePath = Path.Combine(Path.GetDirectoryName(appDir) ?? "", "Launcher.exe");
-
-                // Fall back to the current executable if Launcher not found
-                if (!File.Exists(exePath)) exePath = appDir ?? "";
+                // The suite starts from CoreService (which opens the overlay), built into the same
+                // folder as the running executable.
+                string exePath = Path.Combine(Path.GetDirectoryName(appDir) ?? "", "CoreService.exe");
 
                 // The per-user Run key needs no elevation. If the key cannot be opened, nothing is
                 // written, although the config has already been saved.
