@@ -4,7 +4,9 @@ using CoreService.Models;
 using CoreService.Services;
 using CoreService.Services.Tdp;
 using CoreService.Services.Tdp.Modes;
+using LibreHardwareMonitor.Hardware;
 using Microsoft.AspNetCore.Mvc;
+using System.Reflection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Suite.Tests.CoreService;
@@ -20,8 +22,7 @@ public class TdpTests
     {
         config.Config.TdpProfiles = new List<TdpProfileConfig>();
         var profiles = new TdpProfileManager(config);
-        var machineInfo = new MachineInfoService(NullLogger<MachineInfoService>.Instance,
-            new DeviceDictionaryService(NullLogger<DeviceDictionaryService>.Instance, new RecordingHubContext<TelemetryHub>()));
+        var machineInfo = Machine();
         var modes = new ITdpController[]
         {
             new FixedTdpMode(hardware, profiles),
@@ -34,6 +35,9 @@ public class TdpTests
         var service = new TdpControlService(modes, NullLogger<TdpControlService>.Instance, hardware, machineInfo, config);
         return (service, profiles);
     }
+
+    internal static MachineInfoService Machine() => new(NullLogger<MachineInfoService>.Instance,
+        new DeviceDictionaryService(NullLogger<DeviceDictionaryService>.Instance, new RecordingHubContext<TelemetryHub>()));
 
     [Fact]
     public async Task Modes_compute_limits_and_apply_them_to_the_hardware()
@@ -155,5 +159,36 @@ public class TdpTests
         Assert.IsType<OkObjectResult>(await controller.SetTdp(15));
 
         Assert.Equal(new[] { 15 }, hardware.TdpWatts);
+    }
+
+    [Fact]
+    public async Task The_cpu_clock_is_the_mean_of_the_core_clocks()
+    {
+        var hardware = new global::CoreService.Hardware.HardwareController(NullLogger<global::CoreService.Hardware.HardwareController>.Instance,
+            Machine(), new FanControlService(NullLogger<FanControlService>.Instance));
+        var computer = (Computer)typeof(global::CoreService.Hardware.HardwareController).GetField("_computer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(hardware)!;
+        // Temperatures from the sensors keep the WMI and ryzenadj fallbacks out of the sweep.
+        computer.Hardware.Add(new SensorHardware(HardwareType.Cpu, ("Tctl/Tdie", SensorType.Temperature, 60),
+            ("Core #1", SensorType.Clock, 3000), ("Core #2", SensorType.Clock, 3000), ("Core #3", SensorType.Clock, 4000)));
+        computer.Hardware.Add(new SensorHardware(HardwareType.GpuAmd, ("GPU VR SoC", SensorType.Temperature, 55)));
+
+        var telemetry = await hardware.GetTelemetryAsync();
+
+        Assert.Equal(3333, (int)telemetry.CpuClock);
+    }
+
+    /// <summary>
+    /// A sensor source for HardwareController's sweep.
+    /// </summary>
+    private sealed class SensorHardware(HardwareType type, params (string Name, SensorType Type, float Value)[] sensors) : IHardware
+    {
+        public string Name => type.ToString();
+        public HardwareType HardwareType => type;
+        public ISensor[] Sensors { get; } = sensors.Select(s => (ISensor)new Sensor(s.Name, s.Type, s.Value)).ToArray();
+        public IHardware[] SubHardware { get; } = [];
+        public void Update() { }
+        public void Accept(IVisitor visitor) => visitor.VisitHardware(this);
+
+        private sealed record Sensor(string Name, SensorType SensorType, float? Value) : ISensor;
     }
 }

@@ -45,7 +45,7 @@ public class HardwareController : ControllerBase
         // Curve is nullable, so a request without a curve passes null straight to the hardware
         // layer.
         await _hardware.SetFanControlAsync(request.Mode, request.Curve);
-        return Ok("Fan control updated");
+        return Ok(request.Curve == null ? "Fan control updated" : "Fan control updated; fan curves are not supported, the curve was ignored");
     }
 }
 

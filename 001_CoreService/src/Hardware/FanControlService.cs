@@ -265,23 +265,15 @@ namespace CoreService.Hardware
         }
 
         /// <summary>
-        /// Write failures are swallowed, so a failed transfer never reaches the retry loops in the
-        /// callers.
+        /// A write failure is thrown on to the retry loops in the callers.
         /// </summary>
         private void WritePort(ushort port, byte value)
         {
-            try
-            {
-                // Picks the driver DLL that matches the process bitness.
-                if (Environment.Is64BitProcess)
-                    DlPortWritePortUchar(port, value);
-                else
-                    DlPortWritePortUchar32(port, value);
-            }
-            catch
-            {
-                // Ignore port write errors
-            }
+            // Picks the driver DLL that matches the process bitness.
+            if (Environment.Is64BitProcess)
+                DlPortWritePortUchar(port, value);
+            else
+                DlPortWritePortUchar32(port, value);
         }
 
         /// <summary>

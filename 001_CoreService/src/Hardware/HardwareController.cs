@@ -24,6 +24,7 @@ namespace CoreService.Hardware
     {
         private readonly ILogger<HardwareController> _logger;
         private readonly MachineInfoService _machineInfoService;
+        private readonly FanControlService _fanControlService;
         private readonly Computer _computer;
 
         // RyzenAdj Cache & State
@@ -36,10 +37,11 @@ namespace CoreService.Hardware
         private DateTime _lastRyzenReadTime = DateTime.MinValue;
         private readonly SemaphoreSlim _ryzenSemaphore = new SemaphoreSlim(1, 1);
 
-        public HardwareController(ILogger<HardwareController> logger, MachineInfoService machineInfoService)
+        public HardwareController(ILogger<HardwareController> logger, MachineInfoService machineInfoService, FanControlService fanControlService)
         {
             _logger = logger;
             _machineInfoService = machineInfoService;
+            _fanControlService = fanControlService;
             _computer = new Computer
             {
                 IsCpuEnabled = true,
@@ -207,13 +209,21 @@ namespace CoreService.Hardware
         }
 
         /// <summary>
-        /// Only logs. Nothing is changed on the hardware.
+        /// Sets Windows' processor boost mode (PERFBOOSTMODE) of the active power scheme, on AC and
+        /// on battery, then re-applies the scheme: 2 (Aggressive, Windows' own default) turns the
+        /// boost on, 0 (Disabled) turns it off.
         /// </summary>
         public async Task SetCpuBoostAsync(bool enabled)
         {
             _logger.LogInformation($"SetCpuBoostAsync: {enabled}");
             Helpers.TdpDebugLogger.Log($"[Hardware] SetCpuBoostAsync: {enabled}");
-            await Task.CompletedTask;
+            int boostMode = enabled ? 2 : 0;
+            await Task.Run(() =>
+            {
+                foreach (var args in new[] { $"/setacvalueindex scheme_current sub_processor PERFBOOSTMODE {boostMode}",
+                    $"/setdcvalueindex scheme_current sub_processor PERFBOOSTMODE {boostMode}", "/setactive scheme_current" })
+                    ProcessHelper.RunCommand("powercfg", args);
+            });
         }
 
         public async Task SetGpuFrequencyAsync(int freq)
@@ -225,11 +235,13 @@ namespace CoreService.Hardware
         }
 
         /// <summary>
-        /// Only logs the mode. The curve is ignored.
+        /// Auto hands the fan back to the embedded controller, the other modes take manual control.
+        /// A curve is not supported and is ignored.
         /// </summary>
         public Task SetFanControlAsync(FanControlMode mode, CoreService.Models.FanCurve? curve = null)
         {
              _logger.LogInformation($"Setting Fan Control Mode: {mode}");
+            _fanControlService.SetFanControlMode(mode != FanControlMode.Auto);
             return Task.CompletedTask;
         }
 
@@ -405,6 +417,7 @@ namespace CoreService.Hardware
         public async Task<HardwareTelemetry> GetTelemetryAsync()
         {
             var telemetry = new HardwareTelemetry();
+            int coreClocks = 0;
 
             try
             {
@@ -443,13 +456,9 @@ namespace CoreService.Hardware
                             else if (sensor.SensorType == SensorType.Clock && sensor.Name.Contains("Core"))
                             {
                                 var val = sensor.Value ?? 0;
-                                // This running average weights later cores more heavily. For
-                                // example, 3000, 3000, 4000 gives 3500, not 3333.
-                                if (val > 0)
-                                {
-                                    if (telemetry.CpuClock == 0) telemetry.CpuClock = val;
-                                    else telemetry.CpuClock = (telemetry.CpuClock + val) / 2; // Simple average
-                                }
+                                // The mean of the core clocks read so far: 3000, 3000, 4000 gives
+                                // 3333.
+                                if (val > 0) telemetry.CpuClock += (val - telemetry.CpuClock) / ++coreClocks;
                             }
                         }
                     }

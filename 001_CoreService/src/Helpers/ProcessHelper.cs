@@ -40,6 +40,9 @@ namespace CoreService.Helpers
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool GetExitCodeProcess(nint hProcess, out uint lpExitCode);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool TerminateProcess(nint hProcess, uint uExitCode);
+
         private const int STARTF_USESHOWWINDOW = 0x00000001;
         private const int STARTF_USESTDHANDLES = 0x00000100;
         private const int STARTF_FORCEOFFFEEDBACK = 0x00000080;
@@ -160,6 +163,9 @@ namespace CoreService.Helpers
                 
                 // Wait with timeout
                 int waitResult = WaitForSingleObject(pi.hProcess, timeoutMs);
+                // A child still running at the timeout is ended, so its pipes close and the reads
+                // below return.
+                if (waitResult == 258) TerminateProcess(pi.hProcess, uint.MaxValue); // WAIT_TIMEOUT
 
                 // Each 4096-byte chunk is decoded separately, so a multi-byte UTF-8 character
                 // split across two chunks decodes as replacement characters.
@@ -180,8 +186,7 @@ namespace CoreService.Helpers
                 }
                 else if (waitResult == 258) // WAIT_TIMEOUT
                 {
-                    // On timeout the returned exit code is -1 once cast to int, and the child is
-                    // left running.
+                    // On timeout the returned exit code is -1 once cast to int.
                     exitCode = uint.MaxValue;
                     stdErrBuilder.AppendLine("Process timed out.");
                 }
