@@ -177,6 +177,33 @@ public class TdpTests
         Assert.Equal(3333, (int)telemetry.CpuClock);
     }
 
+    [Fact]
+    public void In_safe_mode_the_start_writes_nothing_over_the_users_config()
+    {
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl");
+        var configPath = Path.Combine(Directory.CreateDirectory(folder).FullName, "config.json");
+        var safeModePath = Path.Combine(folder, "safemode.lock");
+        const string users = """{ "Language": "ES", "OverlayTheme": "Dark" }""";
+        File.WriteAllText(configPath, users);
+        File.WriteAllText(safeModePath, "");
+        try
+        {
+            using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+            Assert.True(config.IsSafeMode);
+
+            // The start's saves: the device's screen rotation, and the TDP profiles filled in.
+            config.UpdateMachineConfig(new MachineInfo { ScreenRotation = 270 });
+            _ = new TdpProfileManager(config);
+
+            Assert.Equal(users, File.ReadAllText(configPath));
+        }
+        finally
+        {
+            File.Delete(safeModePath);
+            File.Delete(configPath);
+        }
+    }
+
     /// <summary>
     /// A sensor source for HardwareController's sweep.
     /// </summary>

@@ -240,8 +240,16 @@ public class ConfigService : IDisposable
         ConfigUpdated?.Invoke();
     }
 
+    /// <summary>
+    /// In safe mode Config holds defaults, so nothing is written over the user's file.
+    /// </summary>
     public void SaveConfig()
     {
+        if (IsSafeMode)
+        {
+            _logger.LogWarning("[ConfigService] SAFE MODE ACTIVE: Config not saved.");
+            return;
+        }
         try
         {
             var options = new JsonSerializerOptions { WriteIndented = true };
@@ -306,8 +314,6 @@ public class ConfigService : IDisposable
 
         if (changed)
         {
-            // This also saves in safe mode, which writes the default settings over the user's
-            // file.
             SaveConfig();
         }
     }
