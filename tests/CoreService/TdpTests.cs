@@ -26,11 +26,11 @@ public class TdpTests
         var modes = new ITdpController[]
         {
             new FixedTdpMode(hardware, profiles),
-            new SmartTdpMode(hardware, profiles),
+            new SmartTdpMode(hardware, profiles, machineInfo),
             new GradientTdpMode(hardware, profiles, config),
             new AdaptiveTdpMode(hardware, profiles, NullLogger<AdaptiveTdpMode>.Instance, config, machineInfo),
             new PkgFollowTdpMode(hardware, profiles, NullLogger<PkgFollowTdpMode>.Instance, config),
-            new MultiTdpMode(hardware, profiles, config, NullLogger<MultiTdpMode>.Instance)
+            new MultiTdpMode(hardware, profiles, config, NullLogger<MultiTdpMode>.Instance, machineInfo)
         };
         var service = new TdpControlService(modes, NullLogger<TdpControlService>.Instance, hardware, machineInfo, config);
         return (service, profiles);
@@ -75,7 +75,7 @@ public class TdpTests
         Assert.Equal(30000, tdp.UserTargetTdp);
         Assert.Equal((30000, 45000, 30000, 0), hardware.PowerLimits.Last());
 
-        new SmartTdpMode(hardware, profiles).UpdateSettings(1000, 5000, 30000);
+        new SmartTdpMode(hardware, profiles, Machine()).UpdateSettings(1000, 5000, 30000);
         // 5 W is the floor of the range and falls in Super Eco: STAPM at 70 %, 400 MHz, no boost.
         Assert.Equal((3500, 5000, 5000, 0), hardware.PowerLimits.Last());
         Assert.Equal(400, hardware.GpuFrequencies.Last());
@@ -159,6 +159,80 @@ public class TdpTests
         Assert.IsType<OkObjectResult>(await controller.SetTdp(15));
 
         Assert.Equal(new[] { 15 }, hardware.TdpWatts);
+    }
+
+    [Fact]
+    public void A_new_mode_starts_with_the_current_benefit_profile()
+    {
+        using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+        var hardware = new RecordingHardware();
+        var (tdp, _) = BuildTdp(config, hardware);
+
+        tdp.SetBenefitProfile("Turbo");
+        // The first value starts Fixed, which runs Turbo's fast x2.
+        tdp.SetTdp(20000);
+
+        Assert.Equal((20000, 40000, 20000, 0), hardware.PowerLimits.Last());
+    }
+
+    [Fact]
+    public async Task The_users_boost_mode_outlasts_a_profile_change_and_a_change_of_it_alone_is_applied()
+    {
+        using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+        var hardware = new RecordingHardware();
+        var (tdp, _) = BuildTdp(config, hardware);
+
+        // 30 W is the top of the range, where Auto would turn the boost on.
+        tdp.SetTdp(30000);
+        tdp.SetCpuBoostMode("Disabled");
+        tdp.SetBenefitProfile("Eco");
+        Assert.Equal(25500, hardware.PowerLimits.Last().Stapm);
+        Assert.False(hardware.Boost.Last());
+
+        // MultiTDP applies its top level (boost on under Auto), then the boost mode alone changes.
+        tdp.SetCpuBoostMode("Auto");
+        int sent = hardware.Boost.Count;
+        await tdp.SetModeAsync("MultiTDP");
+        Assert.True(SpinWait.SpinUntil(() => hardware.Boost.Count > sent, 5000));
+        Assert.True(hardware.Boost.Last());
+        tdp.SetCpuBoostMode("Disabled");
+        Assert.False(hardware.Boost.Last());
+        await tdp.StopAsync();
+    }
+
+    [Fact]
+    public void A_profile_without_a_gpu_cap_lifts_the_previous_cap()
+    {
+        using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+        var hardware = new RecordingHardware();
+        var (_, profiles) = BuildTdp(config, hardware);
+        var smart = new SmartTdpMode(hardware, profiles, Machine());
+
+        // 12 W of 5-30 W is Eco, capped at 800 MHz; 30 W is Turbo, which has no cap.
+        smart.UpdateSettings(12000, 5000, 30000);
+        Assert.Equal(800, hardware.GpuFrequencies.Last());
+        smart.UpdateSettings(30000, 5000, 30000);
+        // This machine's model is in no device list, so the maximum is the 2000 MHz fallback.
+        Assert.Equal(2000, hardware.GpuFrequencies.Last());
+    }
+
+    [Fact]
+    public async Task PkgFollows_short_cooldown_waits_ShortCooldownMs_not_the_recalibration_time()
+    {
+        using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+        var hardware = new RecordingHardware();
+        var (_, profiles) = BuildTdp(config, hardware);
+        config.Config.PkgFollowSettings.ShortCooldownMs = 0;
+        var mode = new PkgFollowTdpMode(hardware, profiles, NullLogger<PkgFollowTdpMode>.Instance, config);
+        Task Run(string method, params object[] args) =>
+            (Task)typeof(PkgFollowTdpMode).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(mode, args)!;
+
+        // A high-load trigger at (or near) the user's maximum starts the short cooldown.
+        await Run("ActivarCooldownCorto");
+        await Run("ProcesarEstadoCooldown", 95f, 0f, 95f, 0f, CancellationToken.None);
+
+        // The 10 s recalibration cooldown would still hold.
+        Assert.Equal("NORMAL", typeof(PkgFollowTdpMode).GetField("_estadoActual", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(mode)!.ToString());
     }
 
     [Fact]

@@ -345,6 +345,15 @@ public class MachineInfoService
         return sb.ToString();
     }
 
+    /// <summary>
+    /// The machine's maximum GPU clock in MHz, or 2000 when machine info gives none.
+    /// </summary>
+    public int GetMaxGpuFreq()
+    {
+        var maxGpuFreq = GetMachineInfo(false).MaxGpuFreq;
+        return maxGpuFreq > 0 ? maxGpuFreq : 2000;
+    }
+
     public async Task BroadcastLog(string message)
     {
         await _deviceDictionary.BroadcastLog(message);

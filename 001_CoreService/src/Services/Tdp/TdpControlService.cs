@@ -229,7 +229,9 @@ namespace CoreService.Services.Tdp
             // Start New
             _activeController = newController;
             _activeController.StatusUpdated += OnControllerStatusUpdated;
-            // The new controller gets the full target, not an intermediate ramp step.
+            // The new controller gets the current benefit profile, then the full target, not an
+            // intermediate ramp step.
+            SetBenefitProfile(CurrentBenefitProfile);
             _activeController.UpdateSettings(_userTargetTdp, MinTdp, MaxTdp, CurrentCpuBoostMode); // Sync state
             
             // Before StartAsync has run, _cts is a fresh source that is never cancelled.

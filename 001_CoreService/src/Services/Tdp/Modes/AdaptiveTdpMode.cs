@@ -314,18 +314,8 @@ namespace CoreService.Services.Tdp.Modes
                     // Auto-Discovery Logic
                     if (targetGpuFreq == 0)
                     {
-                        var info = _machineInfoService.GetMachineInfo(false);
-                        if (info.MaxGpuFreq > 0)
-                        {
-                            targetGpuFreq = info.MaxGpuFreq;
-                            _logger.LogDebug($"[Adaptive] Using Auto MaxGpuFreq from MachineInfo: {targetGpuFreq}");
-                        }
-                        else
-                        {
-                            // 2000 MHz is used when machine info gives no maximum.
-                            targetGpuFreq = 2000;
-                            _logger.LogDebug($"[Adaptive] Auto MaxGpuFreq failed (no info), using fallback: {targetGpuFreq}");
-                        }
+                        targetGpuFreq = _machineInfoService.GetMaxGpuFreq();
+                        _logger.LogDebug($"[Adaptive] Using Auto MaxGpuFreq: {targetGpuFreq}");
                     }
                     
                     _logger.LogInformation($"[GPU-BOTTLENECK] Sustained high load ({highLoadDuration/1000.0:F1}s), unlocking GPU to {targetGpuFreq}MHz");

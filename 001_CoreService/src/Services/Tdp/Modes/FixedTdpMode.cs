@@ -23,15 +23,15 @@ namespace CoreService.Services.Tdp.Modes
             get => _benefitProfile;
             set 
             {
-                // A profile change re-applies the last settings with the new ratios, but the boost
-                // mode goes back to the default Auto.
+                // A profile change re-applies the last settings, boost mode included, with the new
+                // ratios.
                 if (_benefitProfile != value)
                 {
                     _benefitProfile = value;
                     // Re-apply current settings with new profile
                     if (_lastTdp > 0)
                     {
-                        UpdateSettings(_lastTdp, _lastMin, _lastMax);
+                        UpdateSettings(_lastTdp, _lastMin, _lastMax, _lastBoostMode);
                     }
                 }
             }
@@ -41,6 +41,7 @@ namespace CoreService.Services.Tdp.Modes
         private int _lastTdp;
         private int _lastMin;
         private int _lastMax;
+        private string _lastBoostMode = "Auto";
 
         public FixedTdpMode(IHardwareController hardware, TdpProfileManager profileManager)
         {
@@ -56,6 +57,7 @@ namespace CoreService.Services.Tdp.Modes
              _lastTdp = tdp;
              _lastMin = minTdp;
              _lastMax = maxTdp;
+             _lastBoostMode = cpuBoostMode;
 
              // Clamped into [minTdp, maxTdp]; a tdp of 40000 with max 30000 applies 30000.
              int targetWatts = Math.Max(minTdp, Math.Min(maxTdp, tdp));

@@ -21,6 +21,7 @@ namespace CoreService.Services.Tdp.Modes
         private readonly TdpProfileManager _profileManager;
         private readonly ConfigService _configService;
         private readonly ILogger<MultiTdpMode> _logger;
+        private readonly MachineInfoService _machineInfoService;
         
         private CancellationTokenSource? _loopCts;
         private Task? _loopTask;
@@ -59,12 +60,13 @@ namespace CoreService.Services.Tdp.Modes
         private int _lastAppliedApuLimit = -1;
 
 
-        public MultiTdpMode(IHardwareController hardware, TdpProfileManager profileManager, ConfigService configService, ILogger<MultiTdpMode> logger)
+        public MultiTdpMode(IHardwareController hardware, TdpProfileManager profileManager, ConfigService configService, ILogger<MultiTdpMode> logger, MachineInfoService machineInfoService)
         {
             _hardware = hardware;
             _profileManager = profileManager;
             _configService = configService;
             _logger = logger;
+            _machineInfoService = machineInfoService;
         }
 
         public Task StartAsync(CancellationToken ct)
@@ -104,14 +106,16 @@ namespace CoreService.Services.Tdp.Modes
 
         public void UpdateSettings(int tdp, int minTdp, int maxTdp, string cpuBoostMode = "Auto")
         {
-            // Only a change in the watt figures recalculates levels; a change in boost mode alone
-            // is stored with no event.
+            // Only a change in the watt figures recalculates levels; a change in boost mode is
+            // applied at once to the running level.
             var changed = _userMaxTdp != tdp || _machineAbsoluteMaxTdp != maxTdp || _userMinTdp != minTdp;
+            var boostChanged = _cpuBoostMode != cpuBoostMode;
             
             _userMaxTdp = tdp;
             _machineAbsoluteMaxTdp = maxTdp;
             _userMinTdp = minTdp;
             _cpuBoostMode = cpuBoostMode;
+            if (boostChanged && _loopCts != null) ApplyTdp(_tdpActual);
 
             if (changed) 
             {
@@ -342,8 +346,8 @@ namespace CoreService.Services.Tdp.Modes
 
             // GPU Frequency Limiting (Only Set if Non-Zero and Changed)
             int gpuFreq = 0;
-            // Caps are tied to these three profile names; any other profile leaves the previous
-            // cap in place.
+            // Caps are tied to these three profile names; any other profile lifts the previous
+            // cap to the machine's maximum.
             if (profileConfig.Name == "Super Eco") gpuFreq = 400;
             else if (profileConfig.Name == "Eco") gpuFreq = 800;
             else if (profileConfig.Name == "Balanced") gpuFreq = 1200;
@@ -356,6 +360,7 @@ namespace CoreService.Services.Tdp.Modes
             else if (gpuFreq == 0 && _lastAppliedGpuFreq != 0)
             {
                 _lastAppliedGpuFreq = 0;
+                _hardware.SetGpuFrequencyAsync(_machineInfoService.GetMaxGpuFreq());
             }
 
             return profileConfig.Name;

@@ -45,6 +45,10 @@ namespace CoreService.Services.Tdp.Modes
         }
         private EstadoSistema _estadoActual;
         private DateTime _tiempoInicioCooldown;
+        /// <summary>
+        /// Set by a short cooldown, which waits COOLDOWN_CORTO instead of COOLDOWN_RECALIBRAR.
+        /// </summary>
+        private bool _cooldownCorto;
         private DateTime _tiempoInicioEstabilizacion;
         /// <summary>
         /// Set by the first raise and cleared by any recalibration; while set, the next raise goes
@@ -445,6 +449,7 @@ namespace CoreService.Services.Tdp.Modes
             // Iniciar cooldown
             _estadoActual = EstadoSistema.COOLDOWN;
             _tiempoInicioCooldown = DateTime.Now;
+            _cooldownCorto = false;
             _granSaltoAplicado = false;
 
             _logger.LogInformation($"[PKG-RECAL] Applied {_tdpActual/1000}W, entering COOLDOWN");
@@ -456,7 +461,7 @@ namespace CoreService.Services.Tdp.Modes
 
             // Cooldown only waits out the time; load samples are ignored until it ends, and then
             // both counters start from zero.
-            if (tiempoTranscurrido >= COOLDOWN_RECALIBRAR)
+            if (tiempoTranscurrido >= (_cooldownCorto ? COOLDOWN_CORTO : COOLDOWN_RECALIBRAR))
             {
                 _estadoActual = EstadoSistema.NORMAL;
                 _contadorAlto = 0;
@@ -467,13 +472,14 @@ namespace CoreService.Services.Tdp.Modes
         }
 
         /// <summary>
-        /// Uses the same COOLDOWN_RECALIBRAR duration as a full recalibration; the "short" refers
-        /// only to the state change skipping any new limit.
+        /// Waits COOLDOWN_CORTO (ShortCooldownMs) rather than a full recalibration's
+        /// COOLDOWN_RECALIBRAR, and sets no new limit.
         /// </summary>
         private async Task ActivarCooldownCorto()
         {
             _estadoActual = EstadoSistema.COOLDOWN;
             _tiempoInicioCooldown = DateTime.Now;
+            _cooldownCorto = true;
             _contadorAlto = 0;
             await Task.CompletedTask;
         }

@@ -13,6 +13,7 @@ namespace CoreService.Services.Tdp.Modes
     {
         private readonly IHardwareController _hardware;
         private readonly TdpProfileManager _profileManager;
+        private readonly MachineInfoService _machineInfoService;
         public string Name => "Smart";
         public event EventHandler<TdpStatusEventArgs>? StatusUpdated;
 
@@ -26,10 +27,11 @@ namespace CoreService.Services.Tdp.Modes
         private int _lastGpuFreq = -1;
         private bool? _lastBoost = null;
 
-        public SmartTdpMode(IHardwareController hardware, TdpProfileManager profileManager)
+        public SmartTdpMode(IHardwareController hardware, TdpProfileManager profileManager, MachineInfoService machineInfoService)
         {
             _hardware = hardware;
             _profileManager = profileManager;
+            _machineInfoService = machineInfoService;
         }
 
         public Task StartAsync(CancellationToken ct)
@@ -105,7 +107,8 @@ namespace CoreService.Services.Tdp.Modes
                  _hardware.SetCpuBoostAsync(enableBoost);
              }
 
-             // GPU MAX FREQ LOCK
+             // GPU MAX FREQ LOCK: a profile without a cap lifts the previous one to the machine's
+             // maximum.
              int gpuFreq = behavior.GpuFreq;
              if (gpuFreq > 0 && gpuFreq != _lastGpuFreq)
              {
@@ -115,6 +118,7 @@ namespace CoreService.Services.Tdp.Modes
              else if (gpuFreq == 0 && _lastGpuFreq != 0)
              {
                  _lastGpuFreq = 0;
+                 _hardware.SetGpuFrequencyAsync(_machineInfoService.GetMaxGpuFreq());
              }
              
              StatusUpdated?.Invoke(this, new TdpStatusEventArgs { 
