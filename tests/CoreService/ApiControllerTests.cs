@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using CoreService.Controllers;
 using CoreService.Hardware;
@@ -6,6 +8,7 @@ using CoreService.Services;
 using CoreService.VirtualInput;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging.Abstractions;
+using NAudio.CoreAudioApi;
 
 namespace Suite.Tests.CoreService;
 
@@ -56,5 +59,35 @@ public class ApiControllerTests
         var performance = Body(api.GetPerformance());
         Assert.Equal((17, "Fixed", "Off"), (performance.TdpLimit, performance.TdpMode, performance.CpuBoostMode));
         Assert.Equal(17000, core.Tdp.UserTargetTdp);
+    }
+
+    [Fact]
+    public void A_display_save_leaves_the_brightness_alone()
+    {
+        using var core = new CoreJoin();
+        var systemLog = new RecordingLogger<SystemControlService>();
+        typeof(SystemControlService).GetField("_logger", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(core.SystemControl, systemLog);
+        var api = new SettingsController(core.MachineInfo, core.Settings);
+
+        // The overlay's global save sends its default brightness of 50 with the FPS limit.
+        api.SetDisplay(new DisplaySettings { IsFpsLimitEnabled = true, FpsLimit = 40, Brightness = 50 });
+
+        Assert.Equal((true, 40), (core.ActiveProfile.Display.IsFpsLimitEnabled, core.ActiveProfile.Display.FpsLimit));
+        // A brightness write would have logged its (here failing) WMI call.
+        Assert.Empty(systemLog.Messages);
+    }
+
+    [Fact]
+    public void A_volume_change_is_reported_rounded_to_the_percent()
+    {
+        var systemControl = (SystemControlService)RuntimeHelpers.GetUninitializedObject(typeof(SystemControlService));
+        var reported = new List<int>();
+        systemControl.VolumeChanged += (_, volume) => reported.Add(volume);
+
+        // Core Audio's notification of a level set as 53 (0.53f, a little under 0.53).
+        typeof(SystemControlService).GetMethod("OnVolumeNotification", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(systemControl, new object[] { new AudioVolumeNotificationData(Guid.Empty, false, 0.53f, new[] { 0.53f }, Guid.Empty) });
+
+        Assert.Equal(new[] { 53 }, reported);
     }
 }

@@ -1,6 +1,7 @@
 using CoreService.Hardware;
 using CoreService.Models;
 using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.Logging;
 
 namespace Suite.Tests.CoreService;
 
@@ -32,6 +33,19 @@ public class RecordingHardware : IHardwareController
     public Task SetGpuFrequencyAsync(int freq) { GpuFrequencies.Add(freq); return Task.CompletedTask; }
     public Task SetFanControlAsync(FanControlMode mode, FanCurve? curve = null) => Task.CompletedTask;
     public Task<int> ReadTdpLimitAsync() => Task.FromResult(TdpLimit);
+}
+
+/// <summary>
+/// Records the messages logged through it.
+/// </summary>
+public class RecordingLogger<T> : ILogger<T>
+{
+    public List<string> Messages { get; } = new();
+
+    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+    public bool IsEnabled(LogLevel logLevel) => true;
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>
+        Messages.Add(formatter(state, exception));
 }
 
 /// <summary>

@@ -278,6 +278,23 @@ public class TdpTests
         }
     }
 
+    [Fact]
+    public void MainApps_boost_mode_in_config_json_reaches_the_modes()
+    {
+        using var core = new CoreJoin();
+        // 30 W is the top of the range, where Auto turns the boost on.
+        core.Tdp.SetTdp(30000);
+        Assert.True(core.Hardware.Boost.Last());
+
+        // MainApp's TDP page saves the choice into config.json, and the service reloads it.
+        core.Config.Config.Performance.CpuBoostMode = "Disabled";
+        core.Config.SaveConfig();
+        core.Config.LoadConfig();
+
+        Assert.False(core.Hardware.Boost.Last());
+        Assert.Equal("Disabled", core.Games.GetGlobalProfile().Performance.CpuBoostMode);
+    }
+
     /// <summary>
     /// A sensor source for HardwareController's sweep.
     /// </summary>

@@ -25,6 +25,10 @@ internal sealed class CoreJoin : IDisposable
     public GameProfileManager Games { get; }
     public GameDetectionService Detection { get; }
     public SettingsService Settings { get; }
+    /// <summary>
+    /// Its constructor opens Core Audio, which this machine lacks; SettingsService only keeps it.
+    /// </summary>
+    public SystemControlService SystemControl { get; } = (SystemControlService)RuntimeHelpers.GetUninitializedObject(typeof(SystemControlService));
 
     public CoreJoin()
     {
@@ -34,10 +38,8 @@ internal sealed class CoreJoin : IDisposable
         Tools = new ExternalToolsManager(NullLogger<ExternalToolsManager>.Instance, Config, new MagpieConfigInjector(NullLogger<MagpieConfigInjector>.Instance));
         Games = new GameProfileManager(NullLogger<GameProfileManager>.Instance, Tools);
         Detection = new GameDetectionService(NullLogger<GameDetectionService>.Instance, Games);
-        // Its constructor opens Core Audio, which this machine lacks; SettingsService only keeps it.
-        var systemControl = (SystemControlService)RuntimeHelpers.GetUninitializedObject(typeof(SystemControlService));
-        Settings = new SettingsService(NullLogger<SettingsService>.Instance, Games, Tdp, TelemetryHub, systemControl,
-            new RTSSIntegrationService(NullLogger<RTSSIntegrationService>.Instance, Config), Tools, Detection);
+        Settings = new SettingsService(NullLogger<SettingsService>.Instance, Games, Tdp, TelemetryHub, SystemControl,
+            new RTSSIntegrationService(NullLogger<RTSSIntegrationService>.Instance, Config), Tools, Detection, Config);
     }
 
     public TelemetryHub Hub(RecordingHubContext<TelemetryHub> caller) => new(Settings, Games, Detection, MachineInfo, Hardware, Tools,

@@ -27,17 +27,19 @@ public class SystemControlService
             // The device is kept in a field so the handler stays attached for the life of this
             // service. Each call re-reads the current default endpoint and subscribes again.
             _monitoringDevice = _deviceEnumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-            _monitoringDevice.AudioEndpointVolume.OnVolumeNotification += (data) =>
-            {
-                // The scalar 0.0–1.0 is truncated to a whole percent. For example, 0.499 is
-                // reported as 49.
-                VolumeChanged?.Invoke(this, (int)(data.MasterVolume * 100));
-            };
+            _monitoringDevice.AudioEndpointVolume.OnVolumeNotification += OnVolumeNotification;
         }
         catch (System.Exception ex)
         {
             _logger.LogError(ex, "Failed to start audio monitoring");
         }
+    }
+
+    private void OnVolumeNotification(AudioVolumeNotificationData data)
+    {
+        // The scalar 0.0–1.0 is rounded to a whole percent, so a level set as 53 (0.53f, a
+        // little under 0.53) is reported as 53.
+        VolumeChanged?.Invoke(this, (int)System.Math.Round(data.MasterVolume * 100));
     }
 
     /// <summary>
@@ -99,8 +101,8 @@ public class SystemControlService
         try
         {
             var device = _deviceEnumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-            // Truncation means a level set as 0.29f can read back as 28 because of float rounding.
-            return (int)(device.AudioEndpointVolume.MasterVolumeLevelScalar * 100);
+            // Rounded, so a level set as 0.29f reads back as 29.
+            return (int)System.Math.Round(device.AudioEndpointVolume.MasterVolumeLevelScalar * 100);
         }
         catch 
         { 
@@ -159,7 +161,7 @@ public class SystemControlService
             // The device chosen here can therefore differ from the default multimedia recording
             // device.
             var device = _deviceEnumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
-            return (int)(device.AudioEndpointVolume.MasterVolumeLevelScalar * 100);
+            return (int)System.Math.Round(device.AudioEndpointVolume.MasterVolumeLevelScalar * 100);
         }
         catch { return 80; }
     }
@@ -335,7 +337,7 @@ public class SystemControlService
                     // when other sessions of the same process differ.
                     if (process.ProcessName.Equals(targetName, System.StringComparison.OrdinalIgnoreCase))
                     {
-                        return (int)(session.SimpleAudioVolume.Volume * 100);
+                        return (int)System.Math.Round(session.SimpleAudioVolume.Volume * 100);
                     }
                 }
                 catch { }

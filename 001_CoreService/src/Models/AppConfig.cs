@@ -45,6 +45,10 @@ public class PerformanceConfig : SharedSettings
     /// Position in the TDP range, 0 to 100, above which Auto boost turns the CPU boost on.
     /// </summary>
     public double BoostThreshold { get; set; } = 70;
+    /// <summary>
+    /// The global boost mode MainApp's TDP page sets: Auto, Disabled, Enabled, ...
+    /// </summary>
+    public string CpuBoostMode { get; set; } = "Auto";
 }
 
 /// <summary>

@@ -19,6 +19,11 @@ namespace CoreService.Services
         private readonly RTSSIntegrationService _rtssService;
         private readonly ExternalToolsManager _externalToolsManager;
         private readonly GameDetectionService _gameDetectionService;
+        private readonly ConfigService _configService;
+        /// <summary>
+        /// The boost mode config.json held when last read.
+        /// </summary>
+        private string _configBoostMode;
         public SettingsService(
             ILogger<SettingsService> logger, 
             GameProfileManager profileManager, 
@@ -27,7 +32,8 @@ namespace CoreService.Services
             SystemControlService systemControl,
             RTSSIntegrationService rtssService,
             ExternalToolsManager externalToolsManager,
-            GameDetectionService gameDetectionService)
+            GameDetectionService gameDetectionService,
+            ConfigService configService)
         {
             _logger = logger;
             _profileManager = profileManager;
@@ -37,8 +43,27 @@ namespace CoreService.Services
             _rtssService = rtssService;
             _externalToolsManager = externalToolsManager;
             _gameDetectionService = gameDetectionService;
+            _configService = configService;
+            _configBoostMode = configService.Config.Performance.CpuBoostMode;
 
             _profileManager.ProfileChanged += OnProfileChanged;
+            _configService.ConfigUpdated += OnConfigUpdated;
+        }
+
+        /// <summary>
+        /// MainApp's TDP page writes the global boost mode into config.json alone. A change there
+        /// goes into the global profile, and on to the TDP modes while that profile is in use.
+        /// </summary>
+        private void OnConfigUpdated()
+        {
+            var mode = _configService.Config.Performance.CpuBoostMode;
+            if (mode == _configBoostMode) return;
+            _configBoostMode = mode;
+
+            var global = _profileManager.GetGlobalProfile();
+            global.Performance.CpuBoostMode = mode;
+            _profileManager.SaveProfile(global);
+            if ((_profileManager.GetActiveProfile() ?? global).Id == global.Id) _tdpControlService.SetCpuBoostMode(mode);
         }
 
         /// <summary>
@@ -219,8 +244,8 @@ namespace CoreService.Services
             // Apply to hardware
             int fpsLimit = settings.IsFpsLimitEnabled ? settings.FpsLimit : 0;
             _rtssService.SetFpsLimit(fpsLimit);
-
-            _systemControl.SetBrightness(settings.Brightness);
+            // Brightness is left as it is: no app has a brightness control, and the overlay's
+            // saves always send its default 50.
         }
         /// <summary>
         /// The service picks the values for the named profile first. Reading them back afterwards
