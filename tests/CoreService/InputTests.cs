@@ -26,6 +26,7 @@ public class InputTests : IDisposable
     private readonly RecordingGroups _groups = new();
     private readonly VControllerConfigManager _manager;
     private readonly GlobalShortcutService _shortcuts;
+    private readonly VControllerInputManager _inputManager;
     private readonly InputPipelineWorker _pipeline;
     private readonly InputHub _hub;
 
@@ -36,9 +37,9 @@ public class InputTests : IDisposable
         _manager = new VControllerConfigManager(NullLogger.Instance, _sent);
         // Each test starts from the default config, whatever an earlier one saved.
         _manager.UpdateConfig(new VControllerConfig());
-        var inputManager = InputManagerWithoutWpf(_manager);
+        _inputManager = InputManagerWithoutWpf(_manager);
         _shortcuts = new GlobalShortcutService(_config, _sent, NullLogger<GlobalShortcutService>.Instance);
-        _pipeline = new InputPipelineWorker(NullLogger<InputPipelineWorker>.Instance, inputManager, _shortcuts,
+        _pipeline = new InputPipelineWorker(NullLogger<InputPipelineWorker>.Instance, _inputManager, _shortcuts,
             new GamepadConfigService(), _sent, NullLogger<GestureEngine>.Instance);
         _hub = new InputHub(_manager, _pipeline) { Context = new Caller(), Groups = _groups };
         _sent.Sent.Clear();
@@ -49,8 +50,8 @@ public class InputTests : IDisposable
     /// <summary>
     /// VControllerInputManager's constructor makes a cache keyed by WPF's Key, which needs the
     /// Windows Desktop runtime; so the manager is made without it and given what the constructor
-    /// sets. Its Process needs no WPF type while no custom control or keyboard source is in play
-    /// (see FrameConfig).
+    /// sets. Its Process needs no WPF type while no key part or keyboard source is in play (see
+    /// FrameConfig).
     /// </summary>
     private static VControllerInputManager InputManagerWithoutWpf(VControllerConfigManager manager)
     {
@@ -60,12 +61,14 @@ public class InputTests : IDisposable
         Set("_configManager", manager);
         Set("_soundService", new SoundService(NullLogger<SoundService>.Instance));
         Set("_lastActiveCustoms", new HashSet<string>());
+        var activatorCache = typeof(VControllerInputManager).GetField("_activatorCache", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        activatorCache.SetValue(inputManager, Activator.CreateInstance(activatorCache.FieldType));
         return inputManager;
     }
 
     /// <summary>
     /// A config for frames through Process: an enabled Gamepad group and the mappings that repair
-    /// adds, without the default custom control (its activator parsing reads WPF keys).
+    /// adds.
     /// </summary>
     private void FrameConfig() => _manager.UpdateConfig(new VControllerConfig
     {
@@ -165,6 +168,8 @@ public class InputTests : IDisposable
 
         _hub.SetGyroEnabled(false);
         Assert.False(_manager.Config.SourceGroups.Single(g => g.Name == "Gyroscope").IsEnabled);
+        // The switch is kept in the file.
+        Assert.False(new VControllerConfigManager(NullLogger.Instance, _sent).Config.SourceGroups.Single(g => g.Name == "Gyroscope").IsEnabled);
 
         _hub.SetAccelQuickActions("Button_A", "None");
         Assert.Equal("Button_A", _manager.Config.OutputMappings.Single(m => m.TriggerId == "Accel_Tap").GamepadAction);
@@ -250,6 +255,53 @@ public class InputTests : IDisposable
         {
             if (before == null) File.Delete(file); else File.WriteAllText(file, before);
         }
+    }
+
+    [Fact]
+    public void Activators_read_tap_stick_clicks_and_triggers_and_clear_a_raw_trigger_they_claim()
+    {
+        _manager.UpdateConfig(new VControllerConfig
+        {
+            Mappings = new List<InputMapping> { new() { VControlId = "Button_A", GamepadValue = "Button_A" } },
+            SourceGroups = new List<InputSourceGroup> { new() { Name = "Gamepad", IsEnabled = true }, new() { Name = "Accelerometer", IsEnabled = true } },
+            CustomControls = new List<CustomControl>
+            {
+                new() { Name = "BackTap", Activator = "Back+Tap", Passthrough = true },
+                new() { Name = "Triggers", Activator = "LeftTrigger+RightTrigger", Passthrough = true },
+                new() { Name = "Click", Activator = "LStick_Click+Back", Passthrough = true },
+                new() { Name = "Raw", Activator = "Back+LeftTriggerRaw" }
+            }
+        });
+        _hub.SetActiveSources(new List<string> { "Gamepad_Test", "Accel_Any" });
+        var frame = new vController { IsConnected = true, Back = true, LeftThumb = true, LeftTrigger = 0.5f, RawLeftTrigger = 0.5f, RightTrigger = 0.8f };
+
+        var output = _inputManager.Process(frame);
+        Assert.False(output.CustomValues.ContainsKey("BackTap"));
+        Assert.Equal((0.5, 1.0, 0.5), (output.CustomValues["Triggers"], output.CustomValues["Click"], output.CustomValues["Raw"]));
+        // "Raw" claims the left trigger, so its mapping does not pass it on; the right one goes out.
+        Assert.Equal((0f, 0.8f), (output.LeftTrigger, output.RightTrigger));
+
+        frame.IsTap = true;
+        Assert.True(_inputManager.Process(frame).CustomValues.ContainsKey("BackTap"));
+    }
+
+    [Fact]
+    public void The_gyro_sensitivity_is_applied_once()
+    {
+        var config = new VControllerConfig
+        {
+            Mappings = new List<InputMapping> { new() { VControlId = "RightStick_Y+", GyroValue = "Gyro_X+" } },
+            SourceGroups = new List<InputSourceGroup> { new() { Name = "Gamepad", IsEnabled = true }, new() { Name = "Gyroscope", IsEnabled = true } },
+            GyroAlwaysOn = true
+        };
+        config.Gyroscope.SensitivityX = 0.5;
+        _manager.UpdateConfig(config);
+        _hub.SetActiveSources(new List<string> { "Gamepad_Test", "Gyro_Any" });
+
+        // A pitch of 90 degrees is full scale.
+        var output = _inputManager.Process(new vController { IsConnected = true, Sensors = new vSensors { Pitch = 90 } });
+
+        Assert.Equal((short)(0.5 * 32767), output.RightStickY);
     }
 
     [Fact]

@@ -426,13 +426,13 @@ new InputMapping { VControlId = "Accel_Tap", AccelValue = "Tap" },
             {
                 gyroGroup.IsEnabled = enabled;
                 RefreshActiveSources();
+                SaveConfig();
                 
                 // If disabled, ensure internal_sensor is not active
                 if (!enabled && ActiveSources.Contains("internal_sensor"))
                 {
-                    // This removal happens after the refresh and is not saved or broadcast, so the
-                    // next RefreshActiveSources recomputes the set and may bring "internal_sensor"
-                    // back.
+                    // This removal happens after the refresh, so the next RefreshActiveSources
+                    // recomputes the set and may bring "internal_sensor" back.
                     ActiveSources.Remove("internal_sensor");
                 }
             }

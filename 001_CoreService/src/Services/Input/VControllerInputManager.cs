@@ -77,9 +77,9 @@ namespace CoreService.Services.Input
             };
         }
 
-        private bool IsKeyPressed(Key key)
+        private bool IsKeyPressed(object key)
         {
-            int vk = KeyInterop.VirtualKeyFromKey(key);
+            int vk = KeyInterop.VirtualKeyFromKey((Key)key);
             // The high bit of the returned short means the key is held at the moment of the call,
             // whichever window has focus.
             return (GetAsyncKeyState(vk) & 0x8000) != 0;
@@ -143,22 +143,30 @@ namespace CoreService.Services.Input
                 }
 
                 // 4. Check Keyboard Keys
-                Key key = Key.None;
-                // Handle modifiers explicitly
-                if (p.Equals("Ctrl", StringComparison.OrdinalIgnoreCase)) key = Key.LeftCtrl; 
-                else if (p.Equals("Shift", StringComparison.OrdinalIgnoreCase)) key = Key.LeftShift;
-                else if (p.Equals("Alt", StringComparison.OrdinalIgnoreCase)) key = Key.LeftAlt;
-                else if (p.Equals("Win", StringComparison.OrdinalIgnoreCase)) key = Key.LWin;
-                else Enum.TryParse(p, true, out key); // Full Key Name (e.g. "F1")
+                object? key = ParseKey(p);
                 
-                // Parts that name nothing known are dropped silently, so an activator made only of
-                // unknown parts has no components and yields 1.0 from the empty product.
-                if (key != Key.None)
+                // Parts that name nothing known are dropped silently; an activator left with no
+                // part to check never fires (CheckActivator).
+                if (key != null)
                 {
                     components.Add(new ActivatorComponent { Type = ActivatorComponent.CompType.Key, Value = key });
                 }
             }
             return components;
+        }
+
+        /// <summary>
+        /// A key part as the recorders write it: Ctrl, Shift, Alt and Win stand for the left keys,
+        /// anything else is a WPF Key name (e.g. "F1"). The Key comes boxed, null for no key, so
+        /// that activators with no key part never load WPF's Key type.
+        /// </summary>
+        private static object? ParseKey(string part)
+        {
+            if (part.Equals("Ctrl", StringComparison.OrdinalIgnoreCase)) return Key.LeftCtrl;
+            if (part.Equals("Shift", StringComparison.OrdinalIgnoreCase)) return Key.LeftShift;
+            if (part.Equals("Alt", StringComparison.OrdinalIgnoreCase)) return Key.LeftAlt;
+            if (part.Equals("Win", StringComparison.OrdinalIgnoreCase)) return Key.LWin;
+            return Enum.TryParse(part, true, out Key key) && key != Key.None ? key : null;
         }
 
         private bool CheckActivator(string activator, vController? rawInput, out double value, out List<string> activeComponents)
@@ -185,7 +193,7 @@ namespace CoreService.Services.Input
 
             foreach (var comp in components)
             {
-                // The flag part is skipped here so it never multiplies the result or marks the
+                // The flag part is skipped here so it never lowers the result or marks the
                 // activator as not pressed.
                 if (comp.Type == ActivatorComponent.CompType.PseudoDigitalFlag) continue; // Flag only
 
@@ -195,18 +203,17 @@ namespace CoreService.Services.Input
                 switch (comp.Type)
                 {
                     case ActivatorComponent.CompType.Key:
-                        var key = (Key)comp.Value;
-                        if (_configManager.IsSourceActive("Keyboard") && IsKeyPressed(key))
+                        if (_configManager.IsSourceActive("Keyboard") && IsKeyPressed(comp.Value))
                         {
                             compVal = 1.0;
-                            compName = $"Key_{key.ToString()}";
+                            compName = $"Key_{comp.Value}";
                         }
                         break;
 
                     case ActivatorComponent.CompType.GamepadButton:
                         var btn = (string)comp.Value;
-                        // Raw Input Check
-                        if (rawInput != null && _configManager.IsSourceActive("Gamepad") && CheckGamepadButton(rawInput, btn))
+                        // Raw Input Check (Tap and Shake are the frame's accelerometer gestures)
+                        if (rawInput != null && _configManager.IsSourceActive(btn is "Tap" or "Shake" ? "Accelerometer" : "Gamepad") && CheckGamepadButton(rawInput, btn))
                         {
                             compVal = 1.0;
                             compName = $"Gamepad_{btn}";
@@ -247,9 +254,8 @@ namespace CoreService.Services.Input
                             // If value is meaningful, identify it
                             if (compVal > 0)
                             {
-                                // The name is built from the full axis text, so "LeftTriggerRaw"
-                                // is recorded as "Gamepad_LeftTriggerRaw" and only "LeftTrigger"
-                                // itself matches the trigger clearing in Process.
+                                // The name is built from the full axis text ("Gamepad_LeftTriggerRaw");
+                                // Process clears the trigger for each of its forms.
                                 compName = $"Gamepad_{axis}"; // e.g. Gamepad_LeftTrigger
                             }
                         }
@@ -258,7 +264,7 @@ namespace CoreService.Services.Input
 
                 if (compVal > 0)
                 {
-                    // With the PseudoDigital flag every pressed part counts as 1.0, so the product
+                    // With the PseudoDigital flag every pressed part counts as 1.0, so the result
                     // is either 0 or exactly 1.
                     if (hasPseudoFlag) compVal = 1.0; // Binary override
                     activeComponents.Add(compName);
@@ -268,12 +274,13 @@ namespace CoreService.Services.Input
                     allPressed = false;
                 }
 
-                // Component values are multiplied, not minimized, despite the name: two triggers
-                // at 0.5 give 0.25, and any inactive part makes the whole product 0.
-                minVal *= compVal;
+                // The weakest part decides: two triggers at 0.5 and 0.8 give 0.5, and any inactive
+                // part makes the result 0.
+                minVal = Math.Min(minVal, compVal);
             }
 
-            value = minVal;
+            // An activator with no part to check (none known, or only the flag) never fires.
+            value = components.Any(c => c.Type != ActivatorComponent.CompType.PseudoDigitalFlag) ? minVal : 0;
             return value > 0;
         }
 
@@ -290,8 +297,12 @@ namespace CoreService.Services.Input
                 case "Start": return raw.Start;
                 case "Back": return raw.Back;
                 case "Guide": return raw.Guide;
+                case "LStick_Click":
                 case "LeftStick_Click": return raw.LeftThumb; // Using LeftThumb
+                case "RStick_Click":
                 case "RightStick_Click": return raw.RightThumb; // Using RightThumb
+                case "Tap": return raw.IsTap;
+                case "Shake": return raw.IsShake;
                 case "DPad_Up": return raw.DPadUp;
                 case "DPad_Down": return raw.DPadDown;
                 case "DPad_Left": return raw.DPadLeft;
@@ -306,7 +317,8 @@ namespace CoreService.Services.Input
         {
             if (s == "Button_A" || s == "Button_B" || s == "Button_X" || s == "Button_Y" ||
                 s == "LeftShoulder" || s == "RightShoulder" || s == "Start" || s == "Back" || s == "Guide" ||
-                s == "LeftStick_Click" || s == "RightStick_Click" ||
+                s == "LeftStick_Click" || s == "RightStick_Click" || s == "LStick_Click" || s == "RStick_Click" ||
+                s == "Tap" || s == "Shake" ||
                 s == "DPad_Up" || s == "DPad_Down" || s == "DPad_Left" || s == "DPad_Right")
                 return true;
             if (s == "LeftTrigger" || s == "RightTrigger")
@@ -345,9 +357,6 @@ namespace CoreService.Services.Input
             {
                 // Pitch
                 rawAngle = GetDeg(raw.Sensors?.Pitch, raw.GyroX);
-                // The same axis sensitivity is applied again by the caller in Process, so with
-                // SensitivityX = 2 a half-tilt pitch becomes min(1, 0.5*2)*2, clamped to 1.0
-                // there.
                 axisSens = sensX; 
             }
             else if (source.Contains("Gyro_Y") || source.Contains("Yaw"))
@@ -631,15 +640,7 @@ namespace CoreService.Services.Input
 
             foreach (var p in parts)
             {
-                var part = p.Trim();
-                if (part.Equals("Ctrl", StringComparison.OrdinalIgnoreCase)) list.Add(Key.LeftCtrl);
-                else if (part.Equals("Shift", StringComparison.OrdinalIgnoreCase)) list.Add(Key.LeftShift);
-                else if (part.Equals("Alt", StringComparison.OrdinalIgnoreCase)) list.Add(Key.LeftAlt);
-                else if (part.Equals("Win", StringComparison.OrdinalIgnoreCase)) list.Add(Key.LWin);
-                else // Standard key
-                {
-                   if (Enum.TryParse<Key>(part, true, out var k)) list.Add(k);
-                }
+                if (ParseKey(p.Trim()) is Key k) list.Add(k);
             }
             _comboCache[combo] = list;
             return list;
@@ -800,9 +801,10 @@ namespace CoreService.Services.Input
                 }
             }
 
-            // Consumed triggers are not passed on
-            if (consumedInputs.Contains("Gamepad_LeftTrigger")) output.LeftTrigger = 0f;
-            if (consumedInputs.Contains("Gamepad_RightTrigger")) output.RightTrigger = 0f;
+            // Consumed triggers are not passed on, whichever form (Raw, PseudoDigital, PreAnalog)
+            // the activator named: the trigger's own mapping then skips it.
+            if (consumedInputs.Any(c => c.StartsWith("Gamepad_LeftTrigger"))) consumedInputs.Add("Gamepad_LeftTrigger");
+            if (consumedInputs.Any(c => c.StartsWith("Gamepad_RightTrigger"))) consumedInputs.Add("Gamepad_RightTrigger");
 
             // ---------------------------------------------------------
             // 2. Standard Mappings
@@ -867,7 +869,7 @@ namespace CoreService.Services.Input
                              {
                                  mapIsActive = true;
                                  // Custom values are capped at 1.0 here, though 0..1 inputs
-                                 // already keep the product within range.
+                                 // already keep the value within range.
                                  maxValue = Math.Max(maxValue, cVal > 1.0 ? 1.0 : cVal);
                              }
                         }
@@ -943,23 +945,10 @@ namespace CoreService.Services.Input
 
                          if (!string.IsNullOrEmpty(vControl))
                          {
+                             // GetGyroValue applies the axis sensitivity.
                              double raw = GetGyroValue(rawInput, gyroSrc);
                              if (raw > 0) 
                              {
-                                  // Scale by the axis-specific sensitivity
-                                  double gyroSens = 1.0;
-                                  // Only the "Gyro_X/Y/Z" spellings pick a sensitivity here;
-                                  // "Pitch", "Yaw" and "Roll" sources keep 1.0 for this second
-                                  // scaling.
-                                  if (gyroSrc.Contains("Gyro_X")) gyroSens = _configManager.Config.Gyroscope.SensitivityX;
-                                  else if (gyroSrc.Contains("Gyro_Y")) gyroSens = _configManager.Config.Gyroscope.SensitivityY;
-                                  else if (gyroSrc.Contains("Gyro_Z")) gyroSens = _configManager.Config.Gyroscope.SensitivityZ;
-                                  
-                                  // GetGyroValue already applied this sensitivity, so it is
-                                  // applied twice; that is how the current gyro scale behaves.
-                                  raw *= gyroSens;
-                                  if (raw > 1.0) raw = 1.0; // Clamp
-                                  
                                   InjectProperty(output, vControl, raw);
                              }
                          }
@@ -977,14 +966,6 @@ namespace CoreService.Services.Input
                                 double gyroVal = GetGyroValue(rawInput, m.GyroValue);
                                 if (gyroVal > 0) 
                                 {
-                                    double sens = 1.0;
-                                    if (m.GyroValue.Contains("Gyro_X")) sens = _configManager.Config.Gyroscope.SensitivityX;
-                                    else if (m.GyroValue.Contains("Gyro_Y")) sens = _configManager.Config.Gyroscope.SensitivityY;
-                                    else if (m.GyroValue.Contains("Gyro_Z")) sens = _configManager.Config.Gyroscope.SensitivityZ;
-                                    
-                                    gyroVal *= sens;
-                                    if (gyroVal > 1.0) gyroVal = 1.0;
-                                    
                                     InjectProperty(output, m.VControlId, gyroVal);
                                 }
                             }
