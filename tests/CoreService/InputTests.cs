@@ -258,6 +258,22 @@ public class InputTests : IDisposable
     }
 
     [Fact]
+    public void Key_names_the_recorders_write_are_read_and_a_combo_with_an_unknown_part_never_fires()
+    {
+        var names = new[] { "Space", "Tab", "PageUp", "Next", "OemComma", "Return", "D5", "Capital", "F9" };
+        Assert.Equal(new[] { 0x20, 0x09, 0x21, 0x22, 0xBC, 0x0D, 0x35, 0x14, 0x78 },
+            names.Select(n => GlobalShortcutService.TryParseKey(n, out int vk) ? vk : -1));
+        Assert.False(GlobalShortcutService.TryParseKey("Foo", out _));
+
+        _config.Config.ShowPanelCombo1 = "Ctrl+Foo";
+        _config.Config.ShowPanelCombo2 = "Gamepad_A+Gamepad_Foo";
+        _shortcuts.UpdateConfig();
+        _shortcuts.Check(new List<vController> { new() { IsConnected = true, ButtonA = true } });
+
+        Assert.Equal(0, Count("AppCommand"));
+    }
+
+    [Fact]
     public void Activators_read_tap_stick_clicks_and_triggers_and_clear_a_raw_trigger_they_claim()
     {
         _manager.UpdateConfig(new VControllerConfig

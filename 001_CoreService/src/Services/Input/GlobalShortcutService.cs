@@ -72,6 +72,8 @@ namespace CoreService.Services.Input
                     p.StartsWith("LeftStick_", StringComparison.OrdinalIgnoreCase) ||
                     p.StartsWith("RightStick_", StringComparison.OrdinalIgnoreCase))
                 {
+                    // A name CheckGamepadButtons does not know passes it even on a released pad.
+                    if (CheckGamepadButtons(new vController(), new List<string> { p })) return null;
                     def.GamepadButtons.Add(p);
                 }
                 else
@@ -81,11 +83,11 @@ namespace CoreService.Services.Input
                     {
                         def.Keys.Add(vk);
                     }
+                    else return null;
                 }
             }
-            // A combo in which no part was recognised becomes null and is then skipped by Check.
-            // An unknown keyboard part is dropped without error, so "Ctrl+Foo" is the same as
-            // plain Ctrl.
+            // A combo with a part that is not recognised, or with none at all, becomes null and is
+            // then skipped by Check, so "Ctrl+Foo" never fires.
             return (def.Keys.Count > 0 || def.GamepadButtons.Count > 0) ? def : null;
         }
 
@@ -190,9 +192,8 @@ namespace CoreService.Services.Input
 
         private bool CheckGamepadButtons(vController c, List<string> requiredButtons)
         {
-            // A name that matches none of the checks below is ignored and counts as pressed, so a
-            // combo made only of unknown gamepad names matches whenever any controller is
-            // connected.
+            // A name that matches none of the checks below counts as pressed; Parse turns a combo
+            // holding such a name into none.
             foreach (var btn in requiredButtons)
             {
                 // Map String to vController Property
@@ -266,10 +267,44 @@ namespace CoreService.Services.Input
                 vk = 0x70 + (fnum - 1); // VK_F1 ... VK_F24
                 return true;
             }
+
+            // Any other key under its WPF name, as MainApp's recorders write it (Space, Tab,
+            // PageUp, OemComma, ...): System.ConsoleKey, whose values are the virtual-key codes,
+            // has most of these names, WpfKeyNames the rest.
+            if (WpfKeyNames.TryGetValue(key, out vk)) return true;
+            if (Enum.TryParse(key, true, out ConsoleKey consoleKey) && Enum.IsDefined(consoleKey) && consoleKey != 0)
+            {
+                vk = (int)consoleKey;
+                return true;
+            }
             
             vk = 0;
             return false;
         }
+
+        /// <summary>
+        /// The WPF key names (Key.ToString(), both names where a key has two) that ConsoleKey spells
+        /// otherwise or lacks, with their virtual-key codes.
+        /// </summary>
+        private static readonly Dictionary<string, int> WpfKeyNames = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ["Cancel"] = 0x03, ["Back"] = 0x08, ["Return"] = 0x0D, ["Capital"] = 0x14, ["CapsLock"] = 0x14,
+            ["KanaMode"] = 0x15, ["HangulMode"] = 0x15, ["JunjaMode"] = 0x17, ["FinalMode"] = 0x18,
+            ["HanjaMode"] = 0x19, ["KanjiMode"] = 0x19, ["ImeConvert"] = 0x1C, ["ImeNonConvert"] = 0x1D,
+            ["ImeAccept"] = 0x1E, ["ImeModeChange"] = 0x1F, ["Space"] = 0x20, ["Prior"] = 0x21, ["Next"] = 0x22,
+            ["Left"] = 0x25, ["Up"] = 0x26, ["Right"] = 0x27, ["Down"] = 0x28, ["Snapshot"] = 0x2C, ["Apps"] = 0x5D,
+            ["NumLock"] = 0x90, ["Scroll"] = 0x91, ["MediaNextTrack"] = 0xB0, ["MediaPreviousTrack"] = 0xB1,
+            ["MediaPlayPause"] = 0xB3, ["SelectMedia"] = 0xB5, ["LaunchApplication1"] = 0xB6, ["LaunchApplication2"] = 0xB7,
+            ["OemSemicolon"] = 0xBA, ["OemQuestion"] = 0xBF, ["OemTilde"] = 0xC0, ["AbntC1"] = 0xC1, ["AbntC2"] = 0xC2,
+            ["OemOpenBrackets"] = 0xDB, ["OemPipe"] = 0xDC, ["OemCloseBrackets"] = 0xDD, ["OemQuotes"] = 0xDE,
+            ["OemBackslash"] = 0xE2, ["ImeProcessed"] = 0xE5, ["OemAttn"] = 0xF0, ["DbeAlphanumeric"] = 0xF0,
+            ["OemFinish"] = 0xF1, ["DbeKatakana"] = 0xF1, ["OemCopy"] = 0xF2, ["DbeHiragana"] = 0xF2,
+            ["OemAuto"] = 0xF3, ["DbeSbcsChar"] = 0xF3, ["OemEnlw"] = 0xF4, ["DbeDbcsChar"] = 0xF4,
+            ["OemBackTab"] = 0xF5, ["DbeRoman"] = 0xF5, ["Attn"] = 0xF6, ["DbeNoRoman"] = 0xF6,
+            ["DbeEnterWordRegisterMode"] = 0xF7, ["DbeEnterImeConfigureMode"] = 0xF8, ["EraseEof"] = 0xF9,
+            ["DbeFlushString"] = 0xF9, ["DbeCodeInput"] = 0xFA, ["DbeNoCodeInput"] = 0xFB,
+            ["DbeDetermineString"] = 0xFC, ["DbeEnterDialogConversionMode"] = 0xFD
+        };
 
         /// <summary>
         /// Keys and GamepadButtons are combined with AND: every entry must be down at the same time
