@@ -8,6 +8,7 @@ using CoreService.Models;
 using CoreService.Services;
 using CoreService.Services.Audio;
 using CoreService.Services.Input;
+using HidSharp;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -40,7 +41,7 @@ public class InputTests : IDisposable
         _inputManager = InputManagerWithoutWpf(_manager);
         _shortcuts = new GlobalShortcutService(_config, _sent, NullLogger<GlobalShortcutService>.Instance);
         _pipeline = new InputPipelineWorker(NullLogger<InputPipelineWorker>.Instance, _inputManager, _shortcuts,
-            new GamepadConfigService(), _sent, NullLogger<GestureEngine>.Instance);
+            new GamepadConfigService(), _sent, NullLogger<GestureEngine>.Instance, _manager, _config);
         _hub = new InputHub(_manager, _pipeline) { Context = new Caller(), Groups = _groups };
         _sent.Sent.Clear();
     }
@@ -75,6 +76,25 @@ public class InputTests : IDisposable
         Mappings = new List<InputMapping> { new() { VControlId = "Button_A", GamepadValue = "Button_A" } },
         SourceGroups = new List<InputSourceGroup> { new() { Name = "Gamepad", IsEnabled = true } }
     });
+
+    /// <summary>
+    /// Writes config.json as another app saves it and loads it, then puts the file back.
+    /// </summary>
+    private async Task WithConfigJson(string json, Func<Task> test)
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl", "config.json");
+        var before = File.Exists(file) ? File.ReadAllText(file) : null;
+        try
+        {
+            File.WriteAllText(file, json);
+            _config.LoadConfig();
+            await test();
+        }
+        finally
+        {
+            if (before == null) File.Delete(file); else File.WriteAllText(file, before);
+        }
+    }
 
     private int Count(string method) => _sent.Sent.Count(m => m.Method == method);
     private T Last<T>(string method) => (T)_sent.Sent.Last(m => m.Method == method).Args.Last()!;
@@ -193,7 +213,8 @@ public class InputTests : IDisposable
         var pad = new FakeProvider("pad-motion");
         pad.Frame.Sensors = new vSensors { Pitch = 10, Yaw = 20, Roll = 30, AccelZ = 3f };
         _pipeline.AddProvider(pad);
-        Assert.Equal(1, Count("InputSourcesChanged"));
+        // The new pad, and the change of the active sources it brings.
+        Assert.Equal(2, Count("InputSourcesChanged"));
         var source = Assert.Single(_hub.GetGamepads());
         Assert.Equal(("pad-motion", true), (source.Id, source.HasMotion));
         // MainApp's gamepad list reads each pad's name as displayName.
@@ -238,24 +259,14 @@ public class InputTests : IDisposable
     }
 
     [Fact]
-    public void A_combo_another_app_saves_in_config_json_is_the_one_checked()
-    {
-        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl", "config.json");
-        var before = File.Exists(file) ? File.ReadAllText(file) : null;
-        try
+    public Task A_combo_another_app_saves_in_config_json_is_the_one_checked() =>
+        WithConfigJson("""{ "ShowPanelCombo1": "Gamepad_Guide" }""", () =>
         {
-            File.WriteAllText(file, """{ "ShowPanelCombo1": "Gamepad_Guide" }""");
-            _config.LoadConfig();
-
             _shortcuts.Check(new List<vController> { new() { IsConnected = true, Guide = true } });
 
             Assert.Equal("TogglePanel", Last<string>("AppCommand"));
-        }
-        finally
-        {
-            if (before == null) File.Delete(file); else File.WriteAllText(file, before);
-        }
-    }
+            return Task.CompletedTask;
+        });
 
     [Fact]
     public void Key_names_the_recorders_write_are_read_and_a_combo_with_an_unknown_part_never_fires()
@@ -271,6 +282,56 @@ public class InputTests : IDisposable
         _shortcuts.Check(new List<vController> { new() { IsConnected = true, ButtonA = true } });
 
         Assert.Equal(0, Count("AppCommand"));
+    }
+
+    [Fact]
+    public Task Axis_mapping_and_tap_threshold_saved_in_config_json_reach_the_pipeline() =>
+        WithConfigJson("""
+            { "ShowPanelCombo1": "Gamepad_Guide", "Accelerometer": { "Sensitivity": 2.5 },
+              "Gyroscope": { "GyroProfiles": { "Test pad": { "PitchAxis": "Z", "YawAxis": "X", "RollAxis": "Y", "PitchInverted": true } } } }
+            """, async () =>
+        {
+            FrameConfig();
+            var pad = new FakeProvider("pad-motion");
+            pad.Frame.Sensors = new vSensors { Pitch = 10, Yaw = 20, Roll = 30, AccelZ = 3f };
+            _pipeline.AddProvider(pad);
+            await _hub.SubscribeToSensor("pad-motion");
+
+            await _pipeline.ProcessFrameAsync();
+            var sensors = ((vController)_sent.Sent.Last(m => m.Method == "ReceiveSensorData").Args[1]!).Sensors!;
+            Assert.Equal((-30f, 10f, 20f), (sensors.Pitch, sensors.Yaw, sensors.Roll));
+            // 3 g is no tap above the saved 2.5 g, but is one once the apps save 1.5 g.
+            Assert.False(sensors.IsTap);
+
+            _config.Config.Accelerometer.Sensitivity = 1.5;
+            _config.SaveConfig();
+            _config.LoadConfig();
+            await Task.Delay(40);
+            await _pipeline.ProcessFrameAsync();
+            Assert.True(((vController)_sent.Sent.Last(m => m.Method == "ReceiveSensorData").Args[1]!).Sensors!.IsTap);
+        });
+
+    [Fact]
+    public void A_DS4_stick_inside_the_deadzone_its_profile_saves_reads_0()
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl", "gamepad_profiles.json");
+        File.WriteAllText(file, """[ { "HidPath": "ds4-test", "LeftStick": { "Deadzone": 0.2 } } ]""");
+        try
+        {
+            // USB report 0x01: left stick 20 counts right of centre (0.16), right stick full right, A.
+            var report = new byte[64];
+            (report[0], report[1], report[2], report[3], report[4], report[5]) = (0x01, 148, 128, 255, 128, 0x28);
+            using var pad = new DS4InputProvider(new FakeHidDevice(report), new GamepadConfigService());
+
+            // The first 99 reports calibrate the gyro and leave the frame as it was.
+            Assert.True(SpinWait.SpinUntil(() => pad.Poll().ButtonA, 5000));
+            Assert.Equal(0, pad.Poll().LeftStickX);
+            Assert.True(pad.Poll().RightStickX > 32000);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
     }
 
     [Fact]
@@ -321,9 +382,32 @@ public class InputTests : IDisposable
     }
 
     [Fact]
+    public async Task With_no_app_connected_a_pad_MainApp_listed_drives_the_vcontroller()
+    {
+        // The sources as MainApp's vController page saves them, the pad under its HID path.
+        const string path = @"\\?\hid#vid_054c&pid_05c4#1";
+        _manager.UpdateConfig(new VControllerConfig
+        {
+            Mappings = new List<InputMapping> { new() { VControlId = "Button_A", GamepadValue = "Button_A" } },
+            SourceGroups = new List<InputSourceGroup>
+            {
+                new() { Name = "Gamepad", IsEnabled = true, Sources = new List<VControllerInputSource> { new() { Id = "Gamepad_Any", IsEnabled = true }, new() { Id = path, IsEnabled = true } } }
+            }
+        });
+        var pad = new FakeProvider(path);
+        pad.Frame.ButtonA = true;
+        _pipeline.AddProvider(pad);
+
+        await _pipeline.ProcessFrameAsync();
+
+        Assert.True(Last<vController>("ReceiveVControllerState").ButtonA);
+    }
+
+    [Fact]
     public async Task A_provider_that_is_not_enabled_does_not_drive_the_vcontroller()
     {
         FrameConfig();
+        _manager.Config.SourceGroups[0].Sources.Add(new VControllerInputSource { Id = "Gamepad_Off", IsEnabled = false });
         var pad = new FakeProvider("Gamepad_Off");
         pad.Frame.ButtonA = true;
         _pipeline.AddProvider(pad);
@@ -332,6 +416,38 @@ public class InputTests : IDisposable
 
         Assert.Equal(0, Count("ReceiveInputState"));
         Assert.False(Last<vController>("ReceiveVControllerState").ButtonA);
+    }
+
+    /// <summary>
+    /// A DS4 whose stream hands out the same input report, one about every millisecond.
+    /// </summary>
+    private sealed class FakeHidDevice(byte[] report) : HidDevice
+    {
+        public override string DevicePath => "ds4-test";
+        public override int VendorID => 0x054C;
+        public override int ProductID => 0x05C4;
+        public override int ReleaseNumberBcd => 0;
+        public override int GetMaxInputReportLength() => report.Length;
+        public override int GetMaxOutputReportLength() => 32;
+        public override int GetMaxFeatureReportLength() => 0;
+        public override string GetFileSystemName() => DevicePath;
+        public override string GetFriendlyName() => "Test DS4";
+        protected override DeviceStream OpenDeviceDirectly(OpenConfiguration openConfig) => new Stream(this, report);
+
+        private sealed class Stream(HidDevice device, byte[] report) : HidStream(device)
+        {
+            public override int ReadTimeout { get; set; }
+            public override int WriteTimeout { get; set; }
+            public override void GetFeature(byte[] buffer, int offset, int count) { }
+            public override void SetFeature(byte[] buffer, int offset, int count) { }
+            public override void Write(byte[] buffer, int offset, int count) { }
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                Thread.Sleep(1);
+                report.CopyTo(buffer, offset);
+                return report.Length;
+            }
+        }
     }
 
     private sealed class FakeProvider(string id) : IInputProvider

@@ -36,6 +36,7 @@ public class AppConfig : SharedSettings
     public PkgFollowConfig PkgFollowSettings { get; set; } = new PkgFollowConfig();
     public ExternalToolsConfig ExternalTools { get; set; } = new ExternalToolsConfig();
     public GyroscopeSettings Gyroscope { get; set; } = new GyroscopeSettings();
+    public AccelerometerSettings Accelerometer { get; set; } = new AccelerometerSettings();
     public SwipeConfig SwipeGestures { get; set; } = new SwipeConfig();
 }
 
@@ -141,6 +142,21 @@ public class GyroscopeSettings : SharedSettings
     public bool PitchInverted { get; set; } = false;
     public bool YawInverted { get; set; } = false;
     public bool RollInverted { get; set; } = false;
+    /// <summary>
+    /// The axis mapping MainApp saves per sensor provider, by the provider's name.
+    /// </summary>
+    public Dictionary<string, GyroAxisMapping> GyroProfiles { get; set; } = new();
+}
+
+/// <summary>
+/// Tap and shake detection, as the apps' sensor pages set it: Sensitivity is the tap threshold and
+/// IdleThreshold the shake threshold, in g; TapWindow the double-tap window in milliseconds.
+/// </summary>
+public class AccelerometerSettings : SharedSettings
+{
+    public double Sensitivity { get; set; } = 0.7;
+    public double IdleThreshold { get; set; } = 0.3;
+    public int TapWindow { get; set; } = 100;
 }
 
 public class SwipeConfig : SharedSettings

@@ -30,7 +30,7 @@ public class MachineInfo
     public int? TouchHeight { get; set; }
 }
 
-public class GyroAxisMapping
+public class GyroAxisMapping : SharedSettings
 {
     public string PitchAxis { get; set; } = "Z";
     public string YawAxis { get; set; } = "X";

@@ -392,11 +392,10 @@ namespace CoreService.Services.Input
                 // Digital (Buttons + Sticks), relative to BaseOffset
                 if (length > baseOffset + 5)
                 {
-                    // Sticks
-                    _currentState.LeftStickX = ScaleByteToShort(data[baseOffset + 1]);
-                    _currentState.LeftStickY = ScaleByteToShortInverted(data[baseOffset + 2]);
-                    _currentState.RightStickX = ScaleByteToShort(data[baseOffset + 3]);
-                    _currentState.RightStickY = ScaleByteToShortInverted(data[baseOffset + 4]);
+                    // Sticks, through the pad's deadzone, outer threshold and calibration
+                    GamepadProfile profile = _gamepadConfigService.GetProfile(this.Id);
+                    (_currentState.LeftStickX, _currentState.LeftStickY) = ProcessStick(ScaleByteToShort(data[baseOffset + 1]), ScaleByteToShortInverted(data[baseOffset + 2]), profile.LeftStick);
+                    (_currentState.RightStickX, _currentState.RightStickY) = ProcessStick(ScaleByteToShort(data[baseOffset + 3]), ScaleByteToShortInverted(data[baseOffset + 4]), profile.RightStick);
 
                     // 5. Digital
                     int offAll = baseOffset; // 0 or 2
@@ -446,7 +445,6 @@ namespace CoreService.Services.Input
                         _currentState.RawRightTrigger = (float)rawRight;
                         
                         // Process using Local + Global Config
-                        GamepadProfile profile = _gamepadConfigService.GetProfile(this.Id);
                         GlobalGamepadConfig global = _gamepadConfigService.GlobalConfig;
                         
                         var leftState = GamepadConfigService.GetTriggerState(rawLeft, profile?.LeftTrigger, global);
@@ -462,6 +460,15 @@ namespace CoreService.Services.Input
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// GamepadConfigService.ProcessStick on a stick's raw counts, as -1..1 in and out.
+        /// </summary>
+        private static (short X, short Y) ProcessStick(short x, short y, StickConfig config)
+        {
+            var (px, py) = GamepadConfigService.ProcessStick(x / 32768.0, y / 32768.0, config);
+            return ((short)Math.Clamp(px * 32768, -32768, 32767), (short)Math.Clamp(py * 32768, -32768, 32767));
         }
 
         private short ScaleByteToShort(byte value)

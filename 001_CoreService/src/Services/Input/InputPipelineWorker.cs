@@ -25,14 +25,16 @@ public class InputPipelineWorker : BackgroundService
     private readonly GamepadConfigService _gamepadConfig;
     private readonly IHubContext<InputHub> _hubContext;
     private readonly ILogger<GestureEngine> _gestureLogger;
+    private readonly VControllerConfigManager _configManager;
+    private readonly ConfigService _config;
     private readonly ConcurrentDictionary<string, IInputProvider> _providers = new();
     // One engine per provider: an engine keeps the history of a single sensor stream.
     private readonly ConcurrentDictionary<string, GestureEngine> _gestures = new();
     private DateTime _lastBroadcast = DateTime.MinValue;
 
     /// <summary>
-    /// The axis mapping the apps set for the sensor they show (SetSensorMapping); null keeps the
-    /// providers' own axes.
+    /// The axis mapping the apps set for the sensor they show (SetSensorMapping); while null, each
+    /// provider takes the mapping MainApp saved for it, or keeps its own axes.
     /// </summary>
     public GyroAxisMapping? SensorMapping { get; set; }
 
@@ -42,7 +44,9 @@ public class InputPipelineWorker : BackgroundService
         GlobalShortcutService shortcuts,
         GamepadConfigService gamepadConfig,
         IHubContext<InputHub> hubContext,
-        ILogger<GestureEngine> gestureLogger)
+        ILogger<GestureEngine> gestureLogger,
+        VControllerConfigManager configManager,
+        ConfigService config)
     {
         _logger = logger;
         _inputManager = inputManager;
@@ -50,6 +54,9 @@ public class InputPipelineWorker : BackgroundService
         _gamepadConfig = gamepadConfig;
         _hubContext = hubContext;
         _gestureLogger = gestureLogger;
+        _configManager = configManager;
+        _config = config;
+        config.ConfigUpdated += () => { foreach (var engine in _gestures.Values) SetThresholds(engine); };
     }
 
     public List<InputSource> GetInputSources() => _providers.Values.Select(p => new InputSource
@@ -65,14 +72,23 @@ public class InputPipelineWorker : BackgroundService
     public void AddProvider(IInputProvider provider)
     {
         _providers[provider.Id] = provider;
+        SetActiveSources();
         _hubContext.Clients.All.SendAsync("InputSourcesChanged");
     }
+
+    /// <summary>
+    /// The providers held are the connected sources, as MainApp's vController page names them:
+    /// each by its id, and as the "any" gamepad, gyro and accelerometer source it stands for.
+    /// </summary>
+    private void SetActiveSources() => _configManager.SetActiveSources(_providers.Values
+        .SelectMany(p => p.HasMotion ? new[] { p.Id, "Gamepad_Any", "Gyro_Any", "Accel_Any" } : new[] { p.Id, "Gamepad_Any" }).ToList());
 
     private void RemoveProvider(string id)
     {
         if (!_providers.TryRemove(id, out var provider)) return;
         _gestures.TryRemove(id, out _);
         provider.Dispose();
+        SetActiveSources();
         _hubContext.Clients.All.SendAsync("InputSourcesChanged");
     }
 
@@ -171,7 +187,7 @@ public class InputPipelineWorker : BackgroundService
         var s = raw.Sensors;
         if (!provider.HasMotion || s == null) return raw;
 
-        var mapping = SensorMapping;
+        var mapping = SensorMapping ?? _config.Config.Gyroscope.GyroProfiles.GetValueOrDefault(provider.Name);
         if (mapping != null)
         {
             // X, Y and Z are the provider's own pitch, yaw and roll axes.
@@ -183,7 +199,7 @@ public class InputPipelineWorker : BackgroundService
             (s.Pitch, s.Yaw, s.Roll) = (Axis(mapping.PitchAxis, mapping.PitchInverted), Axis(mapping.YawAxis, mapping.YawInverted), Axis(mapping.RollAxis, mapping.RollInverted));
         }
 
-        var engine = _gestures.GetOrAdd(provider.Id, _ => new GestureEngine(_gestureLogger));
+        var engine = _gestures.GetOrAdd(provider.Id, _ => SetThresholds(new GestureEngine(_gestureLogger)));
         var gestures = engine.DetectGestures(new ImuData
         {
             Acceleration = new ImuVector { X = s.AccelX, Y = s.AccelY, Z = s.AccelZ },
@@ -192,5 +208,15 @@ public class InputPipelineWorker : BackgroundService
         raw.IsTap = s.IsTap = gestures.Contains(GestureType.SingleTap) || gestures.Contains(GestureType.DoubleTap);
         raw.IsShake = s.IsShake = gestures.Contains(GestureType.Shake);
         return raw;
+    }
+
+    /// <summary>
+    /// Gives the engine the tap and shake thresholds the apps saved in config.json.
+    /// </summary>
+    private GestureEngine SetThresholds(GestureEngine engine)
+    {
+        var accel = _config.Config.Accelerometer;
+        engine.SetThresholds((float)accel.Sensitivity, (float)accel.IdleThreshold, accel.TapWindow);
+        return engine;
     }
 }
