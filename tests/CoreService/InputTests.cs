@@ -8,6 +8,7 @@ using CoreService.Models;
 using CoreService.Services;
 using CoreService.Services.Audio;
 using CoreService.Services.Input;
+using CoreService.VirtualInput;
 using HidSharp;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.SignalR;
@@ -41,7 +42,7 @@ public class InputTests : IDisposable
         _inputManager = InputManagerWithoutWpf(_manager);
         _shortcuts = new GlobalShortcutService(_config, _sent, NullLogger<GlobalShortcutService>.Instance);
         _pipeline = new InputPipelineWorker(NullLogger<InputPipelineWorker>.Instance, _inputManager, _shortcuts,
-            new GamepadConfigService(), _sent, NullLogger<GestureEngine>.Instance, _manager, _config);
+            new GamepadConfigService(), _sent, NullLogger<GestureEngine>.Instance, _manager, _config, new InputInjector());
         _hub = new InputHub(_manager, _pipeline) { Context = new Caller(), Groups = _groups };
         _sent.Sent.Clear();
     }
@@ -401,6 +402,27 @@ public class InputTests : IDisposable
         await _pipeline.ProcessFrameAsync();
 
         Assert.True(Last<vController>("ReceiveVControllerState").ButtonA);
+    }
+
+    [Fact]
+    public async Task The_broadcast_frame_is_built_from_the_output_mappings()
+    {
+        FrameConfig();
+        _hub.SetGroupEnabled("Accelerometer", true);
+        _manager.Config.OutputMappings.Add(new OutputMapping { TriggerId = "Button_A", GamepadAction = "Button_B" });
+        _hub.SetAccelQuickActions("Button_Y", "None");
+        var pad = new FakeProvider("Gamepad_Out");
+        pad.Frame.ButtonA = true;
+        pad.Frame.Start = true;
+        // 3 g is a tap.
+        pad.Frame.Sensors = new vSensors { AccelZ = 3f };
+        _pipeline.AddProvider(pad);
+
+        await _pipeline.ProcessFrameAsync();
+
+        var sent = Last<vController>("ReceiveVControllerState");
+        // Start has no output mapping and goes out as itself.
+        Assert.Equal((false, true, true, true), (sent.ButtonA, sent.ButtonB, sent.ButtonY, sent.Start));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Text.Json;
 using CoreService.GestureMapping;
 using CoreService.Hubs;
 using CoreService.Models;
+using CoreService.VirtualInput;
 using HidSharp;
 using Microsoft.AspNetCore.SignalR;
 
@@ -11,7 +12,8 @@ namespace CoreService.Services.Input;
 /// <summary>
 /// The input pipeline: keeps one input provider per DS4 HID device, polls them about every 16 ms,
 /// runs the first connected and enabled one through VControllerInputManager, hands the result to
-/// the show-panel shortcuts, and pushes the frames to the input hub's clients at about 30 Hz.
+/// the show-panel shortcuts, carries out the output mappings on it, and pushes the frames to the
+/// input hub's clients at about 30 Hz.
 /// </summary>
 public class InputPipelineWorker : BackgroundService
 {
@@ -27,10 +29,13 @@ public class InputPipelineWorker : BackgroundService
     private readonly ILogger<GestureEngine> _gestureLogger;
     private readonly VControllerConfigManager _configManager;
     private readonly ConfigService _config;
+    private readonly InputInjector _injector;
     private readonly ConcurrentDictionary<string, IInputProvider> _providers = new();
     // One engine per provider: an engine keeps the history of a single sensor stream.
     private readonly ConcurrentDictionary<string, GestureEngine> _gestures = new();
     private DateTime _lastBroadcast = DateTime.MinValue;
+    // The keyboard (false) and mouse (true) actions of the output mappings held down now.
+    private HashSet<(bool Mouse, string Action)> _held = new();
 
     /// <summary>
     /// The axis mapping the apps set for the sensor they show (SetSensorMapping); while null, each
@@ -46,7 +51,8 @@ public class InputPipelineWorker : BackgroundService
         IHubContext<InputHub> hubContext,
         ILogger<GestureEngine> gestureLogger,
         VControllerConfigManager configManager,
-        ConfigService config)
+        ConfigService config,
+        InputInjector injector)
     {
         _logger = logger;
         _inputManager = inputManager;
@@ -56,6 +62,7 @@ public class InputPipelineWorker : BackgroundService
         _gestureLogger = gestureLogger;
         _configManager = configManager;
         _config = config;
+        _injector = injector;
         config.ConfigUpdated += () => { foreach (var engine in _gestures.Values) SetThresholds(engine); };
     }
 
@@ -126,6 +133,7 @@ public class InputPipelineWorker : BackgroundService
         }
 
         foreach (var id in _providers.Keys) RemoveProvider(id);
+        foreach (var action in _held) Press(action, false);
     }
 
     /// <summary>
@@ -171,10 +179,64 @@ public class InputPipelineWorker : BackgroundService
 
         var output = _inputManager.Process(active);
         _shortcuts.Check(new List<vController> { output });
+        var mapped = CarryOutOutputMappings(output);
 
         if (!broadcast) return;
         if (active != null) await _hubContext.Clients.All.SendAsync("ReceiveInputState", active);
-        await _hubContext.Clients.All.SendAsync("ReceiveVControllerState", output);
+        await _hubContext.Clients.All.SendAsync("ReceiveVControllerState", mapped);
+    }
+
+    /// <summary>
+    /// The active output profile's mappings on the vController: each mapping whose trigger is
+    /// active sets its GamepadAction's control with the trigger's value on the frame returned, and
+    /// holds its keyboard and mouse actions down while the trigger is past half, as the switches
+    /// allow. A control that no mapping names as trigger is sent out as itself.
+    /// </summary>
+    private vController CarryOutOutputMappings(vController output)
+    {
+        var config = _configManager.Config;
+        var mapped = new vController
+        {
+            IsConnected = output.IsConnected, Sensors = output.Sensors, CustomValues = output.CustomValues,
+            GyroX = output.GyroX, GyroY = output.GyroY, GyroZ = output.GyroZ, AccelX = output.AccelX, AccelY = output.AccelY, AccelZ = output.AccelZ,
+            IsTap = output.IsTap, IsShake = output.IsShake, ActivateGyro = output.ActivateGyro, ToggleGyro = output.ToggleGyro, IsGyroActive = output.IsGyroActive
+        };
+        var held = new HashSet<(bool Mouse, string Action)>();
+        foreach (var m in config.OutputMappings.Concat(VControllerConfigManager.Controls
+            .Where(id => config.OutputMappings.All(o => o.TriggerId != id)).Select(id => new OutputMapping { TriggerId = id, GamepadAction = id })))
+        {
+            double value = _inputManager.GetGamepadValue(output, m.TriggerId);
+            if (value <= 0) continue;
+            if (config.IsEnabled && !string.IsNullOrEmpty(m.GamepadAction)) _inputManager.InjectProperty(mapped, m.GamepadAction, value);
+            if (value <= 0.5) continue;
+            if (config.EnableKeyboard && !string.IsNullOrEmpty(m.KeyboardAction)) held.Add((false, m.KeyboardAction));
+            // MainApp's mouse actions Button_1 to Button_5 are the buttons; the others are no held press.
+            if (config.EnableMouse && m.MouseAction is "Button_1" or "Button_2" or "Button_3" or "Button_4" or "Button_5") held.Add((true, m.MouseAction));
+        }
+        foreach (var action in held.Except(_held)) Press(action, true);
+        foreach (var action in _held.Except(held)) Press(action, false);
+        _held = held;
+        return mapped;
+    }
+
+    /// <summary>
+    /// Presses or releases a keyboard action (a key or "Ctrl+C", by the names the shortcuts read;
+    /// one with a part that names no key is left out) or a mouse button.
+    /// </summary>
+    private void Press((bool Mouse, string Action) action, bool down)
+    {
+        if (action.Mouse)
+        {
+            _injector.SendMouseButton(action.Action[^1] - '0', down);
+            return;
+        }
+        var keys = new List<ushort>();
+        foreach (var part in action.Action.Split('+', StringSplitOptions.TrimEntries))
+        {
+            if (!GlobalShortcutService.TryParseKey(part, out int vk)) return;
+            keys.Add((ushort)vk);
+        }
+        _injector.SendKeys(keys, down);
     }
 
     /// <summary>

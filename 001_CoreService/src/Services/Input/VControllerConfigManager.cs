@@ -560,13 +560,11 @@ new InputMapping { VControlId = "Accel_Tap", AccelValue = "Tap" },
            _hubContext.Clients.All.SendAsync("VControllerConfigUpdated", ConfigJson);
         }
 
-        private bool RepairConfig(VControllerConfig config)
-        {
-            if (config.Mappings == null) config.Mappings = new List<InputMapping>();
-            bool changed = false;
-            
-            // List of essential VControlIds that MUST exist
-            string[] required = new[] { 
+        /// <summary>
+        /// The virtual controls of a pad: RepairConfig makes every config map each, and the input
+        /// pipeline sends one out as itself while no output mapping names it as trigger.
+        /// </summary>
+        public static readonly string[] Controls = new[] { 
                 "Button_A", "Button_B", "Button_X", "Button_Y",
                 "Start", "Back", "Guide",
                 "LeftShoulder", "RightShoulder",
@@ -576,6 +574,14 @@ new InputMapping { VControlId = "Accel_Tap", AccelValue = "Tap" },
                 "LeftStick_X-", "LeftStick_X+", "LeftStick_Y-", "LeftStick_Y+",
                 "RightStick_X-", "RightStick_X+", "RightStick_Y-", "RightStick_Y+"
             };
+
+        private bool RepairConfig(VControllerConfig config)
+        {
+            if (config.Mappings == null) config.Mappings = new List<InputMapping>();
+            bool changed = false;
+            
+            // List of essential VControlIds that MUST exist
+            string[] required = Controls;
 
             // The set is built once before the loop; ids added during the loop are not in it,
             // which is fine since each required id appears once in the list.
