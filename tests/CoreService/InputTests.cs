@@ -8,6 +8,8 @@ using CoreService.Models;
 using CoreService.Services;
 using CoreService.Services.Audio;
 using CoreService.Services.Input;
+using CoreService.VirtualInput;
+using HidSharp;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -26,6 +28,7 @@ public class InputTests : IDisposable
     private readonly RecordingGroups _groups = new();
     private readonly VControllerConfigManager _manager;
     private readonly GlobalShortcutService _shortcuts;
+    private readonly VControllerInputManager _inputManager;
     private readonly InputPipelineWorker _pipeline;
     private readonly InputHub _hub;
 
@@ -36,10 +39,10 @@ public class InputTests : IDisposable
         _manager = new VControllerConfigManager(NullLogger.Instance, _sent);
         // Each test starts from the default config, whatever an earlier one saved.
         _manager.UpdateConfig(new VControllerConfig());
-        var inputManager = InputManagerWithoutWpf(_manager);
+        _inputManager = InputManagerWithoutWpf(_manager);
         _shortcuts = new GlobalShortcutService(_config, _sent, NullLogger<GlobalShortcutService>.Instance);
-        _pipeline = new InputPipelineWorker(NullLogger<InputPipelineWorker>.Instance, inputManager, _shortcuts,
-            new GamepadConfigService(), _sent, NullLogger<GestureEngine>.Instance);
+        _pipeline = new InputPipelineWorker(NullLogger<InputPipelineWorker>.Instance, _inputManager, _shortcuts,
+            new GamepadConfigService(), _sent, NullLogger<GestureEngine>.Instance, _manager, _config, new InputInjector());
         _hub = new InputHub(_manager, _pipeline) { Context = new Caller(), Groups = _groups };
         _sent.Sent.Clear();
     }
@@ -49,8 +52,8 @@ public class InputTests : IDisposable
     /// <summary>
     /// VControllerInputManager's constructor makes a cache keyed by WPF's Key, which needs the
     /// Windows Desktop runtime; so the manager is made without it and given what the constructor
-    /// sets. Its Process needs no WPF type while no custom control or keyboard source is in play
-    /// (see FrameConfig).
+    /// sets. Its Process needs no WPF type while no key part or keyboard source is in play (see
+    /// FrameConfig).
     /// </summary>
     private static VControllerInputManager InputManagerWithoutWpf(VControllerConfigManager manager)
     {
@@ -60,18 +63,39 @@ public class InputTests : IDisposable
         Set("_configManager", manager);
         Set("_soundService", new SoundService(NullLogger<SoundService>.Instance));
         Set("_lastActiveCustoms", new HashSet<string>());
+        var activatorCache = typeof(VControllerInputManager).GetField("_activatorCache", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        activatorCache.SetValue(inputManager, Activator.CreateInstance(activatorCache.FieldType));
         return inputManager;
     }
 
     /// <summary>
     /// A config for frames through Process: an enabled Gamepad group and the mappings that repair
-    /// adds, without the default custom control (its activator parsing reads WPF keys).
+    /// adds.
     /// </summary>
     private void FrameConfig() => _manager.UpdateConfig(new VControllerConfig
     {
         Mappings = new List<InputMapping> { new() { VControlId = "Button_A", GamepadValue = "Button_A" } },
         SourceGroups = new List<InputSourceGroup> { new() { Name = "Gamepad", IsEnabled = true } }
     });
+
+    /// <summary>
+    /// Writes config.json as another app saves it and loads it, then puts the file back.
+    /// </summary>
+    private async Task WithConfigJson(string json, Func<Task> test)
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl", "config.json");
+        var before = File.Exists(file) ? File.ReadAllText(file) : null;
+        try
+        {
+            File.WriteAllText(file, json);
+            _config.LoadConfig();
+            await test();
+        }
+        finally
+        {
+            if (before == null) File.Delete(file); else File.WriteAllText(file, before);
+        }
+    }
 
     private int Count(string method) => _sent.Sent.Count(m => m.Method == method);
     private T Last<T>(string method) => (T)_sent.Sent.Last(m => m.Method == method).Args.Last()!;
@@ -165,6 +189,8 @@ public class InputTests : IDisposable
 
         _hub.SetGyroEnabled(false);
         Assert.False(_manager.Config.SourceGroups.Single(g => g.Name == "Gyroscope").IsEnabled);
+        // The switch is kept in the file.
+        Assert.False(new VControllerConfigManager(NullLogger.Instance, _sent).Config.SourceGroups.Single(g => g.Name == "Gyroscope").IsEnabled);
 
         _hub.SetAccelQuickActions("Button_A", "None");
         Assert.Equal("Button_A", _manager.Config.OutputMappings.Single(m => m.TriggerId == "Accel_Tap").GamepadAction);
@@ -188,7 +214,8 @@ public class InputTests : IDisposable
         var pad = new FakeProvider("pad-motion");
         pad.Frame.Sensors = new vSensors { Pitch = 10, Yaw = 20, Roll = 30, AccelZ = 3f };
         _pipeline.AddProvider(pad);
-        Assert.Equal(1, Count("InputSourcesChanged"));
+        // The new pad, and the change of the active sources it brings.
+        Assert.Equal(2, Count("InputSourcesChanged"));
         var source = Assert.Single(_hub.GetGamepads());
         Assert.Equal(("pad-motion", true), (source.Id, source.HasMotion));
         // MainApp's gamepad list reads each pad's name as displayName.
@@ -233,29 +260,176 @@ public class InputTests : IDisposable
     }
 
     [Fact]
-    public void A_combo_another_app_saves_in_config_json_is_the_one_checked()
-    {
-        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl", "config.json");
-        var before = File.Exists(file) ? File.ReadAllText(file) : null;
-        try
+    public Task A_combo_another_app_saves_in_config_json_is_the_one_checked() =>
+        WithConfigJson("""{ "ShowPanelCombo1": "Gamepad_Guide" }""", () =>
         {
-            File.WriteAllText(file, """{ "ShowPanelCombo1": "Gamepad_Guide" }""");
-            _config.LoadConfig();
-
             _shortcuts.Check(new List<vController> { new() { IsConnected = true, Guide = true } });
 
             Assert.Equal("TogglePanel", Last<string>("AppCommand"));
+            return Task.CompletedTask;
+        });
+
+    [Fact]
+    public void Key_names_the_recorders_write_are_read_and_a_combo_with_an_unknown_part_never_fires()
+    {
+        var names = new[] { "Space", "Tab", "PageUp", "Next", "OemComma", "Return", "D5", "Capital", "F9" };
+        Assert.Equal(new[] { 0x20, 0x09, 0x21, 0x22, 0xBC, 0x0D, 0x35, 0x14, 0x78 },
+            names.Select(n => GlobalShortcutService.TryParseKey(n, out int vk) ? vk : -1));
+        Assert.False(GlobalShortcutService.TryParseKey("Foo", out _));
+
+        _config.Config.ShowPanelCombo1 = "Ctrl+Foo";
+        _config.Config.ShowPanelCombo2 = "Gamepad_A+Gamepad_Foo";
+        _shortcuts.UpdateConfig();
+        _shortcuts.Check(new List<vController> { new() { IsConnected = true, ButtonA = true } });
+
+        Assert.Equal(0, Count("AppCommand"));
+    }
+
+    [Fact]
+    public Task Axis_mapping_and_tap_threshold_saved_in_config_json_reach_the_pipeline() =>
+        WithConfigJson("""
+            { "ShowPanelCombo1": "Gamepad_Guide", "Accelerometer": { "Sensitivity": 2.5 },
+              "Gyroscope": { "GyroProfiles": { "Test pad": { "PitchAxis": "Z", "YawAxis": "X", "RollAxis": "Y", "PitchInverted": true } } } }
+            """, async () =>
+        {
+            FrameConfig();
+            var pad = new FakeProvider("pad-motion");
+            pad.Frame.Sensors = new vSensors { Pitch = 10, Yaw = 20, Roll = 30, AccelZ = 3f };
+            _pipeline.AddProvider(pad);
+            await _hub.SubscribeToSensor("pad-motion");
+
+            await _pipeline.ProcessFrameAsync();
+            var sensors = ((vController)_sent.Sent.Last(m => m.Method == "ReceiveSensorData").Args[1]!).Sensors!;
+            Assert.Equal((-30f, 10f, 20f), (sensors.Pitch, sensors.Yaw, sensors.Roll));
+            // 3 g is no tap above the saved 2.5 g, but is one once the apps save 1.5 g.
+            Assert.False(sensors.IsTap);
+
+            _config.Config.Accelerometer.Sensitivity = 1.5;
+            _config.SaveConfig();
+            _config.LoadConfig();
+            await Task.Delay(40);
+            await _pipeline.ProcessFrameAsync();
+            Assert.True(((vController)_sent.Sent.Last(m => m.Method == "ReceiveSensorData").Args[1]!).Sensors!.IsTap);
+        });
+
+    [Fact]
+    public void A_DS4_stick_inside_the_deadzone_its_profile_saves_reads_0()
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl", "gamepad_profiles.json");
+        File.WriteAllText(file, """[ { "HidPath": "ds4-test", "LeftStick": { "Deadzone": 0.2 } } ]""");
+        try
+        {
+            // USB report 0x01: left stick 20 counts right of centre (0.16), right stick full right, A.
+            var report = new byte[64];
+            (report[0], report[1], report[2], report[3], report[4], report[5]) = (0x01, 148, 128, 255, 128, 0x28);
+            using var pad = new DS4InputProvider(new FakeHidDevice(report), new GamepadConfigService());
+
+            // The first 99 reports calibrate the gyro and leave the frame as it was.
+            Assert.True(SpinWait.SpinUntil(() => pad.Poll().ButtonA, 5000));
+            Assert.Equal(0, pad.Poll().LeftStickX);
+            Assert.True(pad.Poll().RightStickX > 32000);
         }
         finally
         {
-            if (before == null) File.Delete(file); else File.WriteAllText(file, before);
+            File.Delete(file);
         }
+    }
+
+    [Fact]
+    public void Activators_read_tap_stick_clicks_and_triggers_and_clear_a_raw_trigger_they_claim()
+    {
+        _manager.UpdateConfig(new VControllerConfig
+        {
+            Mappings = new List<InputMapping> { new() { VControlId = "Button_A", GamepadValue = "Button_A" } },
+            SourceGroups = new List<InputSourceGroup> { new() { Name = "Gamepad", IsEnabled = true }, new() { Name = "Accelerometer", IsEnabled = true } },
+            CustomControls = new List<CustomControl>
+            {
+                new() { Name = "BackTap", Activator = "Back+Tap", Passthrough = true },
+                new() { Name = "Triggers", Activator = "LeftTrigger+RightTrigger", Passthrough = true },
+                new() { Name = "Click", Activator = "LStick_Click+Back", Passthrough = true },
+                new() { Name = "Raw", Activator = "Back+LeftTriggerRaw" }
+            }
+        });
+        _hub.SetActiveSources(new List<string> { "Gamepad_Test", "Accel_Any" });
+        var frame = new vController { IsConnected = true, Back = true, LeftThumb = true, LeftTrigger = 0.5f, RawLeftTrigger = 0.5f, RightTrigger = 0.8f };
+
+        var output = _inputManager.Process(frame);
+        Assert.False(output.CustomValues.ContainsKey("BackTap"));
+        Assert.Equal((0.5, 1.0, 0.5), (output.CustomValues["Triggers"], output.CustomValues["Click"], output.CustomValues["Raw"]));
+        // "Raw" claims the left trigger, so its mapping does not pass it on; the right one goes out.
+        Assert.Equal((0f, 0.8f), (output.LeftTrigger, output.RightTrigger));
+
+        frame.IsTap = true;
+        Assert.True(_inputManager.Process(frame).CustomValues.ContainsKey("BackTap"));
+    }
+
+    [Fact]
+    public void The_gyro_sensitivity_is_applied_once()
+    {
+        var config = new VControllerConfig
+        {
+            Mappings = new List<InputMapping> { new() { VControlId = "RightStick_Y+", GyroValue = "Gyro_X+" } },
+            SourceGroups = new List<InputSourceGroup> { new() { Name = "Gamepad", IsEnabled = true }, new() { Name = "Gyroscope", IsEnabled = true } },
+            GyroAlwaysOn = true
+        };
+        config.Gyroscope.SensitivityX = 0.5;
+        _manager.UpdateConfig(config);
+        _hub.SetActiveSources(new List<string> { "Gamepad_Test", "Gyro_Any" });
+
+        // A pitch of 90 degrees is full scale.
+        var output = _inputManager.Process(new vController { IsConnected = true, Sensors = new vSensors { Pitch = 90 } });
+
+        Assert.Equal((short)(0.5 * 32767), output.RightStickY);
+    }
+
+    [Fact]
+    public async Task With_no_app_connected_a_pad_MainApp_listed_drives_the_vcontroller()
+    {
+        // The sources as MainApp's vController page saves them, the pad under its HID path.
+        const string path = @"\\?\hid#vid_054c&pid_05c4#1";
+        _manager.UpdateConfig(new VControllerConfig
+        {
+            Mappings = new List<InputMapping> { new() { VControlId = "Button_A", GamepadValue = "Button_A" } },
+            SourceGroups = new List<InputSourceGroup>
+            {
+                new() { Name = "Gamepad", IsEnabled = true, Sources = new List<VControllerInputSource> { new() { Id = "Gamepad_Any", IsEnabled = true }, new() { Id = path, IsEnabled = true } } }
+            }
+        });
+        var pad = new FakeProvider(path);
+        pad.Frame.ButtonA = true;
+        _pipeline.AddProvider(pad);
+
+        await _pipeline.ProcessFrameAsync();
+
+        Assert.True(Last<vController>("ReceiveVControllerState").ButtonA);
+    }
+
+    [Fact]
+    public async Task The_broadcast_frame_is_built_from_the_output_mappings()
+    {
+        FrameConfig();
+        _hub.SetGroupEnabled("Accelerometer", true);
+        _manager.Config.OutputMappings.Add(new OutputMapping { TriggerId = "Button_A", GamepadAction = "Button_B" });
+        _hub.SetAccelQuickActions("Button_Y", "None");
+        var pad = new FakeProvider("Gamepad_Out");
+        pad.Frame.ButtonA = true;
+        pad.Frame.Start = true;
+        // 3 g is a tap.
+        pad.Frame.Sensors = new vSensors { AccelZ = 3f };
+        _pipeline.AddProvider(pad);
+
+        await _pipeline.ProcessFrameAsync();
+
+        var sent = Last<vController>("ReceiveVControllerState");
+        // Start has no output mapping and goes out as itself.
+        Assert.Equal((false, true, true, true), (sent.ButtonA, sent.ButtonB, sent.ButtonY, sent.Start));
     }
 
     [Fact]
     public async Task A_provider_that_is_not_enabled_does_not_drive_the_vcontroller()
     {
         FrameConfig();
+        _manager.Config.SourceGroups[0].Sources.Add(new VControllerInputSource { Id = "Gamepad_Off", IsEnabled = false });
         var pad = new FakeProvider("Gamepad_Off");
         pad.Frame.ButtonA = true;
         _pipeline.AddProvider(pad);
@@ -264,6 +438,38 @@ public class InputTests : IDisposable
 
         Assert.Equal(0, Count("ReceiveInputState"));
         Assert.False(Last<vController>("ReceiveVControllerState").ButtonA);
+    }
+
+    /// <summary>
+    /// A DS4 whose stream hands out the same input report, one about every millisecond.
+    /// </summary>
+    private sealed class FakeHidDevice(byte[] report) : HidDevice
+    {
+        public override string DevicePath => "ds4-test";
+        public override int VendorID => 0x054C;
+        public override int ProductID => 0x05C4;
+        public override int ReleaseNumberBcd => 0;
+        public override int GetMaxInputReportLength() => report.Length;
+        public override int GetMaxOutputReportLength() => 32;
+        public override int GetMaxFeatureReportLength() => 0;
+        public override string GetFileSystemName() => DevicePath;
+        public override string GetFriendlyName() => "Test DS4";
+        protected override DeviceStream OpenDeviceDirectly(OpenConfiguration openConfig) => new Stream(this, report);
+
+        private sealed class Stream(HidDevice device, byte[] report) : HidStream(device)
+        {
+            public override int ReadTimeout { get; set; }
+            public override int WriteTimeout { get; set; }
+            public override void GetFeature(byte[] buffer, int offset, int count) { }
+            public override void SetFeature(byte[] buffer, int offset, int count) { }
+            public override void Write(byte[] buffer, int offset, int count) { }
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                Thread.Sleep(1);
+                report.CopyTo(buffer, offset);
+                return report.Length;
+            }
+        }
     }
 
     private sealed class FakeProvider(string id) : IInputProvider

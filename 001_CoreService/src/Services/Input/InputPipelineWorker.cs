@@ -3,6 +3,7 @@ using System.Text.Json;
 using CoreService.GestureMapping;
 using CoreService.Hubs;
 using CoreService.Models;
+using CoreService.VirtualInput;
 using HidSharp;
 using Microsoft.AspNetCore.SignalR;
 
@@ -11,7 +12,8 @@ namespace CoreService.Services.Input;
 /// <summary>
 /// The input pipeline: keeps one input provider per DS4 HID device, polls them about every 16 ms,
 /// runs the first connected and enabled one through VControllerInputManager, hands the result to
-/// the show-panel shortcuts, and pushes the frames to the input hub's clients at about 30 Hz.
+/// the show-panel shortcuts, carries out the output mappings on it, and pushes the frames to the
+/// input hub's clients at about 30 Hz.
 /// </summary>
 public class InputPipelineWorker : BackgroundService
 {
@@ -25,14 +27,19 @@ public class InputPipelineWorker : BackgroundService
     private readonly GamepadConfigService _gamepadConfig;
     private readonly IHubContext<InputHub> _hubContext;
     private readonly ILogger<GestureEngine> _gestureLogger;
+    private readonly VControllerConfigManager _configManager;
+    private readonly ConfigService _config;
+    private readonly InputInjector _injector;
     private readonly ConcurrentDictionary<string, IInputProvider> _providers = new();
     // One engine per provider: an engine keeps the history of a single sensor stream.
     private readonly ConcurrentDictionary<string, GestureEngine> _gestures = new();
     private DateTime _lastBroadcast = DateTime.MinValue;
+    // The keyboard (false) and mouse (true) actions of the output mappings held down now.
+    private HashSet<(bool Mouse, string Action)> _held = new();
 
     /// <summary>
-    /// The axis mapping the apps set for the sensor they show (SetSensorMapping); null keeps the
-    /// providers' own axes.
+    /// The axis mapping the apps set for the sensor they show (SetSensorMapping); while null, each
+    /// provider takes the mapping MainApp saved for it, or keeps its own axes.
     /// </summary>
     public GyroAxisMapping? SensorMapping { get; set; }
 
@@ -42,7 +49,10 @@ public class InputPipelineWorker : BackgroundService
         GlobalShortcutService shortcuts,
         GamepadConfigService gamepadConfig,
         IHubContext<InputHub> hubContext,
-        ILogger<GestureEngine> gestureLogger)
+        ILogger<GestureEngine> gestureLogger,
+        VControllerConfigManager configManager,
+        ConfigService config,
+        InputInjector injector)
     {
         _logger = logger;
         _inputManager = inputManager;
@@ -50,6 +60,10 @@ public class InputPipelineWorker : BackgroundService
         _gamepadConfig = gamepadConfig;
         _hubContext = hubContext;
         _gestureLogger = gestureLogger;
+        _configManager = configManager;
+        _config = config;
+        _injector = injector;
+        config.ConfigUpdated += () => { foreach (var engine in _gestures.Values) SetThresholds(engine); };
     }
 
     public List<InputSource> GetInputSources() => _providers.Values.Select(p => new InputSource
@@ -65,14 +79,23 @@ public class InputPipelineWorker : BackgroundService
     public void AddProvider(IInputProvider provider)
     {
         _providers[provider.Id] = provider;
+        SetActiveSources();
         _hubContext.Clients.All.SendAsync("InputSourcesChanged");
     }
+
+    /// <summary>
+    /// The providers held are the connected sources, as MainApp's vController page names them:
+    /// each by its id, and as the "any" gamepad, gyro and accelerometer source it stands for.
+    /// </summary>
+    private void SetActiveSources() => _configManager.SetActiveSources(_providers.Values
+        .SelectMany(p => p.HasMotion ? new[] { p.Id, "Gamepad_Any", "Gyro_Any", "Accel_Any" } : new[] { p.Id, "Gamepad_Any" }).ToList());
 
     private void RemoveProvider(string id)
     {
         if (!_providers.TryRemove(id, out var provider)) return;
         _gestures.TryRemove(id, out _);
         provider.Dispose();
+        SetActiveSources();
         _hubContext.Clients.All.SendAsync("InputSourcesChanged");
     }
 
@@ -110,6 +133,7 @@ public class InputPipelineWorker : BackgroundService
         }
 
         foreach (var id in _providers.Keys) RemoveProvider(id);
+        foreach (var action in _held) Press(action, false);
     }
 
     /// <summary>
@@ -155,10 +179,64 @@ public class InputPipelineWorker : BackgroundService
 
         var output = _inputManager.Process(active);
         _shortcuts.Check(new List<vController> { output });
+        var mapped = CarryOutOutputMappings(output);
 
         if (!broadcast) return;
         if (active != null) await _hubContext.Clients.All.SendAsync("ReceiveInputState", active);
-        await _hubContext.Clients.All.SendAsync("ReceiveVControllerState", output);
+        await _hubContext.Clients.All.SendAsync("ReceiveVControllerState", mapped);
+    }
+
+    /// <summary>
+    /// The active output profile's mappings on the vController: each mapping whose trigger is
+    /// active sets its GamepadAction's control with the trigger's value on the frame returned, and
+    /// holds its keyboard and mouse actions down while the trigger is past half, as the switches
+    /// allow. A control that no mapping names as trigger is sent out as itself.
+    /// </summary>
+    private vController CarryOutOutputMappings(vController output)
+    {
+        var config = _configManager.Config;
+        var mapped = new vController
+        {
+            IsConnected = output.IsConnected, Sensors = output.Sensors, CustomValues = output.CustomValues,
+            GyroX = output.GyroX, GyroY = output.GyroY, GyroZ = output.GyroZ, AccelX = output.AccelX, AccelY = output.AccelY, AccelZ = output.AccelZ,
+            IsTap = output.IsTap, IsShake = output.IsShake, ActivateGyro = output.ActivateGyro, ToggleGyro = output.ToggleGyro, IsGyroActive = output.IsGyroActive
+        };
+        var held = new HashSet<(bool Mouse, string Action)>();
+        foreach (var m in config.OutputMappings.Concat(VControllerConfigManager.Controls
+            .Where(id => config.OutputMappings.All(o => o.TriggerId != id)).Select(id => new OutputMapping { TriggerId = id, GamepadAction = id })))
+        {
+            double value = _inputManager.GetGamepadValue(output, m.TriggerId);
+            if (value <= 0) continue;
+            if (config.IsEnabled && !string.IsNullOrEmpty(m.GamepadAction)) _inputManager.InjectProperty(mapped, m.GamepadAction, value);
+            if (value <= 0.5) continue;
+            if (config.EnableKeyboard && !string.IsNullOrEmpty(m.KeyboardAction)) held.Add((false, m.KeyboardAction));
+            // MainApp's mouse actions Button_1 to Button_5 are the buttons; the others are no held press.
+            if (config.EnableMouse && m.MouseAction is "Button_1" or "Button_2" or "Button_3" or "Button_4" or "Button_5") held.Add((true, m.MouseAction));
+        }
+        foreach (var action in held.Except(_held)) Press(action, true);
+        foreach (var action in _held.Except(held)) Press(action, false);
+        _held = held;
+        return mapped;
+    }
+
+    /// <summary>
+    /// Presses or releases a keyboard action (a key or "Ctrl+C", by the names the shortcuts read;
+    /// one with a part that names no key is left out) or a mouse button.
+    /// </summary>
+    private void Press((bool Mouse, string Action) action, bool down)
+    {
+        if (action.Mouse)
+        {
+            _injector.SendMouseButton(action.Action[^1] - '0', down);
+            return;
+        }
+        var keys = new List<ushort>();
+        foreach (var part in action.Action.Split('+', StringSplitOptions.TrimEntries))
+        {
+            if (!GlobalShortcutService.TryParseKey(part, out int vk)) return;
+            keys.Add((ushort)vk);
+        }
+        _injector.SendKeys(keys, down);
     }
 
     /// <summary>
@@ -171,7 +249,7 @@ public class InputPipelineWorker : BackgroundService
         var s = raw.Sensors;
         if (!provider.HasMotion || s == null) return raw;
 
-        var mapping = SensorMapping;
+        var mapping = SensorMapping ?? _config.Config.Gyroscope.GyroProfiles.GetValueOrDefault(provider.Name);
         if (mapping != null)
         {
             // X, Y and Z are the provider's own pitch, yaw and roll axes.
@@ -183,7 +261,7 @@ public class InputPipelineWorker : BackgroundService
             (s.Pitch, s.Yaw, s.Roll) = (Axis(mapping.PitchAxis, mapping.PitchInverted), Axis(mapping.YawAxis, mapping.YawInverted), Axis(mapping.RollAxis, mapping.RollInverted));
         }
 
-        var engine = _gestures.GetOrAdd(provider.Id, _ => new GestureEngine(_gestureLogger));
+        var engine = _gestures.GetOrAdd(provider.Id, _ => SetThresholds(new GestureEngine(_gestureLogger)));
         var gestures = engine.DetectGestures(new ImuData
         {
             Acceleration = new ImuVector { X = s.AccelX, Y = s.AccelY, Z = s.AccelZ },
@@ -192,5 +270,15 @@ public class InputPipelineWorker : BackgroundService
         raw.IsTap = s.IsTap = gestures.Contains(GestureType.SingleTap) || gestures.Contains(GestureType.DoubleTap);
         raw.IsShake = s.IsShake = gestures.Contains(GestureType.Shake);
         return raw;
+    }
+
+    /// <summary>
+    /// Gives the engine the tap and shake thresholds the apps saved in config.json.
+    /// </summary>
+    private GestureEngine SetThresholds(GestureEngine engine)
+    {
+        var accel = _config.Config.Accelerometer;
+        engine.SetThresholds((float)accel.Sensitivity, (float)accel.IdleThreshold, accel.TapWindow);
+        return engine;
     }
 }
