@@ -41,7 +41,8 @@ namespace CoreService.Services.Tdp
                     new TdpProfileConfig { Name = "Performance", MinPct = 0.61, MaxPct = 0.80, StapmRatio = 1.00, SlowRatio = 1.00, FastRatio = 1.75, TempLimit = 90, GpuFreq = 0, ApuRatio = 1.75 },
                     new TdpProfileConfig { Name = "Turbo",     MinPct = 0.81, MaxPct = 1.00, StapmRatio = 1.00, SlowRatio = 1.00, FastRatio = 2.00, TempLimit = 95, GpuFreq = 0, ApuRatio = 2.0 }
                 };
-                // Saved at once so the defaults are on disk even if nothing else changes.
+                // Saved at once so the defaults are on disk even if nothing else changes (not in safe mode,
+                // where SaveConfig writes nothing).
                 _configService.SaveConfig();
             }
             else
