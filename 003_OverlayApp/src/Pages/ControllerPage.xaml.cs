@@ -157,15 +157,15 @@ public partial class ControllerPage : Page
     }
 
     /// <summary>
-    /// Tries the relative build path first, then falls back to launching MainApp.exe through the
-    /// shell. HidePanel runs only if Process.Start did not throw. Any exception is swallowed and
+    /// Starts the MainApp.exe beside the overlay's own exe, else falls back to launching
+    /// MainApp.exe through the shell. HidePanel runs only if Process.Start did not throw. Any exception is swallowed and
     /// the panel stays open.
     /// </summary>
     private void BtnOpenConfig_Click(object sender, RoutedEventArgs e)
     {
         try
         {
-            string configAppPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\..\..\..\MainApp\bin\Debug\net9.0-windows10.0.19041.0\MainApp.exe"));
+            string configAppPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MainApp.exe");
             if (System.IO.File.Exists(configAppPath))
             {
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = configAppPath, UseShellExecute = true });

@@ -478,8 +478,6 @@ namespace OverlayApp.Pages
 
         private async void LoadSettings()
         {
-            var metrics = _settingsManager.GetPerformanceSettings();
-
             // 1. Sync Hardware Limits (once per app session)
             if (!_machineInfoLoaded && App.SignalR != null)
             {
@@ -517,6 +515,12 @@ namespace OverlayApp.Pages
                 }
             }
 
+            // Read once the awaits are done: ProfileLoaded may have loaded the real settings meanwhile.
+            // Neither the new range's coercion nor the stored value shown below is saved.
+            var metrics = _settingsManager.GetPerformanceSettings();
+            bool wasUpdating = IsUpdating;
+            IsUpdating = true;
+
             // Update Slider Limits for future syncs
             TdpSlider.Minimum = _cachedUserMin;
             TdpSlider.Maximum = _cachedUserMax;
@@ -540,6 +544,7 @@ namespace OverlayApp.Pages
 
             HighlightModeButton(_currentTdpMode);
             UpdateProfileButtons();
+            IsUpdating = wasUpdating;
         }
 
         private async void OnProfileClick(object sender, RoutedEventArgs e)
