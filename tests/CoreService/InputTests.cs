@@ -328,6 +328,8 @@ public class InputTests : IDisposable
             Assert.True(SpinWait.SpinUntil(() => pad.Poll().ButtonA, 5000));
             Assert.Equal(0, pad.Poll().LeftStickX);
             Assert.True(pad.Poll().RightStickX > 32000);
+            // MainApp's stick calibration reads the stick as read, beside the processed value.
+            Assert.Equal(20 * 256, pad.Poll().RawLeftStickX);
         }
         finally
         {
@@ -405,24 +407,28 @@ public class InputTests : IDisposable
     }
 
     [Fact]
-    public async Task The_broadcast_frame_is_built_from_the_output_mappings()
+    public async Task The_broadcast_frame_is_built_from_the_output_mappings_and_the_input_side_gets_the_frame_before_them()
     {
         FrameConfig();
         _hub.SetGroupEnabled("Accelerometer", true);
         _manager.Config.OutputMappings.Add(new OutputMapping { TriggerId = "Button_A", GamepadAction = "Button_B" });
+        _manager.Config.OutputMappings.Add(new OutputMapping { TriggerId = "Accel_X_Norm", GamepadAction = "Button_X" });
         _hub.SetAccelQuickActions("Button_Y", "None");
         var pad = new FakeProvider("Gamepad_Out");
         pad.Frame.ButtonA = true;
         pad.Frame.Start = true;
-        // 3 g is a tap.
-        pad.Frame.Sensors = new vSensors { AccelZ = 3f };
+        // 3 g is a tap; a sudden 1 g sideways is linear acceleration.
+        pad.Frame.Sensors = new vSensors { AccelX = 1f, AccelZ = 3f };
         _pipeline.AddProvider(pad);
 
         await _pipeline.ProcessFrameAsync();
 
         var sent = Last<vController>("ReceiveVControllerState");
         // Start has no output mapping and goes out as itself.
-        Assert.Equal((false, true, true, true), (sent.ButtonA, sent.ButtonB, sent.ButtonY, sent.Start));
+        Assert.Equal((false, true, true, true, true), (sent.ButtonA, sent.ButtonB, sent.ButtonX, sent.ButtonY, sent.Start));
+        // MainApp's input side and custom control recorder read the frame before the mappings.
+        var input = Last<vController>("ReceiveVControllerInput");
+        Assert.Equal((true, false), (input.ButtonA, input.ButtonB));
     }
 
     [Fact]

@@ -83,7 +83,7 @@ public class TdpTests
     }
 
     [Fact]
-    public void Boost_modes_the_apps_name_Enabled_and_Disabled_turn_the_boost_on_and_off()
+    public void Boost_modes_the_apps_name_Enabled_Aggressive_and_Disabled_turn_the_boost_on_and_off()
     {
         using var config = new ConfigService(NullLogger<ConfigService>.Instance);
         var hardware = new RecordingHardware();
@@ -96,6 +96,10 @@ public class TdpTests
 
         tdp.SetTdp(5000);
         tdp.SetCpuBoostMode("Enabled");
+        Assert.True(hardware.Boost.Last());
+
+        tdp.SetCpuBoostMode("Disabled");
+        tdp.SetCpuBoostMode("Aggressive");
         Assert.True(hardware.Boost.Last());
     }
 
@@ -293,6 +297,38 @@ public class TdpTests
 
         Assert.False(core.Hardware.Boost.Last());
         Assert.Equal("Disabled", core.Games.GetGlobalProfile().Performance.CpuBoostMode);
+    }
+
+    [Fact]
+    public void A_boost_mode_MainApp_saved_while_the_service_was_down_is_applied_at_start()
+    {
+        static void SaveConfigBoostMode(string mode)
+        {
+            using var config = new ConfigService(NullLogger<ConfigService>.Instance);
+            config.Config.Performance.CpuBoostMode = mode;
+            config.SaveConfig();
+        }
+        using (var before = new CoreJoin())
+        {
+            var global = before.Games.GetGlobalProfile();
+            global.Performance.CpuBoostMode = "Auto";
+            before.Games.SaveProfile(global);
+        }
+        // MainApp's TDP page saves its choice into config.json while the service is down.
+        SaveConfigBoostMode("Disabled");
+        try
+        {
+            using var core = new CoreJoin();
+            // 30 W is the top of the range, where Auto would turn the boost on.
+            core.Tdp.SetTdp(30000);
+
+            Assert.False(core.Hardware.Boost.Last());
+            Assert.Equal("Disabled", core.Games.GetGlobalProfile().Performance.CpuBoostMode);
+        }
+        finally
+        {
+            SaveConfigBoostMode("Auto");
+        }
     }
 
     /// <summary>

@@ -132,4 +132,19 @@ public class TelemetryHubTests
         core.Games.HandleGameChange(game);
         Assert.Equal("", core.ActiveProfile.ProcessName);
     }
+
+    [Fact]
+    public void A_games_scaling_goes_into_the_config_of_the_Magpie_chosen_in_MainApp()
+    {
+        using var core = new CoreJoin();
+        var chosen = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ChosenMagpie");
+        var configFile = Path.Combine(Directory.CreateDirectory(Path.Combine(chosen, "config")).FullName, "config.json");
+        File.WriteAllText(configFile, """{ "scalingModes": [ { "name": "Lanczos" }, { "name": "FSR 1" } ] }""");
+        core.Config.Config.ExternalTools.MagpiePath = Path.Combine(chosen, "Magpie.exe");
+
+        core.Tools.RestartMagpieWithConfig(new GameDisplaySettings { IsMagpieScalingEnabled = true, MagpieScaleMode = "FSR" }, @"C:\Games\game.exe");
+
+        var profile = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(configFile))!["profiles"]![0]!;
+        Assert.Equal((@"C:\Games\game.exe", 1), (profile["pathRule"]!.GetValue<string>(), profile["scalingMode"]!.GetValue<int>()));
+    }
 }

@@ -36,6 +36,9 @@ namespace CoreService.Hardware
         private readonly object _ryzenLock = new object();
         private DateTime _lastRyzenReadTime = DateTime.MinValue;
         private readonly SemaphoreSlim _ryzenSemaphore = new SemaphoreSlim(1, 1);
+        // One powercfg run at a time, and only for a boost value other than the one last set.
+        private readonly SemaphoreSlim _boostSemaphore = new SemaphoreSlim(1, 1);
+        private bool? _appliedBoost;
 
         public HardwareController(ILogger<HardwareController> logger, MachineInfoService machineInfoService, FanControlService fanControlService)
         {
@@ -211,19 +214,30 @@ namespace CoreService.Hardware
         /// <summary>
         /// Sets Windows' processor boost mode (PERFBOOSTMODE) of the active power scheme, on AC and
         /// on battery, then re-applies the scheme: 2 (Aggressive, Windows' own default) turns the
-        /// boost on, 0 (Disabled) turns it off.
+        /// boost on, 0 (Disabled) turns it off. The modes call this each time they apply their limits:
+        /// a value already set runs nothing.
         /// </summary>
         public async Task SetCpuBoostAsync(bool enabled)
         {
-            _logger.LogInformation($"SetCpuBoostAsync: {enabled}");
-            Helpers.TdpDebugLogger.Log($"[Hardware] SetCpuBoostAsync: {enabled}");
-            int boostMode = enabled ? 2 : 0;
-            await Task.Run(() =>
+            await _boostSemaphore.WaitAsync();
+            try
             {
-                foreach (var args in new[] { $"/setacvalueindex scheme_current sub_processor PERFBOOSTMODE {boostMode}",
-                    $"/setdcvalueindex scheme_current sub_processor PERFBOOSTMODE {boostMode}", "/setactive scheme_current" })
-                    ProcessHelper.RunCommand("powercfg", args);
-            });
+                if (_appliedBoost == enabled) return;
+                _logger.LogInformation($"SetCpuBoostAsync: {enabled}");
+                Helpers.TdpDebugLogger.Log($"[Hardware] SetCpuBoostAsync: {enabled}");
+                int boostMode = enabled ? 2 : 0;
+                await Task.Run(() =>
+                {
+                    foreach (var args in new[] { $"/setacvalueindex scheme_current sub_processor PERFBOOSTMODE {boostMode}",
+                        $"/setdcvalueindex scheme_current sub_processor PERFBOOSTMODE {boostMode}", "/setactive scheme_current" })
+                        ProcessHelper.RunCommand("powercfg", args);
+                });
+                _appliedBoost = enabled;
+            }
+            finally
+            {
+                _boostSemaphore.Release();
+            }
         }
 
         public async Task SetGpuFrequencyAsync(int freq)

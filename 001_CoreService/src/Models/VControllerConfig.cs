@@ -161,6 +161,14 @@ public class vController
     public short LeftStickY { get; set; }
     public short RightStickX { get; set; }
     public short RightStickY { get; set; }
+    /// <summary>
+    /// The sticks as the device reads them, before its deadzone and calibration (MainApp's stick
+    /// calibration measures these).
+    /// </summary>
+    public short RawLeftStickX { get; set; }
+    public short RawLeftStickY { get; set; }
+    public short RawRightStickX { get; set; }
+    public short RawRightStickY { get; set; }
 
     public short GyroX { get; set; }
     public short GyroY { get; set; }

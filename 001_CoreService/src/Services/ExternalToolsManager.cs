@@ -256,8 +256,8 @@ public class ExternalToolsManager
     {
         _logger.LogInformation("Applying Magpie Config for: " + gamePath);
 
-        // 1. Inject Profile into roaming magpie.json (FIRST)
-        bool injected = _magpieInjector.InjectProfile(settings, gamePath);
+        // 1. Inject Profile into the config of the Magpie that is launched (FIRST)
+        bool injected = _magpieInjector.InjectProfile(settings, gamePath, MagpieExePath);
 
         if (injected)
         {

@@ -21,7 +21,8 @@ namespace CoreService.Services
         private readonly GameDetectionService _gameDetectionService;
         private readonly ConfigService _configService;
         /// <summary>
-        /// The boost mode config.json held when last read.
+        /// The boost mode config.json held when last read; before the first read, the global
+        /// profile's.
         /// </summary>
         private string _configBoostMode;
         public SettingsService(
@@ -44,10 +45,13 @@ namespace CoreService.Services
             _externalToolsManager = externalToolsManager;
             _gameDetectionService = gameDetectionService;
             _configService = configService;
-            _configBoostMode = configService.Config.Performance.CpuBoostMode;
+            _configBoostMode = profileManager.GetGlobalProfile().Performance.CpuBoostMode;
 
             _profileManager.ProfileChanged += OnProfileChanged;
             _configService.ConfigUpdated += OnConfigUpdated;
+            // A mode MainApp saved while the service was down is taken as a change (safe mode reads
+            // the defaults, not the file).
+            if (!configService.IsSafeMode) OnConfigUpdated();
         }
 
         /// <summary>

@@ -87,8 +87,9 @@ namespace MainApp.Controls
 
             // The SignalR event lives on App. Unsubscribing on Closing keeps a closed dialog from
             // staying referenced and still handling frames.
-            App.SignalR.VControllerStateReceived  += OnVControllerStateReceived;
-            this.Closing                          += (s, e) => App.SignalR.VControllerStateReceived -= OnVControllerStateReceived;
+            // Custom controls are matched on the frame before the output mappings, so that is the one recorded.
+            App.SignalR.VControllerInputReceived  += OnVControllerStateReceived;
+            this.Closing                          += (s, e) => App.SignalR.VControllerInputReceived -= OnVControllerStateReceived;
             this.PreviewKeyDown                   += OnPreviewKeyDown;
             this.PreviewKeyUp                     += OnPreviewKeyUp;
             this.PreviewMouseDown                 += OnPreviewMouseDown;

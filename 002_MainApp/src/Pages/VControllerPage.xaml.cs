@@ -31,8 +31,10 @@ public partial class VControllerPage : Page
 
     private async void VControllerPage_Loaded(object sender, RoutedEventArgs e)
     {
-        // Listen for state updates
-        App.SignalR.VControllerStateReceived += OnVControllerStateReceived;
+        // Listen for state updates: the input side reads the frame before the output mappings,
+        // the output side the frame after them
+        App.SignalR.VControllerInputReceived += OnVControllerStateReceived;
+        App.SignalR.VControllerStateReceived += OnOutputStateReceived;
         
         // Listen for source changes
         App.SignalR.InputSourcesChanged += OnInputSourcesChanged;
@@ -60,11 +62,12 @@ public partial class VControllerPage : Page
     }
 
     /// <summary>
-    /// This must remove exactly the three handlers added in VControllerPage_Loaded.
+    /// This must remove exactly the four handlers added in VControllerPage_Loaded.
     /// </summary>
     private void VControllerPage_Unloaded(object sender, RoutedEventArgs e)
     {
-        App.SignalR.VControllerStateReceived -= OnVControllerStateReceived;
+        App.SignalR.VControllerInputReceived -= OnVControllerStateReceived;
+        App.SignalR.VControllerStateReceived -= OnOutputStateReceived;
         App.SignalR.InputSourcesChanged -= OnInputSourcesChanged;
         App.SignalR.ConfigUpdated -= OnConfigUpdated;
     }
@@ -101,8 +104,6 @@ public partial class VControllerPage : Page
                         double ly = GetDouble(json, "LeftStickY");
                         double rx = GetDouble(json, "RightStickX");
                         double ry = GetDouble(json, "RightStickY");
-                        double lt = GetDouble(json, "LeftTrigger");
-                        double rt = GetDouble(json, "RightTrigger");
 
                         // DEBUG: Log Stick Values
                         if (Math.Abs(lx) > 1000 || Math.Abs(ly) > 1000)
@@ -116,111 +117,8 @@ public partial class VControllerPage : Page
                             }
                         }
 
-                        bool a = GetBool(json, "ButtonA");
-                        bool b = GetBool(json, "ButtonB");
-                        bool x = GetBool(json, "ButtonX");
-                        bool y = GetBool(json, "ButtonY");
-                        bool du = GetBool(json, "DPadUp");
-                        bool dd = GetBool(json, "DPadDown");
-                        bool dl = GetBool(json, "DPadLeft");
-                        bool dr = GetBool(json, "DPadRight");
-                        bool start = GetBool(json, "Start");
-                        bool back = GetBool(json, "Back");
-                        bool guide = GetBool(json, "Guide");
-                        bool lb = GetBool(json, "LeftShoulder");
-                        bool rb = GetBool(json, "RightShoulder");
-                        bool lThumb = GetBool(json, "LeftThumb");
-                        bool rThumb = GetBool(json, "RightThumb");
-                        
-                        // Gyro/Accel
-                        bool isGyro = GetBool(json, "IsGyroActive");
-                        bool isTap = GetBool(json, "IsTap");
-                        bool isShake = GetBool(json, "IsShake");
-                        double gPitch = 0, gYaw = 0, gRoll = 0; // Accumulated
-                        // Either casing of the key is accepted. A sensors value that is not an
-                        // object leaves pitch, yaw and roll at 0.
-                        if (json.TryGetProperty("Sensors", out var sensors) || json.TryGetProperty("sensors", out sensors))
-                        {
-                             // Check if Sensors is an object before trying to GetProperty on it
-                             if (sensors.ValueKind == JsonValueKind.Object)
-                             {
-                                 gPitch = GetDouble(sensors, "Pitch");
-                                 gYaw = GetDouble(sensors, "Yaw");
-                                 gRoll = GetDouble(sensors, "Roll");
-                             }
-                        }
-
                         // 1. Update Input Visualizer
-                        Visualizer.LeftStickX = lx / 32767.0;
-                        // Sticks arrive as raw signed 16-bit values and are scaled to about -1..1;
-                        // -32768 gives about -1.00003. Triggers are passed through unscaled.
-                        Visualizer.LeftStickY = ly / 32767.0;
-                        Visualizer.RightStickX = rx / 32767.0;
-                        Visualizer.RightStickY = ry / 32767.0;
-                        Visualizer.LeftTrigger = lt;
-                        Visualizer.RightTrigger = rt;
-                        
-                        Visualizer.SetButtonState("ButtonA", a);
-                        Visualizer.SetButtonState("ButtonB", b);
-                        Visualizer.SetButtonState("ButtonX", x);
-                        Visualizer.SetButtonState("ButtonY", y);
-                        Visualizer.SetButtonState("DPadUp", du);
-                        Visualizer.SetButtonState("DPadDown", dd);
-                        Visualizer.SetButtonState("DPadLeft", dl);
-                        Visualizer.SetButtonState("DPadRight", dr);
-                        Visualizer.SetButtonState("Start", start);
-                        Visualizer.SetButtonState("Back", back);
-                        Visualizer.SetButtonState("Guide", guide);
-                        Visualizer.SetButtonState("LeftShoulder", lb);
-                        Visualizer.SetButtonState("RightShoulder", rb);
-                        Visualizer.SetButtonState("LeftThumb", lThumb);
-                        Visualizer.SetButtonState("RightThumb", rThumb);
-
-                        Visualizer.IsGyroActive = isGyro;
-                        Visualizer.IsTap = isTap;
-                        Visualizer.IsShake = isShake;
-                        // Angles are divided by 180 and clamped. Pitch 90 gives 0.5, while yaw 90
-                        // gives -0.5 because yaw and roll are divided by -180. A value of 270
-                        // clamps to 1 or -1.
-                        Visualizer.GyroPitch = Math.Clamp(gPitch / 180.0, -1.0, 1.0);
-                        Visualizer.GyroYaw = Math.Clamp(gYaw / -180.0, -1.0, 1.0);
-                        Visualizer.GyroRoll = Math.Clamp(gRoll / -180.0, -1.0, 1.0);
-
-                        // Update Output Visualizer (Mirror Input State)
-                        if (OutputVisualizer != null)
-                        {
-                            // This shows the same incoming state as the input side, not the result
-                            // of the output mappings.
-                            OutputVisualizer.LeftStickX = lx / 32767.0;
-                            OutputVisualizer.LeftStickY = ly / 32767.0;
-                            OutputVisualizer.RightStickX = rx / 32767.0;
-                            OutputVisualizer.RightStickY = ry / 32767.0;
-                            OutputVisualizer.LeftTrigger = lt;
-                            OutputVisualizer.RightTrigger = rt;
-                            
-                            OutputVisualizer.SetButtonState("ButtonA", a);
-                            OutputVisualizer.SetButtonState("ButtonB", b);
-                            OutputVisualizer.SetButtonState("ButtonX", x);
-                            OutputVisualizer.SetButtonState("ButtonY", y);
-                            OutputVisualizer.SetButtonState("DPadUp", du);
-                            OutputVisualizer.SetButtonState("DPadDown", dd);
-                            OutputVisualizer.SetButtonState("DPadLeft", dl);
-                            OutputVisualizer.SetButtonState("DPadRight", dr);
-                            OutputVisualizer.SetButtonState("Start", start);
-                            OutputVisualizer.SetButtonState("Back", back);
-                            OutputVisualizer.SetButtonState("Guide", guide);
-                            OutputVisualizer.SetButtonState("LeftShoulder", lb);
-                            OutputVisualizer.SetButtonState("RightShoulder", rb);
-                            OutputVisualizer.SetButtonState("LeftThumb", lThumb);
-                            OutputVisualizer.SetButtonState("RightThumb", rThumb);
-
-                            OutputVisualizer.IsGyroActive = isGyro;
-                            OutputVisualizer.IsTap = isTap;
-                            OutputVisualizer.IsShake = isShake;
-                            OutputVisualizer.GyroPitch = Math.Clamp(gPitch / 180.0, -1.0, 1.0);
-                            OutputVisualizer.GyroYaw = Math.Clamp(gYaw / -180.0, -1.0, 1.0);
-                            OutputVisualizer.GyroRoll = Math.Clamp(gRoll / -180.0, -1.0, 1.0);
-                        }
+                        ShowFrame(Visualizer, json);
 
                         // Update Output Mapping Control (Input Visualizer side)
                         if (OutputMappingControl != null)
@@ -987,6 +885,79 @@ public partial class VControllerPage : Page
             if (InputCustomControlsGrid != null) InputCustomControlsGrid.Visibility = Visibility.Collapsed;
             if (OutputCustomControlsGrid != null) OutputCustomControlsGrid.Visibility = Visibility.Visible;
         }
+    }
+
+    /// <summary>
+    /// The output side: the frame after the output mappings, on OutputVisualizer.
+    /// </summary>
+    private void OnOutputStateReceived(object state)
+    {
+        try
+        {
+            Dispatcher.Invoke(() =>
+            {
+                try
+                {
+                    if (state is JsonElement json && OutputVisualizer != null) ShowFrame(OutputVisualizer, json);
+                }
+                catch { }
+            });
+        }
+        catch { }
+    }
+
+    /// <summary>
+    /// Shows one frame's sticks, triggers, buttons and motion on a visualizer.
+    /// </summary>
+    private static void ShowFrame(GamepadVisualizer viz, JsonElement json)
+    {
+        double lx = GetDouble(json, "LeftStickX");
+        double ly = GetDouble(json, "LeftStickY");
+        double rx = GetDouble(json, "RightStickX");
+        double ry = GetDouble(json, "RightStickY");
+        double lt = GetDouble(json, "LeftTrigger");
+        double rt = GetDouble(json, "RightTrigger");
+
+        // Gyro/Accel
+        bool isGyro = GetBool(json, "IsGyroActive");
+        bool isTap = GetBool(json, "IsTap");
+        bool isShake = GetBool(json, "IsShake");
+        double gPitch = 0, gYaw = 0, gRoll = 0; // Accumulated
+        // Either casing of the key is accepted. A sensors value that is not an
+        // object leaves pitch, yaw and roll at 0.
+        if (json.TryGetProperty("Sensors", out var sensors) || json.TryGetProperty("sensors", out sensors))
+        {
+             // Check if Sensors is an object before trying to GetProperty on it
+             if (sensors.ValueKind == JsonValueKind.Object)
+             {
+                 gPitch = GetDouble(sensors, "Pitch");
+                 gYaw = GetDouble(sensors, "Yaw");
+                 gRoll = GetDouble(sensors, "Roll");
+             }
+        }
+
+        viz.LeftStickX = lx / 32767.0;
+        // Sticks arrive as raw signed 16-bit values and are scaled to about -1..1;
+        // -32768 gives about -1.00003. Triggers are passed through unscaled.
+        viz.LeftStickY = ly / 32767.0;
+        viz.RightStickX = rx / 32767.0;
+        viz.RightStickY = ry / 32767.0;
+        viz.LeftTrigger = lt;
+        viz.RightTrigger = rt;
+
+        foreach (var button in new[] { "ButtonA", "ButtonB", "ButtonX", "ButtonY", "DPadUp", "DPadDown", "DPadLeft", "DPadRight",
+            "Start", "Back", "Guide", "LeftShoulder", "RightShoulder", "LeftThumb", "RightThumb" })
+            viz.SetButtonState(button, GetBool(json, button));
+
+        viz.IsGyroActive = isGyro;
+        viz.IsTap = isTap;
+        viz.IsShake = isShake;
+        // Angles are divided by 180 and clamped. Pitch 90 gives 0.5, while yaw 90
+        // gives -0.5 because yaw and roll are divided by -180. A value of 270
+        // clamps to 1 or -1.
+        viz.GyroPitch = Math.Clamp(gPitch / 180.0, -1.0, 1.0);
+        viz.GyroYaw = Math.Clamp(gYaw / -180.0, -1.0, 1.0);
+        viz.GyroRoll = Math.Clamp(gRoll / -180.0, -1.0, 1.0);
     }
 
     /// <summary>

@@ -20,6 +20,8 @@ namespace MainApp.Services
         public event Action<object>? InputStateReceived;
         public event Action<string, object>? SensorDataReceived;
         public event Action<object>? VControllerStateReceived;
+        /// <summary>The vController frame before the output mappings.</summary>
+        public event Action<object>? VControllerInputReceived;
         public event Action<VControllerConfig>? ConfigUpdated;
         public event Action? InputSourcesChanged;
         /// <summary>Raised once the input hub is up, after the first start and after each reconnect.</summary>
@@ -51,6 +53,7 @@ namespace MainApp.Services
             _inputConnection.On<string, object>("ReceiveSensorData", (id, data) => SensorDataReceived?.Invoke(id, data));
             _inputConnection.On<VControllerConfig>("VControllerConfigUpdated", config => ConfigUpdated?.Invoke(config));
             _inputConnection.On<object>("ReceiveVControllerState", state => VControllerStateReceived?.Invoke(state));
+            _inputConnection.On<object>("ReceiveVControllerInput", state => VControllerInputReceived?.Invoke(state));
             _inputConnection.On("InputSourcesChanged", () => InputSourcesChanged?.Invoke());
         }
 

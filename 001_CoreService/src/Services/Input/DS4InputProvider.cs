@@ -394,8 +394,12 @@ namespace CoreService.Services.Input
                 {
                     // Sticks, through the pad's deadzone, outer threshold and calibration
                     GamepadProfile profile = _gamepadConfigService.GetProfile(this.Id);
-                    (_currentState.LeftStickX, _currentState.LeftStickY) = ProcessStick(ScaleByteToShort(data[baseOffset + 1]), ScaleByteToShortInverted(data[baseOffset + 2]), profile.LeftStick);
-                    (_currentState.RightStickX, _currentState.RightStickY) = ProcessStick(ScaleByteToShort(data[baseOffset + 3]), ScaleByteToShortInverted(data[baseOffset + 4]), profile.RightStick);
+                    _currentState.RawLeftStickX = ScaleByteToShort(data[baseOffset + 1]);
+                    _currentState.RawLeftStickY = ScaleByteToShortInverted(data[baseOffset + 2]);
+                    _currentState.RawRightStickX = ScaleByteToShort(data[baseOffset + 3]);
+                    _currentState.RawRightStickY = ScaleByteToShortInverted(data[baseOffset + 4]);
+                    (_currentState.LeftStickX, _currentState.LeftStickY) = ProcessStick(_currentState.RawLeftStickX, _currentState.RawLeftStickY, profile.LeftStick);
+                    (_currentState.RightStickX, _currentState.RightStickY) = ProcessStick(_currentState.RawRightStickX, _currentState.RawRightStickY, profile.RightStick);
 
                     // 5. Digital
                     int offAll = baseOffset; // 0 or 2

@@ -161,8 +161,8 @@ public class InputPipelineWorker : BackgroundService
 
     /// <summary>
     /// One poll of every provider. The broadcasts (each provider's raw frame to its sensor
-    /// subscribers, the active raw frame and the mapped vController to all) go out at most every
-    /// BroadcastIntervalMs.
+    /// subscribers, the active raw frame and the vController before and after the output mappings
+    /// to all) go out at most every BroadcastIntervalMs.
     /// </summary>
     public async Task ProcessFrameAsync()
     {
@@ -183,6 +183,8 @@ public class InputPipelineWorker : BackgroundService
 
         if (!broadcast) return;
         if (active != null) await _hubContext.Clients.All.SendAsync("ReceiveInputState", active);
+        // MainApp's vController page shows and records the frame before the output mappings as its input side.
+        await _hubContext.Clients.All.SendAsync("ReceiveVControllerInput", output);
         await _hubContext.Clients.All.SendAsync("ReceiveVControllerState", mapped);
     }
 

@@ -620,6 +620,10 @@ namespace CoreService.Services.Input
                 case "Accel_X": return raw.Sensors?.AccelX ?? 0;
                 case "Accel_Y": return raw.Sensors?.AccelY ?? 0;
                 case "Accel_Z": return raw.Sensors?.AccelZ ?? 0;
+                // Gravity taken out, as MainApp's output grid shows them
+                case "Accel_X_Norm": return raw.Sensors?.LinearAccelX ?? 0;
+                case "Accel_Y_Norm": return raw.Sensors?.LinearAccelY ?? 0;
+                case "Accel_Z_Norm": return raw.Sensors?.LinearAccelZ ?? 0;
 
                 case "Accel_Tap": return (raw.Sensors?.IsTap == true) ? 1.0 : 0.0;
                 case "Accel_Shake": return (raw.Sensors?.IsShake == true) ? 1.0 : 0.0;

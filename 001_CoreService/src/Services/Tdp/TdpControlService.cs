@@ -49,9 +49,9 @@ namespace CoreService.Services.Tdp
 
         public void SetCpuBoostMode(string mode)
         {
-            // The apps' boost lists name On and Off "Enabled" and "Disabled"; the modes read On, Off
-            // and anything else as Auto.
-            CurrentCpuBoostMode = mode switch { "Enabled" => "On", "Disabled" => "Off", _ => mode };
+            // The apps' boost lists name On "Enabled" or "Aggressive", and Off "Disabled"; the modes
+            // read On, Off and anything else (Early EPP among them) as Auto.
+            CurrentCpuBoostMode = mode switch { "Enabled" or "Aggressive" => "On", "Disabled" => "Off", _ => mode };
             _activeController?.UpdateSettings(_userTargetTdp, MinTdp, MaxTdp, CurrentCpuBoostMode);
         }
 

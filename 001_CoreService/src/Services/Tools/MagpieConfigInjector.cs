@@ -6,37 +6,36 @@ using Microsoft.Extensions.Logging;
 namespace CoreService.Services.Tools;
 
 /// <summary>
-/// Writes a game's scaling choice into Magpie's own config file (config/config.json of the Magpie
-/// copy under tools/Magpie), as a profile whose path rule is the game's executable, so that Magpie
+/// Writes a game's scaling choice into Magpie's own config file (config/config.json beside the
+/// Magpie.exe that is launched), as a profile whose path rule is the game's executable, so that Magpie
 /// scales that game when it is started again. Everything else in the file is kept.
 /// </summary>
 public class MagpieConfigInjector
 {
     private readonly ILogger<MagpieConfigInjector> _logger;
-    private readonly string _configPath;
 
     public MagpieConfigInjector(ILogger<MagpieConfigInjector> logger)
     {
         _logger = logger;
-        _configPath = Path.Combine(AppContext.BaseDirectory, "tools", "Magpie", "config", "config.json");
     }
 
     /// <summary>
     /// Returns false, and writes nothing, when there is no game path, no Magpie config yet, or no
     /// scaling mode in it whose name holds the chosen one (FSR, CNN, Lanczos, ...).
     /// </summary>
-    public bool InjectProfile(GameDisplaySettings settings, string? gamePath)
+    public bool InjectProfile(GameDisplaySettings settings, string? gamePath, string magpieExePath)
     {
+        var configPath = Path.Combine(Path.GetDirectoryName(magpieExePath) ?? "", "config", "config.json");
         if (string.IsNullOrWhiteSpace(gamePath)) return false;
-        if (!File.Exists(_configPath))
+        if (!File.Exists(configPath))
         {
-            _logger.LogWarning("[Magpie] Config not found at {Path}; start Magpie once to create it", _configPath);
+            _logger.LogWarning("[Magpie] Config not found at {Path}; start Magpie once to create it", configPath);
             return false;
         }
 
         try
         {
-            var root = JsonNode.Parse(File.ReadAllText(_configPath))?.AsObject();
+            var root = JsonNode.Parse(File.ReadAllText(configPath))?.AsObject();
             if (root == null) return false;
 
             int modeIndex = -1;
@@ -75,7 +74,7 @@ public class MagpieConfigInjector
             profile["scalingMode"] = modeIndex;
             profile["3DGameMode"] = settings.IsMagpie3DModeEnabled;
 
-            File.WriteAllText(_configPath, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(configPath, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             _logger.LogInformation("[Magpie] Profile for {Game} set to mode {Mode}", gamePath, settings.MagpieScaleMode);
             return true;
         }
