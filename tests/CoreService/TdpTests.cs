@@ -315,15 +315,15 @@ public class TdpTests
             before.Games.SaveProfile(global);
         }
         // MainApp's TDP page saves its choice into config.json while the service is down.
-        SaveConfigBoostMode("Disabled");
+        SaveConfigBoostMode("Enabled");
         try
         {
             using var core = new CoreJoin();
-            // 30 W is the top of the range, where Auto would turn the boost on.
-            core.Tdp.SetTdp(30000);
+            // 5 W is the bottom of the range, where Auto would leave the boost off.
+            core.Tdp.SetTdp(5000);
 
-            Assert.False(core.Hardware.Boost.Last());
-            Assert.Equal("Disabled", core.Games.GetGlobalProfile().Performance.CpuBoostMode);
+            Assert.True(core.Hardware.Boost.Last());
+            Assert.Equal("Enabled", core.Games.GetGlobalProfile().Performance.CpuBoostMode);
         }
         finally
         {

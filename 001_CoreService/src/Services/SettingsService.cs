@@ -21,10 +21,10 @@ namespace CoreService.Services
         private readonly GameDetectionService _gameDetectionService;
         private readonly ConfigService _configService;
         /// <summary>
-        /// The boost mode config.json held when last read; before the first read, the global
-        /// profile's.
+        /// The boost mode config.json held when last read; null until the first read, which counts
+        /// as a change.
         /// </summary>
-        private string _configBoostMode;
+        private string? _configBoostMode;
         public SettingsService(
             ILogger<SettingsService> logger, 
             GameProfileManager profileManager, 
@@ -45,7 +45,6 @@ namespace CoreService.Services
             _externalToolsManager = externalToolsManager;
             _gameDetectionService = gameDetectionService;
             _configService = configService;
-            _configBoostMode = profileManager.GetGlobalProfile().Performance.CpuBoostMode;
 
             _profileManager.ProfileChanged += OnProfileChanged;
             _configService.ConfigUpdated += OnConfigUpdated;
