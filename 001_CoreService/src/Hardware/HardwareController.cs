@@ -214,8 +214,8 @@ namespace CoreService.Hardware
         /// <summary>
         /// Sets Windows' processor boost mode (PERFBOOSTMODE) of the active power scheme, on AC and
         /// on battery, then re-applies the scheme: 2 (Aggressive, Windows' own default) turns the
-        /// boost on, 0 (Disabled) turns it off. The modes call this each time they apply their limits:
-        /// a value already set runs nothing.
+        /// boost on, 0 (Disabled) turns it off. The modes call this each time they apply their
+        /// limits: a value already set runs nothing.
         /// </summary>
         public async Task SetCpuBoostAsync(bool enabled)
         {

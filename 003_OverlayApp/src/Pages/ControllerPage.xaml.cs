@@ -158,8 +158,8 @@ public partial class ControllerPage : Page
 
     /// <summary>
     /// Starts the MainApp.exe beside the overlay's own exe, else falls back to launching
-    /// MainApp.exe through the shell. HidePanel runs only if Process.Start did not throw. Any exception is swallowed and
-    /// the panel stays open.
+    /// MainApp.exe through the shell. HidePanel runs only if Process.Start did not throw. Any
+    /// exception is swallowed and the panel stays open.
     /// </summary>
     private void BtnOpenConfig_Click(object sender, RoutedEventArgs e)
     {

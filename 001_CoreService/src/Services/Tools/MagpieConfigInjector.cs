@@ -7,8 +7,8 @@ namespace CoreService.Services.Tools;
 
 /// <summary>
 /// Writes a game's scaling choice into Magpie's own config file (config/config.json beside the
-/// Magpie.exe that is launched), as a profile whose path rule is the game's executable, so that Magpie
-/// scales that game when it is started again. Everything else in the file is kept.
+/// Magpie.exe that is launched), as a profile whose path rule is the game's executable, so that
+/// Magpie scales that game when it is started again. Everything else in the file is kept.
 /// </summary>
 public class MagpieConfigInjector
 {
