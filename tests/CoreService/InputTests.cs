@@ -239,6 +239,19 @@ public class InputTests : IDisposable
     }
 
     [Fact]
+    public void A_double_tap_whose_spike_lasts_two_samples_is_no_new_single_tap()
+    {
+        var engine = new GestureEngine(NullLogger<GestureEngine>.Instance);
+        engine.SetThresholds(1.4f, 0.5f, 400);
+        var spike = new ImuData { Acceleration = new ImuVector { Z = 3f } };
+
+        Assert.Equal(GestureType.SingleTap, Assert.Single(engine.DetectGestures(spike)));
+        Thread.Sleep(100);
+        Assert.Equal(GestureType.DoubleTap, Assert.Single(engine.DetectGestures(spike)));
+        Assert.Empty(engine.DetectGestures(spike));
+    }
+
+    [Fact]
     public async Task The_pipeline_maps_a_provider_frame_broadcasts_it_and_sends_the_shortcut()
     {
         _shortcuts.UpdateConfig();

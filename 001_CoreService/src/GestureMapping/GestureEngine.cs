@@ -18,6 +18,7 @@ public class GestureEngine
     private Queue<(DateTime Time, float Mag)> _accelerationHistory = new();
     private const int HistoryWindowMs = 500;
     private DateTime _lastTapTime = DateTime.MinValue;
+    private bool _lastTapWasDouble;
 
     // Configurable Thresholds (Defaults for Aggressive/Responsive Mode)
     private float _tapThreshold = 1.4f; // G-Force (Delta from 1.0g)
@@ -88,19 +89,21 @@ public class GestureEngine
             
             // Samples within 50 ms of a tap fall through both branches, so one physical spike
             // spread over several samples is not counted twice.
-            if (timeSinceLastTap > 50 && timeSinceLastTap < _tapWindowMs) // Debounce > 50ms
+            if (!_lastTapWasDouble && timeSinceLastTap > 50 && timeSinceLastTap < _tapWindowMs) // Debounce > 50ms
             {
                 detected.Add(GestureType.DoubleTap);
                 _logger.LogInformation("Gesture Detected: DoubleTap");
-                // Resetting to MinValue makes a third spike start a new single tap instead of
+                // Marking the double tap makes a third spike start a new single tap instead of
                 // chaining another double tap.
-                _lastTapTime = DateTime.MinValue; // Reset
+                _lastTapTime = now;
+                _lastTapWasDouble = true;
             }
-            else if (timeSinceLastTap > _tapWindowMs) // Valid new tap
+            else if (timeSinceLastTap > _tapWindowMs || (_lastTapWasDouble && timeSinceLastTap > 50)) // Valid new tap
             {
                 detected.Add(GestureType.SingleTap);
                 _logger.LogInformation($"Gesture Detected: SingleTap (Mag: {accelMag:F2} > {1.0f + _tapThreshold:F2})");
                 _lastTapTime = now;
+                _lastTapWasDouble = false;
             }
         }
 
