@@ -1,9 +1,9 @@
 // Stand-in for SharpDX.XInput (XInput gamepads; not served by any package registry here).
 // Only the members CoreService's GamepadMonitor calls. No pad is ever connected. UserIndex runs
-// One = 1 to Four = 4, as GamepadMonitor's arithmetic ((int)index - 1, index + 1) assumes.
+// One = 0 to Four = 3, XInput's own user indices, which GamepadMonitor's callers use as they are.
 namespace SharpDX.XInput;
 
-public enum UserIndex { One = 1, Two = 2, Three = 3, Four = 4 }
+public enum UserIndex { One = 0, Two = 1, Three = 2, Four = 3 }
 
 [Flags]
 public enum GamepadButtonFlags : short

@@ -4,8 +4,8 @@ using CoreService.Models;
 namespace CoreService.Hardware
 {
     /// <summary>
-    /// Tracks a single active XInput controller. XInput slots are UserIndex One to Four, while
-    /// callers use zero-based indices 0 to 3.
+    /// Tracks a single active XInput controller. XInput slots are UserIndex One to Four, whose
+    /// values are the zero-based indices 0 to 3 that callers use.
     /// </summary>
     public class GamepadMonitor
     {
@@ -58,7 +58,7 @@ namespace CoreService.Hardware
                 {
                     gamepads.Add(new GamepadInfo
                     {
-                        Index = (int)index - 1,
+                        Index = (int)index,
                         Name = $"Controller {(int)index}",
                         IsActive = index == _activeUserIndex
                     });
@@ -72,7 +72,7 @@ namespace CoreService.Hardware
         {
             // Converts the zero-based index to UserIndex. Out-of-range input, including -1, fails
             // the range check and returns false.
-            var userIndex = (UserIndex)(index + 1);
+            var userIndex = (UserIndex)index;
             
             // A slot that is in range but disconnected also returns false and keeps the current
             // controller.
