@@ -46,6 +46,7 @@ public class Computer : IComputer
     public bool IsMemoryEnabled { get; set; }
     public bool IsMotherboardEnabled { get; set; }
     public bool IsControllerEnabled { get; set; }
+    public bool IsBatteryEnabled { get; set; }
     public bool IsNetworkEnabled { get; set; }
     public bool IsStorageEnabled { get; set; }
 

@@ -52,6 +52,7 @@ namespace CoreService.Hardware
                 IsMemoryEnabled = true,
                 IsMotherboardEnabled = true,
                 IsControllerEnabled = true,
+                IsBatteryEnabled = true,
                 IsNetworkEnabled = false,
                 IsStorageEnabled = false
             };
