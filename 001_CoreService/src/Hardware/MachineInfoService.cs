@@ -316,7 +316,7 @@ public class MachineInfoService
 
             // Determine Device Type
             if (_cachedInfo.Model.Contains("GPD") || _cachedInfo.Manufacturer.Contains("GPD")) _cachedInfo.DeviceType = "Handheld";
-            else if (_cachedInfo.CpuModel.EndsWith("U") || _cachedInfo.CpuModel.EndsWith("H") || _cachedInfo.CpuModel.EndsWith("HX")) _cachedInfo.DeviceType = "Laptop";
+            else if (System.Text.RegularExpressions.Regex.IsMatch(_cachedInfo.CpuModel, @"\d(U|H|HX)\b")) _cachedInfo.DeviceType = "Laptop";
             else _cachedInfo.DeviceType = "Desktop";
 
             _logger.LogInformation($"Machine Info: {_cachedInfo.Manufacturer} {_cachedInfo.Model}, {_cachedInfo.CpuModel}, Image: {_cachedInfo.ImagePath}");
