@@ -158,31 +158,25 @@ namespace CoreService.Helpers
 
                 var stdOutBuilder = new System.Text.StringBuilder();
                 var stdErrBuilder = new System.Text.StringBuilder();
-                byte[] buffer = new byte[4096];
-                int bytesRead;
+                // Both pipes are drained on worker threads while the child runs, so it never
+                // blocks on a full pipe. Each worker owns its read end and closes it when done.
+                nint outRead = hStdOutRead, errRead = hStdErrRead;
+                hStdOutRead = IntPtr.Zero; hStdErrRead = IntPtr.Zero;
+                var stdOutTask = System.Threading.Tasks.Task.Run(() => ReadPipe(outRead));
+                var stdErrTask = System.Threading.Tasks.Task.Run(() => ReadPipe(errRead));
                 
                 // Wait with timeout
                 int waitResult = WaitForSingleObject(pi.hProcess, timeoutMs);
-                // A child still running at the timeout is ended, so its pipes close and the reads
-                // below return.
+                // A child still running at the timeout is ended, so its pipes close and the
+                // readers end; their output is dropped.
                 if (waitResult == 258) TerminateProcess(pi.hProcess, uint.MaxValue); // WAIT_TIMEOUT
-
-                // Each 4096-byte chunk is decoded separately, so a multi-byte UTF-8 character
-                // split across two chunks decodes as replacement characters.
-                while (ReadFile(hStdOutRead, buffer, buffer.Length, out bytesRead, IntPtr.Zero) && bytesRead > 0)
-                {
-                    stdOutBuilder.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, bytesRead));
-                }
-
-                while (ReadFile(hStdErrRead, buffer, buffer.Length, out bytesRead, IntPtr.Zero) && bytesRead > 0)
-                {
-                    stdErrBuilder.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, bytesRead));
-                }
 
                 uint exitCode = 0;
                 if (waitResult == 0) // WAIT_OBJECT_0
                 {
                     GetExitCodeProcess(pi.hProcess, out exitCode);
+                    stdOutBuilder.Append(stdOutTask.Result);
+                    stdErrBuilder.Append(stdErrTask.Result);
                 }
                 else if (waitResult == 258) // WAIT_TIMEOUT
                 {
@@ -206,6 +200,27 @@ namespace CoreService.Helpers
                 if (hStdErrRead != IntPtr.Zero) CloseHandle(hStdErrRead);
                 if (hStdErrWrite != IntPtr.Zero) CloseHandle(hStdErrWrite);
             }
+        }
+
+        private static string ReadPipe(nint hRead)
+        {
+            var builder = new System.Text.StringBuilder();
+            byte[] buffer = new byte[4096];
+            int bytesRead;
+            try
+            {
+                // Each 4096-byte chunk is decoded separately, so a multi-byte UTF-8 character
+                // split across two chunks decodes as replacement characters.
+                while (ReadFile(hRead, buffer, buffer.Length, out bytesRead, IntPtr.Zero) && bytesRead > 0)
+                {
+                    builder.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, bytesRead));
+                }
+            }
+            finally
+            {
+                CloseHandle(hRead);
+            }
+            return builder.ToString();
         }
 
         /// <summary>
