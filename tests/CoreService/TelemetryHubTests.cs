@@ -113,6 +113,9 @@ public class TelemetryHubTests
         using var core = new CoreJoin();
         var hub = core.Hub(new RecordingHubContext<TelemetryHub>());
         var game = "game-" + Guid.NewGuid().ToString("N");
+        // profiles.json may hold a profile with a null ProcessName; it matches no game.
+        var unnamed = new GameProfile { Name = "Unnamed", ProcessName = null! };
+        core.Games.SaveProfile(unnamed);
 
         hub.EnableGameProfile(game);
 
@@ -131,6 +134,7 @@ public class TelemetryHubTests
         // A disabled profile is not applied when its game comes to the front.
         core.Games.HandleGameChange(game);
         Assert.Equal("", core.ActiveProfile.ProcessName);
+        core.Games.DeleteProfile(unnamed.Id);
     }
 
     [Fact]

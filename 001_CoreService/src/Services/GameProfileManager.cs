@@ -60,9 +60,8 @@ namespace CoreService.Services
         {
             lock (_lock)
             {
-                // Throws on a profile whose ProcessName is null. Profiles loaded from JSON can
-                // carry a null there.
-                return _profiles.Where(p => p != null && p.ProcessName.Equals(processName, StringComparison.OrdinalIgnoreCase)).ToList();
+                // Profiles loaded from JSON can carry a null ProcessName; those never match.
+                return _profiles.Where(p => p != null && string.Equals(p.ProcessName, processName, StringComparison.OrdinalIgnoreCase)).ToList();
             }
         }
 
@@ -220,6 +219,7 @@ namespace CoreService.Services
             {
                 _logger.LogInformation("[GameProfileManager] No game detected. Switching to Global Profile.");
                 // No game detected, revert to Global
+                StopMagpie();
                 SetActiveProfile(GetGlobalProfile().Id);
                 return;
             }
@@ -227,7 +227,7 @@ namespace CoreService.Services
             GameProfile profile;
             lock (_lock)
             {
-                profile = _profiles.FirstOrDefault(p => p != null && p.ProcessName.Equals(processName, StringComparison.OrdinalIgnoreCase));
+                profile = _profiles.FirstOrDefault(p => p != null && string.Equals(p.ProcessName, processName, StringComparison.OrdinalIgnoreCase));
             }
 
             if (profile != null)
@@ -262,16 +262,13 @@ namespace CoreService.Services
                     else
                     {
                         // Magpie not requested or executable unknown
-                        // Stop any running Magpie so we fall back to GPU driver scaling
-                        Task.Run(() => _externalTools.StopMagpie());
-                        // Clearing the guard lets the next enabled game with Magpie start it
-                        // again, even if it is the same executable.
-                        _lastMagpieInjectedExecutable = null;
+                        StopMagpie();
                     }
                 }
                 else
                 {
                     _logger.LogInformation($"[GameProfileManager] Profile for '{processName}' is DISABLED. Switching to Global Profile.");
+                    StopMagpie();
                     SetActiveProfile(GetGlobalProfile().Id);
                 }
             }
@@ -279,8 +276,19 @@ namespace CoreService.Services
             {
                 // Game found, but no specific profile. Revert to Global.
                 _logger.LogInformation($"[GameProfileManager] No profile found for '{processName}'. Switching to Global Profile.");
+                StopMagpie();
                 SetActiveProfile(GetGlobalProfile().Id);
             }
+        }
+
+        /// <summary>
+        /// Stops any running Magpie so we fall back to GPU driver scaling. Clearing the guard lets
+        /// the next enabled game with Magpie start it again, even if it is the same executable.
+        /// </summary>
+        private void StopMagpie()
+        {
+            Task.Run(() => _externalTools.StopMagpie());
+            _lastMagpieInjectedExecutable = null;
         }
 
         /// <summary>
@@ -293,7 +301,7 @@ namespace CoreService.Services
             GameProfile profile;
             lock (_lock)
             {
-                profile = _profiles.FirstOrDefault(p => p != null && p.ProcessName.Equals(processName, StringComparison.OrdinalIgnoreCase));
+                profile = _profiles.FirstOrDefault(p => p != null && string.Equals(p.ProcessName, processName, StringComparison.OrdinalIgnoreCase));
             }
 
             if (profile == null)
@@ -319,7 +327,7 @@ namespace CoreService.Services
             GameProfile profile;
             lock (_lock)
             {
-                profile = _profiles.FirstOrDefault(p => p != null && p.ProcessName.Equals(processName, StringComparison.OrdinalIgnoreCase));
+                profile = _profiles.FirstOrDefault(p => p != null && string.Equals(p.ProcessName, processName, StringComparison.OrdinalIgnoreCase));
             }
 
             if (profile != null)
