@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -105,7 +106,7 @@ namespace CoreService.Services.Input
                  if (kv[0].Trim().Equals("Index", StringComparison.OrdinalIgnoreCase)) 
                     int.TryParse(kv[1], out def.Index);
                  else if (kv[0].Trim().Equals("Scale", StringComparison.OrdinalIgnoreCase)) 
-                    float.TryParse(kv[1], out def.Scale);
+                    float.TryParse(kv[1], NumberStyles.Float, CultureInfo.InvariantCulture, out def.Scale);
              }
              return def;
         }
