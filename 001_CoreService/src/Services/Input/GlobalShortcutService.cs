@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Logging;
 using CoreService.Models;
@@ -61,7 +62,7 @@ namespace CoreService.Services.Input
             if (string.IsNullOrWhiteSpace(combo)) return null;
             
             var def = new ShortcutDef();
-            var parts = combo.Split('+');
+            var parts = Regex.Split(combo, @"(?<!Stick_[XY]\s*)\+", RegexOptions.IgnoreCase);
             foreach (var part in parts)
             {
                 var p = part.Trim();
@@ -153,7 +154,14 @@ namespace CoreService.Services.Input
 
         private async System.Threading.Tasks.Task SendCommand(string cmd)
         {
-             await _hubContext.Clients.All.SendAsync("AppCommand", cmd);
+             try
+             {
+                 await _hubContext.Clients.All.SendAsync("AppCommand", cmd);
+             }
+             catch (Exception ex)
+             {
+                 _logger.LogError(ex, $"[GlobalShortcutService] Failed to send {cmd}.");
+             }
         }
 
         private bool CheckCombo(ShortcutDef def, List<vController> controllers)
