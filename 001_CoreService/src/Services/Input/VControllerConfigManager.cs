@@ -74,6 +74,13 @@ namespace CoreService.Services.Input
             catch (Exception ex)
             {
                 Console.WriteLine($"[VControllerConfigManager] Failed to load config: {ex.Message}");
+                if (_config == null)
+                {
+                    // Use in-memory defaults so the service keeps working; the file is left as it is
+                    _config = new VControllerConfig();
+                    ApplyDefaults(_config);
+                    RefreshActiveSources();
+                }
             }
         }
 
