@@ -70,23 +70,30 @@ namespace CoreService.Services
         }
 
         /// <summary>
-        /// async void: an exception thrown after an await cannot reach the caller of the event. The
+        /// async void: an exception cannot reach the caller of the event, so it is logged here. The
         /// watt value is scaled by 1000 for SetTdp; for example, 15 becomes 15000.
         /// </summary>
         private async void OnProfileChanged(object sender, GameProfile profile)
         {
-            _logger.LogInformation($"[SettingsService] Applying profile: {profile.Name}");
+            try
+            {
+                _logger.LogInformation($"[SettingsService] Applying profile: {profile.Name}");
             
-            // Apply Performance
-            _tdpControlService.SetTdp(profile.Performance.Tdp * 1000);
-            await _tdpControlService.SetModeAsync(profile.Performance.TdpMode);
-            _tdpControlService.SetCpuBoostMode(profile.Performance.CpuBoostMode);
+                // Apply Performance
+                _tdpControlService.SetTdp(profile.Performance.Tdp * 1000);
+                await _tdpControlService.SetModeAsync(profile.Performance.TdpMode);
+                _tdpControlService.SetCpuBoostMode(profile.Performance.CpuBoostMode);
 
-            // Apply Display
-            int fpsLimit = profile.Display.IsFpsLimitEnabled ? profile.Display.FpsLimit : 0;
-            _rtssService.SetFpsLimit(fpsLimit);
+                // Apply Display
+                int fpsLimit = profile.Display.IsFpsLimitEnabled ? profile.Display.FpsLimit : 0;
+                _rtssService.SetFpsLimit(fpsLimit);
             
-            await _hubContext.Clients.All.SendAsync("ProfileLoaded", profile);
+                await _hubContext.Clients.All.SendAsync("ProfileLoaded", profile);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "[SettingsService] Error applying profile");
+            }
         }
 
         /// <summary>
