@@ -216,7 +216,10 @@ namespace CoreService.Services.Tdp
                 _rampCts = new CancellationTokenSource();
                 // Awaited here, so the switch waits out the ramp; the ramp's finally block can
                 // apply a queued mode before this method continues.
+                var previousController = _activeController;
                 await RampTdpAsync(targetTdp, _rampCts.Token);
+                // A mode queued during the ramp is the later request and has already been applied.
+                if (_activeController != previousController) return;
             }
 
             // Stop Old
