@@ -127,6 +127,7 @@ namespace MainApp.Controls
              // Clamp values
              if (MinValue < 0) MinValue = 0;
              if (MaxValue > 1) MaxValue = 1;
+             if (MaxValue < 0) MaxValue = 0;
              if (MinValue > MaxValue) MinValue = MaxValue;
 
              // Width 224 leaves a track of 200, so MinValue 0.25 sits at 50 px.
