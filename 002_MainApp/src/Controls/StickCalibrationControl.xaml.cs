@@ -104,6 +104,7 @@ namespace MainApp.Controls
             OuterSlider.Value = _config.OuterThreshold;
             
             UpdateVisuals();
+            UpdateCurveVisuals();
         }
 
         /// <summary>
