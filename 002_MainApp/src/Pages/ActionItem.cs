@@ -23,7 +23,7 @@ namespace MainApp.Pages
             set { if (_action != value) { _action = value; ParseAction(); OnPropertyChanged(nameof(Action)); } }
         }
 
-        private string _actionType = "AppCommand";
+        private string _actionType = "None";
         public string ActionType
         {
             get => _actionType;
