@@ -64,6 +64,7 @@ namespace MainApp.Pages
                 if (!string.IsNullOrEmpty(_currentSubscriptionId))
                 {
                     App.SignalR.UnsubscribeFromSensor(_currentSubscriptionId);
+                    _currentSubscriptionId = null;
                 }
             }
         }
