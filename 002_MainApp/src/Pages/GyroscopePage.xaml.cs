@@ -101,6 +101,17 @@ namespace MainApp.Pages
             // Load available sensors
             Loaded += async (s, e) =>
             {
+                _smoothingTimer.Start();
+                if (_gamepadMapper == null)
+                {
+                    _gamepadMapper = new Services.GyroGamepadMapper();
+                    _gamepadMapper.Enable();
+                    _gamepadMapper.GyroDataReceived += OnGamepadGyroData;
+                    _gamepadMapper.SetAxisMapping(_currentMapping);
+                    if (_currentSensorId != null)
+                        _gamepadMapper.SetTargetSensor(_currentSensorId);
+                }
+
                 await LoadSensors();
                 
                 // Subscribe to changes
@@ -438,6 +449,7 @@ namespace MainApp.Pages
             {
                 _gamepadMapper.GyroDataReceived -= OnGamepadGyroData;
                 _gamepadMapper.Dispose();
+                _gamepadMapper = null!;
             }
         }
 
