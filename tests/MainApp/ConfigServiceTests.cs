@@ -82,6 +82,29 @@ public class ConfigServiceTests
     }
 
     [Fact]
+    public void A_first_start_makes_the_settings_folder_and_writes_the_defaults()
+    {
+        var path = Path.Combine(Isolated.NewFolder(), "AmdHandheldControl", "config.json");
+        var service = Isolated.Create<ConfigService>("_configPath", path);
+
+        service.LoadConfig();
+
+        Assert.Equal(5, JsonNode.Parse(File.ReadAllText(path))!["TdpProfiles"]!.AsArray().Count);
+    }
+
+    [Fact]
+    public void A_reload_while_the_file_stays_locked_keeps_the_loaded_settings()
+    {
+        WriteConfig($$"""{ "Language": "DE", "TdpProfiles": [ {{ValidProfile}} ] }""");
+        Service.LoadConfig();
+
+        using (new FileStream(ConfigPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Service.LoadConfig();
+
+        Assert.Equal("DE", Service.Config.Language);
+    }
+
+    [Fact]
     public void Gyro_profiles_come_from_the_embedded_lists_and_are_stored_per_provider()
     {
         WriteConfig($$"""{ "TdpProfiles": [ {{ValidProfile}} ] }""");

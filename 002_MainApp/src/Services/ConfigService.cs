@@ -123,7 +123,7 @@ namespace MainApp.Services
                     if (retries == 0) 
                     {
                        // Failed to read, keep current or default
-                       Config = new AppConfig();
+                       Config ??= new AppConfig { TdpProfiles = GetDefaultProfiles() };
                     }
                     else
                     {
@@ -224,6 +224,7 @@ namespace MainApp.Services
 
                 var options = new JsonSerializerOptions { WriteIndented = true };
                 var json = JsonSerializer.Serialize(Config, options);
+                Directory.CreateDirectory(Path.GetDirectoryName(_configPath)!);
                 File.WriteAllText(_configPath, json);
                 
                 // Explicitly notify listeners that config saved
