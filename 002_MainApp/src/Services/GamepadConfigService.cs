@@ -161,7 +161,11 @@ namespace MainApp.Services
                         }
                     }
                 }
-                catch { /* Ignore corrupted files */ }
+                catch
+                {
+                    // Keep a copy of the unreadable file, since the next save replaces it.
+                    try { File.Copy(filePath, filePath + ".bak", true); } catch { }
+                }
             }
         }
 
