@@ -89,7 +89,15 @@ namespace MainApp.Services
                 _hubConnection.On("TranslationsUpdated", async () => 
                 {
                     var d = await _hubConnection.InvokeAsync<Dictionary<string, string[]>>("GetTranslations");
-                    if (d != null) { _translations = d; LanguageChanged?.Invoke(); }
+                    if (d != null)
+                    {
+                        _translations = d;
+                        Application.Current.Dispatcher.Invoke(() =>
+                        {
+                            LanguageChanged?.Invoke();
+                            OnPropertyChanged("Item[]");
+                        });
+                    }
                 });
 
                 var l2 = await _hubConnection.InvokeAsync<List<string>>("GetAvailableLanguages") ?? new List<string>();
@@ -112,6 +120,8 @@ namespace MainApp.Services
                 _flushTimer.Start();
                 _isInitialized = true;
                 LanguageChanged?.Invoke();
+                OnPropertyChanged("Item[]");
+                OnPropertyChanged(nameof(CurrentLanguage));
             }
             catch (Exception) { }
         }
