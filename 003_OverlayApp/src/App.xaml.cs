@@ -223,15 +223,21 @@ public partial class App : System.Windows.Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         HomeButtonCapture?.Dispose();
         // OnExit also runs after the early Shutdown of a second instance. SignalR and
         // HomeButtonCapture are still null at that point despite their null! initialisers.
-        if (SignalR != null) await SignalR.DisposeAsync();
-        
-        // Save translations and clean up
-        await TranslationManager.Instance.DisposeAsync();
+
+        // The cleanup runs off this thread and is waited for, at most two seconds: a hub handler
+        // waiting for this thread's dispatcher would hold the disposal up for good.
+        Task.Run(async () =>
+        {
+            if (SignalR != null) await SignalR.DisposeAsync();
+
+            // Save translations and clean up
+            await TranslationManager.Instance.DisposeAsync();
+        }).Wait(TimeSpan.FromSeconds(2));
         
         base.OnExit(e);
     }
