@@ -151,7 +151,20 @@ namespace OverlayApp.Pages
                         // and marking the sync happen only after it completes.
                         _ = System.Threading.Tasks.Task.Run(async () =>
                         {
-                            await _settingsManager.RefreshFromBackendAsync();
+                            try
+                            {
+                                await _settingsManager.RefreshFromBackendAsync();
+                            }
+                            catch (Exception)
+                            {
+                                Dispatcher.Invoke(() =>
+                                {
+                                    _settingsManager.SuspendSaving = false;
+                                    if (!_hasSyncedOnce)
+                                        IsUpdating = false;
+                                });
+                                return;
+                            }
                             Dispatcher.Invoke(() =>
                             {
                                 LoadCurrentSettings();
@@ -220,6 +233,8 @@ namespace OverlayApp.Pages
 
             FpsLimitToggle.IsChecked = _currentSettings.IsFpsLimitEnabled;
             FpsLimitSlider.Value = _currentSettings.FpsLimit;
+            if (FpsLimitText != null)
+                FpsLimitText.Text = $"{FpsLimitSlider.Value:F0} {OverlayApp.Services.TranslationManager.Instance.T("FPS")}";
             ScalingToggle.IsChecked = _currentSettings.IsMagpieScalingEnabled;
             SetComboBoxValue(ScaleModeCombo, _currentSettings.MagpieScaleMode);
             SetComboBoxValue(ScaleModeCombo, _currentSettings.MagpieScaleMode);
