@@ -26,6 +26,19 @@ namespace OverlayApp.Pages
             LoadInfo();
             SubscribeToEvents();
             SetupMonitoring();
+            Loaded += (s, e) =>
+            {
+                SubscribeToEvents();
+                _monitorTimer?.Start();
+            };
+            Unloaded += (s, e) =>
+            {
+                if (App.SignalR != null)
+                {
+                    App.SignalR.TelemetryReceived -= OnTelemetryReceived;
+                }
+                _monitorTimer?.Stop();
+            };
         }
 
         private async void SetupMonitoring()
@@ -123,40 +136,43 @@ namespace OverlayApp.Pages
             {
                 try
                 {
-                    App.SignalR.TelemetryReceived += (telemetry) =>
-                    {
-                        // Invoke moves the update onto the UI thread and blocks the caller until
-                        // it is done.
-                        Dispatcher.Invoke(() =>
-                        {
-                            try
-                            {
-                                // The cast throws if the payload is not a JsonElement, and
-                                // GetSingle throws if a value is not numeric. The catch then
-                                // leaves both texts unchanged.
-                                var gpuData = (System.Text.Json.JsonElement)telemetry;
-
-                                // Update CPU frequency
-                                if (gpuData.TryGetProperty("cpuClock", out var cpuClock))
-                                {
-                                    CpuFreqText.Text = TranslationManager.Instance.T("Current: {0:F0} MHz", cpuClock.GetSingle());
-                                }
-
-                                // Update GPU frequency
-                                if (gpuData.TryGetProperty("gpuClock", out var gpuClock))
-                                {
-                                    GpuFreqText.Text = TranslationManager.Instance.T("Current: {0:F0} MHz", gpuClock.GetSingle());
-                                }
-                            }
-                            catch { /* Ignore parsing errors */ }
-                        });
-                    };
+                    App.SignalR.TelemetryReceived -= OnTelemetryReceived;
+                    App.SignalR.TelemetryReceived += OnTelemetryReceived;
                 }
                 catch
                 {
                     // Ignore subscription errors
                 }
             }
+        }
+
+        private void OnTelemetryReceived(object telemetry)
+        {
+            // Invoke moves the update onto the UI thread and blocks the caller until
+            // it is done.
+            Dispatcher.Invoke(() =>
+            {
+                try
+                {
+                    // The cast throws if the payload is not a JsonElement, and
+                    // GetSingle throws if a value is not numeric. The catch then
+                    // leaves both texts unchanged.
+                    var gpuData = (System.Text.Json.JsonElement)telemetry;
+
+                    // Update CPU frequency
+                    if (gpuData.TryGetProperty("cpuClock", out var cpuClock))
+                    {
+                        CpuFreqText.Text = TranslationManager.Instance.T("Current: {0:F0} MHz", cpuClock.GetSingle());
+                    }
+
+                    // Update GPU frequency
+                    if (gpuData.TryGetProperty("gpuClock", out var gpuClock))
+                    {
+                        GpuFreqText.Text = TranslationManager.Instance.T("Current: {0:F0} MHz", gpuClock.GetSingle());
+                    }
+                }
+                catch { /* Ignore parsing errors */ }
+            });
         }
 
         private async void LoadInfo()
