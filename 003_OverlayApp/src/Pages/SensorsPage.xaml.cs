@@ -592,7 +592,7 @@ namespace OverlayApp.Pages
                 // The global entry carries an empty Tag, which the service takes as its default.
                 if (App.SignalR != null)
                 {
-                    await App.SignalR.InvokeAsync("SetActiveOutputProfile", targetProfileId);
+                    try { await App.SignalR.InvokeAsync("SetActiveOutputProfile", targetProfileId); } catch {}
                 }
             }
         }
@@ -763,7 +763,7 @@ namespace OverlayApp.Pages
                     }
                 }
             }
-            catch (UnauthorizedAccessException)
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
             {
                 MessageBox.Show(TranslationManager.Instance.T("Requires administrator privileges to change auto-rotation settings."), 
                     TranslationManager.Instance.T("Permission Denied"), MessageBoxButton.OK, MessageBoxImage.Warning);
