@@ -63,7 +63,7 @@ namespace OverlayApp.Pages
             PagesPanel.Children.Clear();
             foreach (var pageId in _allPageIds)
             {
-                var page = view.Pages.FirstOrDefault(p => p.PageId == pageId);
+                var page = view.Pages.FirstOrDefault(p => ViewManager.GetSidebarId(p) == pageId);
                 // Pages missing from the view are shown unchecked.
                 bool isVisible = page?.IsVisible ?? false;
 
@@ -186,6 +186,7 @@ namespace OverlayApp.Pages
             _currentView.Description = DescBox.Text;
             
             // Reconstruct pages from checkboxes
+            var oldPages = _currentView.Pages.ToList();
             _currentView.Pages.Clear();
             // Only checkboxes built by LoadView are in PagesPanel, so the cast holds. Pages are
             // rebuilt in _allPageIds order.
@@ -193,7 +194,12 @@ namespace OverlayApp.Pages
             {
                 string pid = (string)check.Tag;
                 bool isVisible = check.IsChecked == true;
-                _currentView.Pages.Add(new PageConfig { PageId = pid, IsVisible = isVisible });
+                // A stored page keeps its PageId and Variant, such as MainApp's Performance page
+                // with Variant "Simple" behind the PerformanceSimple checkbox.
+                var newPage = new PageConfig { PageId = pid, IsVisible = isVisible };
+                var oldPage = oldPages.FirstOrDefault(p => ViewManager.GetSidebarId(p) == pid);
+                if (oldPage != null) { newPage.PageId = oldPage.PageId; newPage.Variant = oldPage.Variant; }
+                _currentView.Pages.Add(newPage);
             }
 
             ViewManager.Instance.SaveCustomView(_currentView);
