@@ -46,6 +46,7 @@ public partial class VoicePage : Page
         LoadAudioSettings();
         _audioVisualizer.InputPeakChanged += OnInputPeakChanged;
         _audioVisualizer.StartMonitoring();
+        _statusTimer?.Start();
         
         // Suscribirse a eventos de SignalR para reacción instantánea
         if (App.SignalR != null)
@@ -60,6 +61,7 @@ public partial class VoicePage : Page
         // removals the handlers would be attached twice.
         _audioVisualizer.InputPeakChanged -= OnInputPeakChanged;
         _audioVisualizer.StopMonitoring();
+        _statusTimer?.Stop();
         
         if (App.SignalR != null)
         {
@@ -330,6 +332,7 @@ public partial class VoicePage : Page
         catch
         {
             // Fallback silencioso
+            _isUpdating = false;
         }
     }
     
