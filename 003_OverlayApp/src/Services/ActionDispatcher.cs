@@ -130,10 +130,7 @@ namespace OverlayApp.Services
                     foreach(char c in text)
                     {
                         // Simple char mapping
-                        if (TryParseKey(c.ToString(), out ushort vk))
-                        {
-                            SendKeyPress(vk);
-                        }
+                        TypeChar(c);
                     }
                 }
                 // 3. Chord Command: "(Ctrl+C)"
@@ -168,7 +165,7 @@ namespace OverlayApp.Services
                     {
                         // Reached when the step is neither a known name nor a single mappable
                         // character, e.g. "abc" presses A, B and C in turn.
-                        if (TryParseKey(c.ToString(), out ushort vk)) SendKeyPress(vk);
+                        TypeChar(c);
                     }
                 }
                 
@@ -287,6 +284,20 @@ namespace OverlayApp.Services
         {
             SendKeyDown(vk);
             SendKeyUp(vk);
+        }
+
+        private void TypeChar(char c)
+        {
+            short scan = VkKeyScan(c);
+            if (scan == -1)
+            {
+                if (TryParseKey(c.ToString(), out ushort fallbackVk)) SendKeyPress(fallbackVk);
+                return;
+            }
+            bool shift = (scan & 0x0100) != 0;
+            if (shift) SendKeyDown(0x10);
+            SendKeyPress((ushort)(scan & 0x00FF));
+            if (shift) SendKeyUp(0x10);
         }
     }
 }
