@@ -101,6 +101,7 @@ namespace OverlayApp.Services
                         // 3. App Meters
                         if (sessionManager != null)
                         {
+                            sessionManager.RefreshSessions();
                             for (int i = 0; i < sessionManager.Sessions.Count; i++)
                             {
                                 var session = sessionManager.Sessions[i];
