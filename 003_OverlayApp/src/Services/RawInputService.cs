@@ -232,9 +232,9 @@ namespace OverlayApp.Services
                                 uint countHid = (uint)Marshal.ReadInt32(ptrHid, 4);
                                 IntPtr ptrRawData = IntPtr.Add(ptrHid, 8); // 8 is offset of bRawData in HID struct
 
-                                // Reports can arrive batched, for example 2 reports of 64 bytes
-                                // give 128.
-                                uint totalDataSize = sizeHid * countHid;
+                                // Reports can arrive batched, but the parser takes exactly one
+                                // report length, so the first report is read.
+                                uint totalDataSize = sizeHid;
 
                                 // Try to get X/Y. Note: different devices put them in different UsagePages.
                                 // Generic Desktop: Page 0x01, Usage 0x30 (X), Usage 0x31 (Y)
@@ -352,9 +352,15 @@ namespace OverlayApp.Services
             public ushort LinkCollection;
             public ushort LinkUsage;
             public ushort LinkUsagePage;
+            [MarshalAs(UnmanagedType.I1)]
+            public bool IsRange;
+            [MarshalAs(UnmanagedType.I1)]
             public bool IsStringRange;
+            [MarshalAs(UnmanagedType.I1)]
             public bool IsDesignatorRange;
+            [MarshalAs(UnmanagedType.I1)]
             public bool IsAbsolute;
+            [MarshalAs(UnmanagedType.I1)]
             public bool HasNull;
             public byte Reserved;
             public ushort BitSize;
