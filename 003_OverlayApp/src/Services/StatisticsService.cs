@@ -77,10 +77,8 @@ namespace OverlayApp.Services
                             double val = 0;
                             if (prop.ValueKind == JsonValueKind.Number) 
                             {
-                                // GetInt32 throws on a fractional fps such as 59.5. The catch then
-                                // abandons the rest of the packet: metrics already appended stay,
-                                // and DataUpdated is not raised.
-                                val = jsonProp == "fps" ? prop.GetInt32() : prop.GetSingle();
+                                // A fractional fps such as 59.5 is read as a double and kept as is.
+                                val = jsonProp == "fps" ? prop.GetDouble() : prop.GetSingle();
                             }
                             
                             // Convert TDP from mW to Watts for consistency with other power metrics
