@@ -43,6 +43,28 @@ public class VoiceStoreTests
     }
 
     [Fact]
+    public async Task AChangeMadeWhileASaveIsSent_IsSavedAfterIt()
+    {
+        VoiceStore? store = null;
+        int posts = 0;
+        // The user changes the wake word while the first save is on its way.
+        using var server = new LocalHttpServer((method, path) =>
+        {
+            if (method == "POST" && ++posts == 1) store!.Update(s => s.WakeWord = "Later");
+            return (200, LocalHttpServer.Text(method == "GET" ? ServerSettings : ""));
+        });
+        store = new VoiceStore(new Uri(server.BaseUrl));
+        await store.InitializeAsync();
+
+        store.Update(s => s.WakeWord = "Nova");
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (posts < 2 && DateTime.UtcNow < deadline) await Task.Delay(100);
+
+        var last = server.Requests.Last(r => r.Method == "POST");
+        Assert.Equal("Later", JsonDocument.Parse(last.Body).RootElement.GetProperty("wakeWord").GetString());
+    }
+
+    [Fact]
     public async Task UnreachableSettings_KeepDefaults_AndNoUpdateIsSentAfterTheFailedLoad()
     {
         using var server = new LocalHttpServer((method, path) => (500, Array.Empty<byte>()));

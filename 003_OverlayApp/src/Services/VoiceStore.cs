@@ -119,6 +119,7 @@ namespace OverlayApp.Services
                     {
                         // Execute Save
                         await _saveLock.WaitAsync();
+                        var requestTime = _lastSaveRequestTime;
                         try
                         {
                             if (_savePending) // Double check inside lock
@@ -126,14 +127,14 @@ namespace OverlayApp.Services
                                 // Posts the whole CurrentSettings as it is at this moment, so any
                                 // silent updates are included.
                                 await _httpClient.PostAsJsonAsync("api/voice/settings", CurrentSettings);
-                                _savePending = false;
+                                if (_lastSaveRequestTime == requestTime) _savePending = false;
                             }
                         }
                         catch (Exception)
                         {
                             // The failed change is not retried; it is sent only when the next
                             // Update marks another save.
-                            _savePending = false; // Avoid infinite retry loop on error
+                            if (_lastSaveRequestTime == requestTime) _savePending = false; // Avoid infinite retry loop on error
                         }
                         finally
                         {
