@@ -43,6 +43,14 @@ namespace MainApp.Pages
             
             this.Loaded += async (s, e) => 
             {
+               // Unloading disposed the mapper; a page shown again gets a new one, whose target
+               // LoadSensors sets through the sensor selection.
+               if (_gamepadMapper == null)
+               {
+                   _gamepadMapper = new GyroGamepadMapper();
+                   _gamepadMapper.Enable();
+                   _gamepadMapper.AccelDataReceived += OnAccelDataReceived;
+               }
                await LoadSensors();
                App.SignalR.InputSourcesChanged += OnInputSourcesChanged;
             };
@@ -158,6 +166,7 @@ namespace MainApp.Pages
             {
                 _gamepadMapper.AccelDataReceived -= OnAccelDataReceived;
                 _gamepadMapper.Dispose();
+                _gamepadMapper = null!;
             }
             App.SignalR.VControllerStateReceived -= OnVSensorDataReceived;
         }
