@@ -62,11 +62,7 @@ namespace OverlayApp.Pages
             
             // The mapper must exist and its events must be hooked before LoadDeviceModel, whose
             // ApplySettingsToMapper step needs it.
-            _gamepadMapper = new GyroGamepadMapper();
-            _gamepadMapper.Enable();
-            _gamepadMapper.GyroDataReceived += OnGamepadGyroData;
-            _gamepadMapper.AccelDataReceived += OnGamepadAccelData;
-            _gamepadMapper.GyroActiveStateChanged += OnGyroActiveStateChanged;
+            CreateMapper();
             // The action combos need their items before LoadSettings, because SetComboSelection
             // can only select existing items.
             PopulateAccelActions();
@@ -85,6 +81,7 @@ namespace OverlayApp.Pages
             // attached with AddHandler.
             TapSensitivitySlider.AddHandler(Thumb.DragCompletedEvent, new System.Windows.Controls.Primitives.DragCompletedEventHandler(OnSliderDragCompleted));
             Unloaded += OnUnloaded;
+            Loaded += OnLoaded;
 
             if (App.SignalR != null)
             {
@@ -311,7 +308,30 @@ namespace OverlayApp.Pages
         }
 
         /// <summary>
-        /// The mapper is disposed here, so it cannot be used again after the page unloads.
+        /// A page shown again after OnUnloaded gets its timer, the config updates and a new mapper
+        /// back; on the first load the constructor has set them up.
+        /// </summary>
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            if (_gamepadMapper != null) return;
+
+            _smoothingTimer?.Start();
+            if (App.SignalR != null) App.SignalR.ConfigUpdated += OnConfigUpdated;
+            CreateMapper();
+            ApplySettingsToMapper();
+        }
+
+        private void CreateMapper()
+        {
+            _gamepadMapper = new GyroGamepadMapper();
+            _gamepadMapper.Enable();
+            _gamepadMapper.GyroDataReceived += OnGamepadGyroData;
+            _gamepadMapper.AccelDataReceived += OnGamepadAccelData;
+            _gamepadMapper.GyroActiveStateChanged += OnGyroActiveStateChanged;
+        }
+
+        /// <summary>
+        /// The mapper is disposed here; OnLoaded makes a new one if the page is shown again.
         /// </summary>
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
@@ -328,6 +348,7 @@ namespace OverlayApp.Pages
                 _gamepadMapper.AccelDataReceived -= OnGamepadAccelData;
                 _gamepadMapper.GyroActiveStateChanged -= OnGyroActiveStateChanged;
                 _gamepadMapper.Dispose();
+                _gamepadMapper = null;
             }
         }
 
