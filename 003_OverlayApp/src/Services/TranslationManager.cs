@@ -98,7 +98,7 @@ namespace OverlayApp.Services
                     if (newTranslations != null)
                     {
                         _translations = newTranslations;
-                        LanguageChanged?.Invoke(); // Trigger DataBindings to refresh
+                        Application.Current.Dispatcher.Invoke(() => LanguageChanged?.Invoke()); // Trigger DataBindings to refresh
                     }
                 });
 
