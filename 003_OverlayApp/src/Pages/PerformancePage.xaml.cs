@@ -557,7 +557,7 @@ namespace OverlayApp.Pages
 
                 if (App.SignalR != null)
                 {
-                    await App.SignalR.InvokeAsync("SetTdpProfile", profile);
+                    try { await App.SignalR.InvokeAsync("SetTdpProfile", profile); } catch {}
                     _currentSettings.ActiveProfile = profile;
                     _settingsManager.SaveSetting("GameProfile", "Performance.ActiveProfile", profile);
                 }
