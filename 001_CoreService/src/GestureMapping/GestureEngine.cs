@@ -113,19 +113,19 @@ public class GestureEngine
             // Counts jumps between neighbouring samples larger than the shake delta; more than
             // three in 500 ms counts as a shake.
             int changes = 0;
-            var first = _accelerationHistory.ToArray()[0].Mag;
+            var previous = _accelerationHistory.ToArray()[0].Mag;
             
             // Count significant changes between consecutive magnitudes
             foreach (var item in _accelerationHistory)
             {
                 // On the first iteration the item is compared with itself, so it never counts as a
                 // change.
-                float diff = Math.Abs(item.Mag - first);
+                float diff = Math.Abs(item.Mag - previous);
                 if (diff > _shakeThreshold)
                 {
                     changes++;
                 }
-                first = item.Mag;
+                previous = item.Mag;
             }
 
             // Shake can be reported on every sample while the jumps stay inside the window, not

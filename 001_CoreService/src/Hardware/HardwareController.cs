@@ -146,20 +146,20 @@ namespace CoreService.Hardware
             var info = _machineInfoService.GetMachineInfo(false);
             int bMax = info.MaxTdp;
             // Slow is capped by MaxTdp, the same bound as STAPM. Only Fast may reach BurstTdp.
-            int bFast = info.MaxTdp;
+            int bSlow = info.MaxTdp;
             int bBurst = info.BurstTdp; // Boost limit
             int bMin = info.MinTdp;
 
             // 1. Force Unlock Logic
             // If BIOS reported 0 (Locked), use default limits.
             if (bMax == 0) bMax = 15000;
-            if (bFast == 0) bFast = 15000;
+            if (bSlow == 0) bSlow = 15000;
             if (bBurst == 0) bBurst = 18000;
             if (bMin == 0) bMin = 5000;
 
             // 2. Apply Clamping (Safety)
             if (stapm > bMax) stapm = bMax;
-            if (slow > bFast) slow = bFast;
+            if (slow > bSlow) slow = bSlow;
             if (fast > bBurst) fast = bBurst;
 
             // The floors are applied after the caps. If a reported MinTdp is above a cap, the

@@ -71,8 +71,8 @@ public class VoiceCommandService : IDisposable
         try
         {
             // Get installed recognizers
-            var strings = SpeechRecognitionEngine.InstalledRecognizers();
-            foreach (var recognizer in strings)
+            var recognizers = SpeechRecognitionEngine.InstalledRecognizers();
+            foreach (var recognizer in recognizers)
             {
                 languages.Add(recognizer.Culture.Name);
             }

@@ -402,10 +402,9 @@ namespace CoreService.Services.Input
                     (_currentState.RightStickX, _currentState.RightStickY) = ProcessStick(_currentState.RawRightStickX, _currentState.RawRightStickY, profile.RightStick);
 
                     // 5. Digital
-                    int offAll = baseOffset; // 0 or 2
                     // +5 is the first byte of digital buttons in HID report (after LX, LY, RX, RY)
                     
-                    byte hi = data[offAll + 5];
+                    byte hi = data[baseOffset + 5];
                     _currentState.ButtonY = (hi & 0x80) != 0;
                     _currentState.ButtonB = (hi & 0x40) != 0;
                     _currentState.ButtonA = (hi & 0x20) != 0;
@@ -426,7 +425,7 @@ namespace CoreService.Services.Input
                     _currentState.DPadDown  = (dpadRaw == 0x03 || dpadRaw == 0x04 || dpadRaw == 0x05);
                     _currentState.DPadLeft  = (dpadRaw == 0x05 || dpadRaw == 0x06 || dpadRaw == 0x07);
 
-                    byte lo = data[offAll + 6];
+                    byte lo = data[baseOffset + 6];
                     _currentState.LeftShoulder = (lo & 0x01) != 0;
                     _currentState.RightShoulder = (lo & 0x02) != 0;
                     _currentState.Back = (lo & 0x10) != 0;
@@ -434,16 +433,16 @@ namespace CoreService.Services.Input
                     _currentState.LeftThumb = (lo & 0x40) != 0;
                     _currentState.RightThumb = (lo & 0x80) != 0;
                     
-                    byte b3 = data[offAll + 7];
+                    byte b3 = data[baseOffset + 7];
                     _currentState.Guide = (b3 & 0x01) != 0;
 
                     // Triggers
                     // DS4: +8, +9
                     // These are raw analog (0-255)
-                    if (length > offAll + 9) 
+                    if (length > baseOffset + 9) 
                     {
-                        double rawLeft = data[offAll + 8] / 255.0;
-                        double rawRight = data[offAll + 9] / 255.0;
+                        double rawLeft = data[baseOffset + 8] / 255.0;
+                        double rawRight = data[baseOffset + 9] / 255.0;
                         
                         _currentState.RawLeftTrigger = (float)rawLeft;
                         _currentState.RawRightTrigger = (float)rawRight;

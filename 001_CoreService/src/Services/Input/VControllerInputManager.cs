@@ -715,7 +715,7 @@ namespace CoreService.Services.Input
 
 
             bool eventOccurred = false;
-            var _config = _configManager.Config;
+            var config = _configManager.Config;
 
             // 1. Pass-through / Clone Raw Input
             if (rawInput != null)
@@ -769,7 +769,7 @@ namespace CoreService.Services.Input
                if (DateTime.Now.Millisecond < 20) // 50Hz sample
                {
                   bool gpOn = _configManager.IsSourceActive("Gamepad");
-                  int mapCnt = _config.Mappings?.Count ?? 0;
+                  int mapCnt = config.Mappings?.Count ?? 0;
                   string raw = rawInput != null ? $"Conn={rawInput.IsConnected} BtnA={rawInput.ButtonA} LT={rawInput.LeftTrigger:F2}" : "NULL";
                   Console.WriteLine($"[InputMgr] SrcGP={gpOn} Maps={mapCnt} Raw={raw}");
                }
@@ -781,9 +781,9 @@ namespace CoreService.Services.Input
             // ---------------------------------------------------------
             // 1.5 Process Custom Controls
             // ---------------------------------------------------------
-            if (_config.CustomControls != null)
+            if (config.CustomControls != null)
             {
-                foreach (var ctrl in _config.CustomControls)
+                foreach (var ctrl in config.CustomControls)
                 {
                     if (string.IsNullOrEmpty(ctrl.Activator)) continue;
                     
@@ -813,9 +813,9 @@ namespace CoreService.Services.Input
             // ---------------------------------------------------------
             // 2. Standard Mappings
             // ---------------------------------------------------------
-            if (_config.Mappings != null)
+            if (config.Mappings != null)
             {
-                foreach (var mapping in _config.Mappings)
+                foreach (var mapping in config.Mappings)
                 {
                     bool mapIsActive = false;
                     double maxValue = 0;
@@ -913,7 +913,7 @@ namespace CoreService.Services.Input
             {
                 // The new state comes from GyroAlwaysOn in the config snapshot taken at the top of
                 // this frame, not from _isGyroToggledOn.
-                bool newVal = !_config.GyroAlwaysOn;
+                bool newVal = !config.GyroAlwaysOn;
                 _configManager.SetGyroToggled(newVal);
                 
                 if (newVal) PlaySound("ToggleGyroOn");
@@ -924,7 +924,7 @@ namespace CoreService.Services.Input
             _lastToggleGyroInput = output.ToggleGyro;
 
             // 2. GyroAlwaysOn Override (Force Physical Switch to TRUE)
-            if (_config.GyroAlwaysOn)
+            if (config.GyroAlwaysOn)
             {
                // This runs after the toggle and before injection, so a toggle that turns always-on
                // back on takes effect when the config is read again.
@@ -936,8 +936,8 @@ namespace CoreService.Services.Input
             if (output.ActivateGyro && _configManager.IsSourceActive("Gyroscope"))
             {
                 // 1. Check Profile Mappings
-                bool useProfile = !string.IsNullOrEmpty(_config.ActiveGyroProfileId) && _config.ActiveGyroProfileId != "0";
-                var profile = useProfile ? _config.GyroProfiles.FirstOrDefault(p => p.Id == _config.ActiveGyroProfileId) : null;
+                bool useProfile = !string.IsNullOrEmpty(config.ActiveGyroProfileId) && config.ActiveGyroProfileId != "0";
+                var profile = useProfile ? config.GyroProfiles.FirstOrDefault(p => p.Id == config.ActiveGyroProfileId) : null;
 
                 if (profile != null)
                 {
@@ -950,10 +950,10 @@ namespace CoreService.Services.Input
                          if (!string.IsNullOrEmpty(vControl))
                          {
                              // GetGyroValue applies the axis sensitivity.
-                             double raw = GetGyroValue(rawInput, gyroSrc);
-                             if (raw > 0) 
+                             double gyroVal = GetGyroValue(rawInput, gyroSrc);
+                             if (gyroVal > 0) 
                              {
-                                  InjectProperty(output, vControl, raw);
+                                  InjectProperty(output, vControl, gyroVal);
                              }
                          }
                      }
@@ -961,9 +961,9 @@ namespace CoreService.Services.Input
                 else
                 {
                     // 2. Default Mode (Legacy / Fallback)
-                    if (_config.Mappings != null)
+                    if (config.Mappings != null)
                     {
-                        foreach (var m in _config.Mappings)
+                        foreach (var m in config.Mappings)
                         {
                             if (!string.IsNullOrEmpty(m.GyroValue))
                             {

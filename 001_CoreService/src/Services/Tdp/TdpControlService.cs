@@ -132,10 +132,10 @@ namespace CoreService.Services.Tdp
             if (_configService.IsSafeMode)
             {
                 // 50% Max Power, Fixed Mode.
-                int safeWatts = MaxTdp / 2; // 50%
+                int safeTdpMw = MaxTdp / 2; // 50%
                 
-                _logger.LogWarning($"[TdpControl] SAFE MODE: Forcing Fixed TDP to {safeWatts/1000}W (50% of Max)");
-                TdpDebugLogger.Log($"[TdpControl] SAFE MODE: Forcing Fixed TDP to {safeWatts/1000}W");
+                _logger.LogWarning($"[TdpControl] SAFE MODE: Forcing Fixed TDP to {safeTdpMw/1000}W (50% of Max)");
+                TdpDebugLogger.Log($"[TdpControl] SAFE MODE: Forcing Fixed TDP to {safeTdpMw/1000}W");
                 
                 // Find Fixed Controller
                 var fixedCtrl = _controllers.FirstOrDefault(c => c.Name.Equals("Fixed", StringComparison.OrdinalIgnoreCase));
@@ -145,8 +145,8 @@ namespace CoreService.Services.Tdp
                 {
                     _activeController = fixedCtrl;
                     _activeController.StatusUpdated += OnControllerStatusUpdated;
-                    _userTargetTdp = safeWatts;
-                    CurrentTdp = safeWatts;
+                    _userTargetTdp = safeTdpMw;
+                    CurrentTdp = safeTdpMw;
                     // Apply limits immediately
                     _activeController.UpdateSettings(_userTargetTdp, MinTdp, MaxTdp, CurrentCpuBoostMode);
                 }

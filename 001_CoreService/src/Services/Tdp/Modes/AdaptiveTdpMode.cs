@@ -142,7 +142,7 @@ namespace CoreService.Services.Tdp.Modes
                     var settings = _configService.Config.AdaptiveSettings;
 
                     // Dynamic Safety Floor
-                    int safeFloorW = (int)(pkgPower * 1000 + settings.SafetyMargin);
+                    int safeFloorMw = (int)(pkgPower * 1000 + settings.SafetyMargin);
 
                     // Increase Logic (Scotty Beams Up!)
                     if (maxLoad > settings.HighThreshold)
@@ -166,11 +166,11 @@ namespace CoreService.Services.Tdp.Modes
                         // at or below the floor it stays where it is.
                         int potentialDown = _tdpActual - settings.StepDown;
                         // Don't go below safety floor or user minimum
-                        if (potentialDown < safeFloorW) 
+                        if (potentialDown < safeFloorMw) 
                         {
-                            potentialDown = safeFloorW;
+                            potentialDown = safeFloorMw;
                             // Only if we are currently above it
-                            if (_tdpActual <= safeFloorW)
+                            if (_tdpActual <= safeFloorMw)
                             {
                                 potentialDown = _tdpActual; // Hold
                             }
@@ -192,9 +192,9 @@ namespace CoreService.Services.Tdp.Modes
                     }
 
                     // Safety Margin Enforcer (Even if Stable)
-                    if (_tdpActual < safeFloorW && _tdpActual < _maxTdpUser)
+                    if (_tdpActual < safeFloorMw && _tdpActual < _maxTdpUser)
                     {
-                         _tdpActual = Math.Min(safeFloorW, _maxTdpUser);
+                         _tdpActual = Math.Min(safeFloorMw, _maxTdpUser);
                          changed = true;
                          state = "Safety Margin Correction";
                     }

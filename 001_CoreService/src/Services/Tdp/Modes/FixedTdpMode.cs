@@ -60,12 +60,12 @@ namespace CoreService.Services.Tdp.Modes
              _lastBoostMode = cpuBoostMode;
 
              // Clamped into [minTdp, maxTdp]; a tdp of 40000 with max 30000 applies 30000.
-             int targetWatts = Math.Max(minTdp, Math.Min(maxTdp, tdp));
+             int targetMw = Math.Max(minTdp, Math.Min(maxTdp, tdp));
              var behavior = _profileManager.GetProfileBehavior(CurrentBenefitProfile);
 
-             int stapm = (int)(targetWatts * behavior.StapmRatio);
-             int slow = (int)(targetWatts * behavior.SlowRatio);
-             int fast = (int)(targetWatts * behavior.FastRatio);
+             int stapm = (int)(targetMw * behavior.StapmRatio);
+             int slow = (int)(targetMw * behavior.SlowRatio);
+             int fast = (int)(targetMw * behavior.FastRatio);
 
              // Raising the lower-ranked limit keeps stapm <= slow <= fast.
              if (slow < stapm) 
@@ -85,13 +85,13 @@ namespace CoreService.Services.Tdp.Modes
              bool boost = false;
              if (cpuBoostMode.Equals("On", StringComparison.OrdinalIgnoreCase)) boost = true;
              else if (cpuBoostMode.Equals("Off", StringComparison.OrdinalIgnoreCase)) boost = false;
-             else boost = _profileManager.ShouldEnableBoost(targetWatts, minTdp, maxTdp);
+             else boost = _profileManager.ShouldEnableBoost(targetMw, minTdp, maxTdp);
 
              _hardware.SetCpuBoostAsync(boost);
              
              StatusUpdated?.Invoke(this, new TdpStatusEventArgs 
              { 
-                 Message = $"Fixed TDP: {targetWatts/1000}W",
+                 Message = $"Fixed TDP: {targetMw/1000}W",
                  ModeState = "Static"
              });
         }

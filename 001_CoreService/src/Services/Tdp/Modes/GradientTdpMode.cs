@@ -42,9 +42,6 @@ namespace CoreService.Services.Tdp.Modes
             // Clamp between 0.0 and 1.0
             factor = Math.Max(0f, Math.Min(1f, factor));
 
-            // Calculate Intermediate Targets for Fast and Slow behavior interpolation
-            int actualTargetWatts = tdp;
-
             // Use Config Settings
             var startCfg = GetBehaviorFromConfig(_configService.Config.GradientSettings.StartProfile);
             var endCfg = GetBehaviorFromConfig(_configService.Config.GradientSettings.EndProfile);
@@ -55,9 +52,9 @@ namespace CoreService.Services.Tdp.Modes
             double fastRatio = Lerp(startCfg.FastRatio, endCfg.FastRatio, factor);
             
             // Apply to the ACTUAL target watts
-            int stapm = (int)(actualTargetWatts * stapmRatio);
-            int slow = (int)(actualTargetWatts * slowRatio);
-            int fast = (int)(actualTargetWatts * fastRatio);
+            int stapm = (int)(tdp * stapmRatio);
+            int slow = (int)(tdp * slowRatio);
+            int fast = (int)(tdp * fastRatio);
 
             // Safety
             if (slow < stapm) slow = stapm;
@@ -69,13 +66,13 @@ namespace CoreService.Services.Tdp.Modes
             bool boost = false;
             if (cpuBoostMode.Equals("On", StringComparison.OrdinalIgnoreCase)) boost = true;
             else if (cpuBoostMode.Equals("Off", StringComparison.OrdinalIgnoreCase)) boost = false;
-            else boost = _profileManager.ShouldEnableBoost(actualTargetWatts, minTdp, maxTdp); // Use actual/target
+            else boost = _profileManager.ShouldEnableBoost(tdp, minTdp, maxTdp); // Use actual/target
 
             _hardware.SetCpuBoostAsync(boost);
 
             StatusUpdated?.Invoke(this, new TdpStatusEventArgs 
             { 
-                Message = $"Gradient: {actualTargetWatts/1000}W",
+                Message = $"Gradient: {tdp/1000}W",
                 ModeState = $"{(int)(factor * 100)}%" 
             });
         }
