@@ -280,7 +280,6 @@ public class MachineInfoService
                 if (deviceInfo.GyroMapping != null)
                 {
                     _cachedInfo.GyroMapping = deviceInfo.GyroMapping;
-                    _cachedInfo.GyroMapping = deviceInfo.GyroMapping;
                     _logger.LogInformation("Applied Default Gyro Mapping from Device Dictionary");
                 }
 

@@ -37,7 +37,7 @@ namespace CoreService.Services.Input
             }
             catch (Exception)
             {
-                // Suppress logging per user request
+                // Load errors are not logged
             }
         }
 

@@ -123,7 +123,7 @@ namespace CoreService.Services.Input
         public void SetActiveGyroProfile(string profileId)
         {
             // _config is set in the constructor and only ever replaced with a non-null argument,
-            // so this guard does not fire in the code shown.
+            // so this guard never fires.
             if (_config == null) return;
             _config.ActiveGyroProfileId = profileId;
             

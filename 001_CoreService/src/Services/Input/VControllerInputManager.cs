@@ -905,7 +905,7 @@ namespace CoreService.Services.Input
             }
 
             // --------------------------------------------------------------------------
-            // GYRO ACTIVATION & TOGGLE LOGIC (OnGyro / IsGyroActive)
+            // GYRO ACTIVATION & TOGGLE LOGIC (ActivateGyro / IsGyroActive)
             // --------------------------------------------------------------------------
 
             // 1. Toggle Logic
@@ -988,7 +988,7 @@ namespace CoreService.Services.Input
 
 
             // ---------------------------------------------------------
-            // CUSTOM CONTROL SOUND LOGIC (Requirement 1.2.7)
+            // CUSTOM CONTROL SOUND LOGIC
             // ---------------------------------------------------------
             bool customTriggered = false;
 

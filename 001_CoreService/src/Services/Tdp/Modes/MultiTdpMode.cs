@@ -27,7 +27,7 @@ namespace CoreService.Services.Tdp.Modes
         private Task? _loopTask;
         
         /// <summary>
-        /// Neither constant is read in the code shown.
+        /// Neither constant is read.
         /// </summary>
         private const int MIN_STEP_DISTANCE = 5000; // Safety Metric
         const int ABSOLUTE_MIN_TDP = 5000;

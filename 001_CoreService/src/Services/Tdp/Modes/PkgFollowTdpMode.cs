@@ -214,7 +214,7 @@ namespace CoreService.Services.Tdp.Modes
         {
             _logger.LogInformation("[PKG-INIT] Starting initialization phase");
             
-            // V21.0: Start at User Max TDP (Limit High)
+            // Start at User Max TDP (Limit High)
             _tdpActual = _maxTdpUser > 0 ? _maxTdpUser : 30000;
             ApplyTdp(_tdpActual, notify: true);
             
