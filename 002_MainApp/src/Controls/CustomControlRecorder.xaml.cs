@@ -88,8 +88,8 @@ namespace MainApp.Controls
             // The SignalR event lives on App. Unsubscribing on Closing keeps a closed dialog from
             // staying referenced and still handling frames.
             // Custom controls are matched on the frame before the output mappings, so that is the one recorded.
-            App.SignalR.VControllerInputReceived  += OnVControllerStateReceived;
-            this.Closing                          += (s, e) => App.SignalR.VControllerInputReceived -= OnVControllerStateReceived;
+            App.SignalR.VControllerInputReceived  += OnVControllerInputReceived;
+            this.Closing                          += (s, e) => App.SignalR.VControllerInputReceived -= OnVControllerInputReceived;
             this.PreviewKeyDown                   += OnPreviewKeyDown;
             this.PreviewKeyUp                     += OnPreviewKeyUp;
             this.PreviewMouseDown                 += OnPreviewMouseDown;
@@ -267,7 +267,7 @@ namespace MainApp.Controls
         /// Frames arrive off the UI thread, so Dispatcher.Invoke runs the work on it. Any exception
         /// is discarded and never reaches the SignalR client.
         /// </summary>
-        private void OnVControllerStateReceived(object state)
+        private void OnVControllerInputReceived(object state)
         {
             try
             {

@@ -172,10 +172,10 @@ namespace MainApp.Controls
                 gradBrush.StartPoint = new System.Windows.Point(0, 0);
                 gradBrush.EndPoint = new System.Windows.Point(1, 0);
 
-                var colorActive = Color.FromRgb(80, 80, 80);
-                var colorInactive = Colors.White;
+                var colorOutOfRange = Color.FromRgb(80, 80, 80);
+                var colorInRange = Colors.White;
 
-                gradBrush.GradientStops.Add(new GradientStop(colorActive, 0.0));
+                gradBrush.GradientStops.Add(new GradientStop(colorOutOfRange, 0.0));
 
                 // Offsets are fractions of the bar's own width, so min / RawInput puts the colour
                 // change at screen position min. For example, min 0.2 and input 0.5 give 0.4.
@@ -184,8 +184,8 @@ namespace MainApp.Controls
                 {
                     // Stop 1
                     double s1 = min / RawInput;
-                    gradBrush.GradientStops.Add(new GradientStop(colorActive, s1));
-                    gradBrush.GradientStops.Add(new GradientStop(colorInactive, s1));
+                    gradBrush.GradientStops.Add(new GradientStop(colorOutOfRange, s1));
+                    gradBrush.GradientStops.Add(new GradientStop(colorInRange, s1));
 
                     if (RawInput > max)
                     {
@@ -194,19 +194,19 @@ namespace MainApp.Controls
                         // Skip when max is not above min, so stops never go backwards.
                         if (s2 > s1)
                         {
-                            gradBrush.GradientStops.Add(new GradientStop(colorInactive, s2));
-                            gradBrush.GradientStops.Add(new GradientStop(colorActive, s2));
+                            gradBrush.GradientStops.Add(new GradientStop(colorInRange, s2));
+                            gradBrush.GradientStops.Add(new GradientStop(colorOutOfRange, s2));
                         }
-                        gradBrush.GradientStops.Add(new GradientStop(colorActive, 1.0));
+                        gradBrush.GradientStops.Add(new GradientStop(colorOutOfRange, 1.0));
                     }
                     else
                     {
-                        gradBrush.GradientStops.Add(new GradientStop(colorInactive, 1.0));
+                        gradBrush.GradientStops.Add(new GradientStop(colorInRange, 1.0));
                     }
                 }
                 else
                 {
-                    gradBrush.GradientStops.Add(new GradientStop(colorActive, 1.0));
+                    gradBrush.GradientStops.Add(new GradientStop(colorOutOfRange, 1.0));
                 }
 
                 RawInputBar.Fill = gradBrush;

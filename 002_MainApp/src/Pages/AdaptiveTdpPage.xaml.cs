@@ -23,7 +23,7 @@ namespace MainApp.Pages
         /// thumbs.
         /// </summary>
         private const double CAPSULE_WIDTH = 48;
-        private const int MAX_STEP_W = 10000;
+        private const int MAX_STEP_MW = 10000;
         private const int MAX_GRAPH_TIME_MS = 5000;
         private const double MAX_GRAPH_LOAD = 100;
         
@@ -159,11 +159,11 @@ namespace MainApp.Pages
             // Each side keeps a 48 margin. For example, a 448 canvas gives center 224 and a track
             // of 176 for the full 10000.
             double trackWidth = (StepsCanvas.ActualWidth / 2) - CAPSULE_WIDTH; // Max width from center to edge minus thumb
-            double pixelsPerWatt = trackWidth / MAX_STEP_W;
+            double pixelsPerMilliwatt = trackWidth / MAX_STEP_MW;
             
             // Down Step (Left)
-            int displayDown = Math.Min(_config.StepDown, MAX_STEP_W);
-            double downWidth = displayDown * pixelsPerWatt;
+            int displayDown = Math.Min(_config.StepDown, MAX_STEP_MW);
+            double downWidth = displayDown * pixelsPerMilliwatt;
             double downThumbLeft = center - downWidth - THUMB_WIDTH / 2; // Thumb centered on the bar's left end
             
             Canvas.SetLeft(StepDownThumb, downThumbLeft);
@@ -172,8 +172,8 @@ namespace MainApp.Pages
             StepDownBar.Width = downWidth;
             
             // Up Step (Right)
-            int displayUp = Math.Min(_config.StepUp, MAX_STEP_W);
-            double upWidth = displayUp * pixelsPerWatt;
+            int displayUp = Math.Min(_config.StepUp, MAX_STEP_MW);
+            double upWidth = displayUp * pixelsPerMilliwatt;
             double upThumbLeft = center + upWidth - THUMB_WIDTH / 2; // Thumb centered on the bar's right end
             
             Canvas.SetLeft(StepUpThumb, upThumbLeft); // Thumb drawn on top of bar end
@@ -182,8 +182,8 @@ namespace MainApp.Pages
             StepUpBar.Width = upWidth;
             
             // Safety Margin, measured from center on the up side
-            int displayMargin = Math.Min(_config.SafetyMargin, MAX_STEP_W);
-            double marginWidth = displayMargin * pixelsPerWatt;
+            int displayMargin = Math.Min(_config.SafetyMargin, MAX_STEP_MW);
+            double marginWidth = displayMargin * pixelsPerMilliwatt;
             double marginThumbLeft = center + marginWidth - THUMB_WIDTH / 2;
             Canvas.SetLeft(SafetyMarginThumb, marginThumbLeft);
             SafetyMarginThumb.Tag = $"{_config.SafetyMargin/1000.0:F2}";
@@ -208,9 +208,9 @@ namespace MainApp.Pages
                     // For example, with center 224, track 176 and thumb left 124: (224 - 12) - 124
                     // = 88, and 88 / 176 × 10000 = 5000.
                     double distFromCenter = (center - THUMB_WIDTH / 2) - currentLeft;
-                    double valueW = (distFromCenter / trackWidth) * MAX_STEP_W;
+                    double valueMw = (distFromCenter / trackWidth) * MAX_STEP_MW;
                     // Quantize to 50 mW increments
-                    _config.StepDown = (int)(Math.Round(valueW / 50.0) * 50);
+                    _config.StepDown = (int)(Math.Round(valueMw / 50.0) * 50);
                 }
                 else if (thumb == StepUpThumb)
                 {
@@ -222,8 +222,8 @@ namespace MainApp.Pages
                     if (currentLeft > maxLeft) currentLeft = maxLeft;
                     
                     double distFromCenter = (currentLeft + THUMB_WIDTH / 2) - center;
-                    double valueW = (distFromCenter / trackWidth) * MAX_STEP_W;
-                    _config.StepUp = (int)(Math.Round(valueW / 50.0) * 50);
+                    double valueMw = (distFromCenter / trackWidth) * MAX_STEP_MW;
+                    _config.StepUp = (int)(Math.Round(valueMw / 50.0) * 50);
                 }
                 else if (thumb == SafetyMarginThumb)
                 {
@@ -239,8 +239,8 @@ namespace MainApp.Pages
                     // trackWidth, so the margin stays within 0..10000 before rounding to steps of
                     // 50.
                     double distFromCenter = (currentLeft + THUMB_WIDTH / 2) - center;
-                    double valueW = (distFromCenter / trackWidth) * MAX_STEP_W;
-                    _config.SafetyMargin = (int)(Math.Round(valueW / 50.0) * 50);
+                    double valueMw = (distFromCenter / trackWidth) * MAX_STEP_MW;
+                    _config.SafetyMargin = (int)(Math.Round(valueMw / 50.0) * 50);
                 }
                 
                 // Redrawing snaps the thumbs to the quantized values.

@@ -126,22 +126,22 @@ namespace MainApp.Pages
                     Visualizer.SetButtonState("RightThumb", GetVal(state, "RightThumb"));
 
                     // 4. Update Triggers (Robust Fallback)
-                    double rt = GetValDouble(state, "RawLeftTrigger");
-                    double rrt = GetValDouble(state, "RawRightTrigger");
+                    double rawLeft = GetValDouble(state, "RawLeftTrigger");
+                    double rawRight = GetValDouble(state, "RawRightTrigger");
                     
                     // Fallback if Raw is 0 or missing
-                    if (rt == 0 && rrt == 0) {
-                        double lt = GetValDouble(state, "LeftTrigger");
-                        double rrt_val = GetValDouble(state, "RightTrigger");
-                        if (lt > 0 || rrt_val > 0) { rt = lt; rrt = rrt_val; }
+                    if (rawLeft == 0 && rawRight == 0) {
+                        double leftFallback = GetValDouble(state, "LeftTrigger");
+                        double rightFallback = GetValDouble(state, "RightTrigger");
+                        if (leftFallback > 0 || rightFallback > 0) { rawLeft = leftFallback; rawRight = rightFallback; }
                     }
                     
                     // Normalize 0-255 to 0-1 if needed
-                    if (rt > 1.0) rt /= 255.0;
-                    if (rrt > 1.0) rrt /= 255.0;
+                    if (rawLeft > 1.0) rawLeft /= 255.0;
+                    if (rawRight > 1.0) rawRight /= 255.0;
                     
-                    rt = Math.Clamp(rt, 0.0, 1.0);
-                    rrt = Math.Clamp(rrt, 0.0, 1.0);
+                    rawLeft = Math.Clamp(rawLeft, 0.0, 1.0);
+                    rawRight = Math.Clamp(rawRight, 0.0, 1.0);
 
                     // 5. Update Sticks (Robust Fallback)
                     double lsx = GetValDouble(state, "RawLeftStickX") / 32768.0;
@@ -170,8 +170,8 @@ namespace MainApp.Pages
                     rsy = Math.Clamp(rsy, -1.0, 1.0);
 
                     // 6. Apply Calibration
-                    double finalLt = rt;
-                    double finalRt = rrt;
+                    double finalLt = rawLeft;
+                    double finalRt = rawRight;
                     double finalLsx = lsx;
                     double finalLsy = lsy;
                     double finalRsx = rsx;
@@ -181,8 +181,8 @@ namespace MainApp.Pages
                     // unchanged.
                     if (_currentProfile != null && _configService != null)
                     {
-                        finalLt = GamepadConfigService.ProcessTrigger(rt, _currentProfile.LeftTrigger, _configService.GlobalConfig);
-                        finalRt = GamepadConfigService.ProcessTrigger(rrt, _currentProfile.RightTrigger, _configService.GlobalConfig);
+                        finalLt = GamepadConfigService.ProcessTrigger(rawLeft, _currentProfile.LeftTrigger, _configService.GlobalConfig);
+                        finalRt = GamepadConfigService.ProcessTrigger(rawRight, _currentProfile.RightTrigger, _configService.GlobalConfig);
                         
                         (finalLsx, finalLsy) = GamepadConfigService.ProcessStick(lsx, lsy, _currentProfile.LeftStick);
                         (finalRsx, finalRsy) = GamepadConfigService.ProcessStick(rsx, rsy, _currentProfile.RightStick);
@@ -200,8 +200,8 @@ namespace MainApp.Pages
                     if (_activeView is GamepadDashboardControl dashboard)
                     {
                         // Handle Trigger State for Dashboard
-                        var (ltActive, ltTrigger) = GamepadConfigService.GetTriggerState(rt, _currentProfile?.LeftTrigger, _configService?.GlobalConfig);
-                        var (rtActive, rtTrigger) = GamepadConfigService.GetTriggerState(rrt, _currentProfile?.RightTrigger, _configService?.GlobalConfig);
+                        var (ltActive, ltTrigger) = GamepadConfigService.GetTriggerState(rawLeft, _currentProfile?.LeftTrigger, _configService?.GlobalConfig);
+                        var (rtActive, rtTrigger) = GamepadConfigService.GetTriggerState(rawRight, _currentProfile?.RightTrigger, _configService?.GlobalConfig);
 
                         // Update Dashboard
                         dashboard.Update(
@@ -215,7 +215,8 @@ namespace MainApp.Pages
                     {
                         // A disabled config button marks the calibration panel that is open;
                         // ResetButtons re-enables all four when it closes. Calibration panels get
-                        // the pre-calibration values lsx/rsx and rt/rrt, not the processed ones.
+                        // the pre-calibration values lsx/rsx and rawLeft/rawRight, not the processed
+                        // ones.
                         if (!BtnConfigLs.IsEnabled) // Left Stick active
                         {
                             stickCal.UpdateLivePosition(lsx, lsy);
@@ -230,11 +231,11 @@ namespace MainApp.Pages
                     {
                         if (!BtnConfigL2.IsEnabled) // Left Trigger active
                         {
-                            trigCal.RawInput = rt;
+                            trigCal.RawInput = rawLeft;
                         }
                         else if (!BtnConfigR2.IsEnabled) // Right Trigger active
                         {
-                            trigCal.RawInput = rrt; 
+                            trigCal.RawInput = rawRight; 
                         }
                     }
                 }

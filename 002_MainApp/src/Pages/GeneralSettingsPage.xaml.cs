@@ -162,10 +162,10 @@ namespace MainApp.Pages
                 string appName = "AmdHandheldControl";
 
                 // Use the current executable directory
-                string? appDir = Process.GetCurrentProcess().MainModule?.FileName;
+                string? currentExe = Process.GetCurrentProcess().MainModule?.FileName;
                 // The suite starts from CoreService (which opens the overlay), built into the same
                 // folder as the running executable.
-                string exePath = Path.Combine(Path.GetDirectoryName(appDir) ?? "", "CoreService.exe");
+                string exePath = Path.Combine(Path.GetDirectoryName(currentExe) ?? "", "CoreService.exe");
 
                 // The per-user Run key needs no elevation. If the key cannot be opened, nothing is
                 // written, although the config has already been saved.

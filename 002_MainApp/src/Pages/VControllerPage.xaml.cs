@@ -33,7 +33,7 @@ public partial class VControllerPage : Page
     {
         // Listen for state updates: the input side reads the frame before the output mappings,
         // the output side the frame after them
-        App.SignalR.VControllerInputReceived += OnVControllerStateReceived;
+        App.SignalR.VControllerInputReceived += OnVControllerInputReceived;
         App.SignalR.VControllerStateReceived += OnOutputStateReceived;
         
         // Listen for source changes
@@ -66,13 +66,13 @@ public partial class VControllerPage : Page
     /// </summary>
     private void VControllerPage_Unloaded(object sender, RoutedEventArgs e)
     {
-        App.SignalR.VControllerInputReceived -= OnVControllerStateReceived;
+        App.SignalR.VControllerInputReceived -= OnVControllerInputReceived;
         App.SignalR.VControllerStateReceived -= OnOutputStateReceived;
         App.SignalR.InputSourcesChanged -= OnInputSourcesChanged;
         App.SignalR.ConfigUpdated -= OnConfigUpdated;
     }
 
-    private void OnVControllerStateReceived(object state)
+    private void OnVControllerInputReceived(object state)
     {
         try 
         {

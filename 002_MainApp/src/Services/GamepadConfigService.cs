@@ -298,16 +298,16 @@ namespace MainApp.Services
             if (config == null) return (rawX, rawY);
 
             // 1. Normalisation calibrée
-            double maxVal = (rawX >= 0) ? config.Calibration.MaxX : Math.Abs(config.Calibration.MinX);
+            double maxX = (rawX >= 0) ? config.Calibration.MaxX : Math.Abs(config.Calibration.MinX);
             // Each sign uses its own calibrated extent. Example: MinX -0.8 with raw -0.4 gives
             // -0.5. The 0.1 floor below caps the gain at 10x and avoids division by zero.
             double maxY = (rawY >= 0) ? config.Calibration.MaxY : Math.Abs(config.Calibration.MinY);
 
             // Protection
-            if (maxVal < 0.1) maxVal = 0.1;
+            if (maxX < 0.1) maxX = 0.1;
             if (maxY < 0.1) maxY = 0.1;
 
-            double normalizedX = rawX / maxVal;
+            double normalizedX = rawX / maxX;
             double normalizedY = rawY / maxY;
 
             // 2. Calcul Magnitude

@@ -21,12 +21,12 @@ namespace MainApp.Services {
 
         private VControllerConfigService() {
             // User folder: %AppData%\AmdHandheldControl
-            var exeFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl");
-            if (!Directory.Exists(exeFolder)) {
-                Directory.CreateDirectory(exeFolder);
+            var userFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AmdHandheldControl");
+            if (!Directory.Exists(userFolder)) {
+                Directory.CreateDirectory(userFolder);
             }
             
-            _configPath = Path.Combine(exeFolder, "vcontroller_config.json");
+            _configPath = Path.Combine(userFolder, "vcontroller_config.json");
             
             // Copy from defaults if user file doesn't exist
             var defaultPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "vcontroller_config.json");
