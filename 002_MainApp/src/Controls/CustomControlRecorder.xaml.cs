@@ -138,7 +138,7 @@ namespace MainApp.Controls
                 NameText.BorderBrush = (Brush)FindResource("ControlStroke");
             }
 
-            // Check Result (Must contain + as requested)
+            // Check Result (Must contain +)
             string resultVal = ResultText.Text.Trim();
             // A combination needs at least two parts joined by '+'. "Ctrl+A" passes, while "A",
             // "+A" and "Ctrl+" fail.

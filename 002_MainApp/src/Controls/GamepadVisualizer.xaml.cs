@@ -185,7 +185,7 @@ namespace MainApp.Controls
             set => SetValue(GyroRollProperty, value);
         }
 
-        // Phase 5: Gyro Triggers
+        // Gyro Triggers
         public static readonly DependencyProperty IsTapProperty =
             DependencyProperty.Register(nameof(IsTap), typeof(bool), typeof(GamepadVisualizer), new PropertyMetadata(false));
 
@@ -368,7 +368,6 @@ namespace MainApp.Controls
                                 // A zero or negative size in the file keeps the size set in the
                                 // XAML.
                                 if (el.Width > 0) hl.Width = el.Width;
-                                if (el.Height > 0) hl.Height = el.Height;
                                 if (el.Height > 0) hl.Height = el.Height;
 
                                 // Layout X/Y are stored relative to the point (112, 212) on the

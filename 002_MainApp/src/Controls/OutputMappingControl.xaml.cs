@@ -286,7 +286,7 @@ namespace MainApp.Controls
                                 {
                                     // The level is the magnitude, so both directions raise the bar
                                     // equally.
-                                    val = Math.Abs(raw) / 1.0;
+                                    val = Math.Abs(raw);
                                 }
                                 
                                 if (val > 1.0) val = 1.0;

@@ -793,9 +793,8 @@ namespace MainApp.Pages
 
                 // Update status text (useful for debugging frozen state)
                 var timeSinceMove = (DateTime.UtcNow - _lastSignificantMovement).TotalSeconds;
-                // The 2.0 s here mirrors SMOOTHING_DELAY. Keep them equal so the status text
-                // agrees with when centering starts.
-                string statusStr = timeSinceMove > 2.0 ? "Auto-Centering" : "Active";
+                // SMOOTHING_DELAY is also when centering starts, so the status text agrees with it.
+                string statusStr = timeSinceMove > SMOOTHING_DELAY ? "Auto-Centering" : "Active";
                 if (GyroStatusText != null)
                     GyroStatusText.Text = $"Gyrometer: {statusStr} (Idle: {timeSinceMove:F1}s)";
 

@@ -432,8 +432,7 @@ namespace MainApp.Pages
 
         private void BtnDelete_Click(object sender, RoutedEventArgs e)
         {
-            var selected = ViewsList.SelectedItem as ViewConfiguration;
-            if (selected is ViewConfiguration view)
+            if (ViewsList.SelectedItem is ViewConfiguration view)
             {
                 // Simple is not blocked here. Removing its stored entry makes RefreshList recreate
                 // the default, which acts as a reset.

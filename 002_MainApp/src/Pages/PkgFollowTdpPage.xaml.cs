@@ -104,14 +104,12 @@ namespace MainApp.Pages
             MinMaxSlider.Minimum = _userMinTdpW;
             MinMaxSlider.Maximum = _userMaxTdpW; // Will be updated again in Page_Loaded if API succeeds
 
-            // Value2 is an absolute wattage: a 5 W minimum plus 2000 mW shows as 7 W. Saving
-            // subtracts the minimum again.
-            MinMaxSlider.Value1 = config.MinRecalibrationChange / 1000.0;
-            
             // Recalibration Change (Value1)
             MinMaxSlider.Value1 = config.MinRecalibrationChange / 1000.0;
             
             // Min Dist (Value2) = UserMin + ConfigDist
+            // Value2 is an absolute wattage: a 5 W minimum plus 2000 mW shows as 7 W. Saving
+            // subtracts the minimum again.
             MinMaxSlider.Value2 = _userMinTdpW + (config.MinRecalibrationDistance / 1000.0);
             
             // Max Dist (Value3) = UserMax - ConfigDist
