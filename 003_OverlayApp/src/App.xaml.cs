@@ -101,7 +101,7 @@ public partial class App : System.Windows.Application
     }
 
     // Ses Ayarlarını Yükle
-        LoadSoundSettingsAsync();
+        LoadSoundSettings();
         
         // SignalR Service Initialize
         SignalR = new SignalRService();
@@ -258,7 +258,7 @@ public partial class App : System.Windows.Application
         }
     }
 
-    private void LoadSoundSettingsAsync()
+    private void LoadSoundSettings()
     {
         try
         {

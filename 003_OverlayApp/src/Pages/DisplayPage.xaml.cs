@@ -53,10 +53,10 @@ namespace OverlayApp.Pages
             {
                 // Handler exceptions are swallowed here so a malformed payload never propagates
                 // into the SignalR client. The subscription is disposed in OnUnloaded.
-                _profileLoadedSubscription = App.SignalR.On("ProfileLoaded", (Action<object>)((data) =>
+                _profileLoadedSubscription = App.SignalR.On("ProfileLoaded", data =>
                 {
                     try { OnProfileLoaded(data); } catch (Exception) { }
-                }));
+                });
             }
 
             this.Loaded += OnLoaded;
@@ -237,7 +237,6 @@ namespace OverlayApp.Pages
                 FpsLimitText.Text = $"{FpsLimitSlider.Value:F0} {OverlayApp.Services.TranslationManager.Instance.T("FPS")}";
             ScalingToggle.IsChecked = _currentSettings.IsMagpieScalingEnabled;
             SetComboBoxValue(ScaleModeCombo, _currentSettings.MagpieScaleMode);
-            SetComboBoxValue(ScaleModeCombo, _currentSettings.MagpieScaleMode);
             Mode3DToggle.IsChecked = _currentSettings.IsMagpie3DModeEnabled;
 
             UpdateMagpieButtonState();
@@ -288,10 +287,10 @@ namespace OverlayApp.Pages
         private void FpsLimitSlider_DragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
         {
             if (FpsLimitSlider == null) return;
-            int incrementValue = (int)FpsLimitSlider.Value;
-            _currentSettings.FpsLimit = incrementValue;
+            int fpsLimit = (int)FpsLimitSlider.Value;
+            _currentSettings.FpsLimit = fpsLimit;
             
-            _settingsManager.SaveSetting("GameProfile", "Display.FpsLimit", incrementValue);
+            _settingsManager.SaveSetting("GameProfile", "Display.FpsLimit", fpsLimit);
         }
 
         private void UpdateMagpieButtonState()

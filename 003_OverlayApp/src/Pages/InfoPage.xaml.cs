@@ -157,16 +157,16 @@ namespace OverlayApp.Pages
                     // The cast throws if the payload is not a JsonElement, and
                     // GetSingle throws if a value is not numeric. The catch then
                     // leaves both texts unchanged.
-                    var gpuData = (System.Text.Json.JsonElement)telemetry;
+                    var telemetryJson = (System.Text.Json.JsonElement)telemetry;
 
                     // Update CPU frequency
-                    if (gpuData.TryGetProperty("cpuClock", out var cpuClock))
+                    if (telemetryJson.TryGetProperty("cpuClock", out var cpuClock))
                     {
                         CpuFreqText.Text = TranslationManager.Instance.T("Current: {0:F0} MHz", cpuClock.GetSingle());
                     }
 
                     // Update GPU frequency
-                    if (gpuData.TryGetProperty("gpuClock", out var gpuClock))
+                    if (telemetryJson.TryGetProperty("gpuClock", out var gpuClock))
                     {
                         GpuFreqText.Text = TranslationManager.Instance.T("Current: {0:F0} MHz", gpuClock.GetSingle());
                     }

@@ -336,8 +336,7 @@ namespace OverlayApp.Pages
                             // Only show if non-zero
                             if (watts != 0)
                             {
-                                var wattRun = new System.Windows.Documents.Run($" ({watts:F1}W)");
-                                System.Windows.Documents.Run run = wattRun;
+                                var run = new System.Windows.Documents.Run($" ({watts:F1}W)");
                                 run.FontSize = 24;
                                 // FindResource throws if AccentBrush cannot be found. The outer
                                 // catch then skips the rest of this update.

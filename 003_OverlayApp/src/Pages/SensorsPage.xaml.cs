@@ -765,7 +765,6 @@ namespace OverlayApp.Pages
             catch
             {
                 AutoRotationCheck.IsEnabled = false;
-                AutoRotationCheck.IsEnabled = false;
                 AutoRotationCheck.Content = TranslationManager.Instance.T("Windows Auto-Rotation (Requires Admin)");
             }
         }
@@ -1190,16 +1189,16 @@ namespace OverlayApp.Pages
                     float restMag = 1.0f;
                     // Example: a reading of (0, 0, 1.6) has a magnitude of 1.6 and a deviation of
                     // 0.6 g. Deviations below 0.05 are treated as zero.
-                    float noiseFloor = Math.Abs(rawMag - restMag);
+                    float deviation = Math.Abs(rawMag - restMag);
                     // Dead Zone (Ignore noise < 0.05g)
-                    if (noiseFloor < ACTIVITY_THRESHOLD) noiseFloor = 0.0f;
+                    if (deviation < ACTIVITY_THRESHOLD) deviation = 0.0f;
 
                     // Update Absolute Magnitude Text (for debugging/check)
                     if (AccelMagnitudeText != null) AccelMagnitudeText.Text = $"{TranslationManager.Instance.T("Mag")}: {rawMag:F2}g";
                     if (SourceText != null) SourceText.Text = $"{TranslationManager.Instance.T("Source")}: {sourceId}";
                     // The circle's colour compares against the slider value. The tap LED follows
                     // only the mapper's isTap flag.
-                    UpdateMagnitudeCircle(noiseFloor, (float)TapSensitivitySlider.Value);
+                    UpdateMagnitudeCircle(deviation, (float)TapSensitivitySlider.Value);
                     
                     // Trigger UI interactions
                     if (isTap) TriggerSingleTap();

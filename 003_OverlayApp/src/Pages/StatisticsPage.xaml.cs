@@ -249,11 +249,10 @@ namespace OverlayApp.Pages
                         {
                             double value = data[startIndex + i];
                             // Position samples evenly across the time scale, with most recent on the right
-                            double secondsAgo = i / samplesPerSecond;
-                            // Here secondsAgo is the offset from the oldest sample used. With 150
-                            // samples at 10 per second on a 30 s scale, x runs from 15 to 29.9, so
-                            // a short history sits flush right.
-                            double x = _timeScale - (samplesToUse / samplesPerSecond) + secondsAgo;
+                            double secondsFromOldest = i / samplesPerSecond;
+                            // With 150 samples at 10 per second on a 30 s scale, x runs from 15 to
+                            // 29.9, so a short history sits flush right.
+                            double x = _timeScale - (samplesToUse / samplesPerSecond) + secondsFromOldest;
                             series.Points.Add(new DataPoint(x, value));
                         }
                     }

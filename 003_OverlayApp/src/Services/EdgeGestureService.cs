@@ -639,8 +639,7 @@ namespace OverlayApp.Services
             // The setup page saves the swipe toggle as SwipeGestures.Enabled before calling here.
             _isEnabled = ConfigService.Instance.Config.SwipeGestures.Enabled;
             // System gestures are allowed exactly when this service is disabled.
-            bool xgesEnabled = !_isEnabled; // Allow Windows Gestures if WE are disabled
-            ApplyWindowsGesturePolicy(xgesEnabled);
+            ApplyWindowsGesturePolicy(!_isEnabled); // Allow Windows Gestures if WE are disabled
         }
 
         public void SetDebugMode(bool enabled)

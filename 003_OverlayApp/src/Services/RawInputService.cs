@@ -243,12 +243,12 @@ namespace OverlayApp.Services
                                 int x = 0, y = 0;
                                 // The Generic Desktop page is tried first; the digitizer page is
                                 // tried only for an axis still missing.
-                                bool foundX = GetHidValue(preparsedData, ptrRawData, totalDataSize, 0x01, 0x30, out x);
-                                bool foundY = GetHidValue(preparsedData, ptrRawData, totalDataSize, 0x01, 0x31, out y);
+                                bool foundX = GetHidValue(preparsedData, ptrRawData, totalDataSize, HID_USAGE_PAGE_GENERIC, 0x30, out x);
+                                bool foundY = GetHidValue(preparsedData, ptrRawData, totalDataSize, HID_USAGE_PAGE_GENERIC, 0x31, out y);
 
                                 // Digitizer X (fallback)
-                                if (!foundX) foundX = GetHidValue(preparsedData, ptrRawData, totalDataSize, 0x0D, 0x30, out x);
-                                if (!foundY) foundY = GetHidValue(preparsedData, ptrRawData, totalDataSize, 0x0D, 0x31, out y);
+                                if (!foundX) foundX = GetHidValue(preparsedData, ptrRawData, totalDataSize, HID_USAGE_PAGE_DIGITIZER, 0x30, out x);
+                                if (!foundY) foundY = GetHidValue(preparsedData, ptrRawData, totalDataSize, HID_USAGE_PAGE_DIGITIZER, 0x31, out y);
 
                                 // --- STATE PERSISTENCE ---
                                 // Save coords when found, use saved coords when not found (e.g. button event)
@@ -265,11 +265,11 @@ namespace OverlayApp.Services
 
                                 // Tip Switch (Touch) - 0x0D 0x42 (Tip Switch)
                                 int tipSwitch = 0;
-                                bool foundTip = GetHidValue(preparsedData, ptrRawData, totalDataSize, 0x0D, 0x42, out tipSwitch);
+                                bool foundTip = GetHidValue(preparsedData, ptrRawData, totalDataSize, HID_USAGE_PAGE_DIGITIZER, 0x42, out tipSwitch);
 
                                 // In Range - 0x0D 0x32
                                 int inRange = 0;
-                                bool foundInRange = GetHidValue(preparsedData, ptrRawData, totalDataSize, 0x0D, 0x32, out inRange);
+                                bool foundInRange = GetHidValue(preparsedData, ptrRawData, totalDataSize, HID_USAGE_PAGE_DIGITIZER, 0x32, out inRange);
 
                                 // Button 1 (Fallback default pointer)
                                 int btn1 = 0;
@@ -417,7 +417,7 @@ namespace OverlayApp.Services
                     // later match overwrites an earlier one.
                     foreach (var cap in valueCaps)
                     {
-                        if (cap.UsagePage == 0x01 || cap.UsagePage == 0x0D) // Generic or Digitizer
+                        if (cap.UsagePage == HID_USAGE_PAGE_GENERIC || cap.UsagePage == HID_USAGE_PAGE_DIGITIZER)
                         {
                             // X: Usage 0x30 (48)
                             if (cap.UsageMin == 0x30)

@@ -69,9 +69,7 @@ namespace OverlayApp.Services
         // übern API Service
         private void SaveGameProfileSetting(string propertyPath, object? value)
         {
-            string[] parts;
-
-            parts = propertyPath.Split('.');
+            string[] parts = propertyPath.Split('.');
 
             // Only "Section.Key" paths apply. A profile save changes the cache and backend, never
             // the local config file.

@@ -23,7 +23,7 @@ namespace OverlayApp.Services
         private HwndSource _source;
         private System.Windows.Controls.MenuItem _showItem;
         private System.Windows.Controls.MenuItem _openMainItem;
-        private System.Windows.Controls.MenuItem _hideItem;
+        private System.Windows.Controls.MenuItem _exitPanelItem;
         private System.Windows.Controls.MenuItem _exitItem;
 
         [DllImport("user32.dll")]
@@ -212,13 +212,13 @@ namespace OverlayApp.Services
             contextMenu.Items.Add(_openMainItem);
 
             // Shuts down only this process; the main app and the backend keep running.
-            _hideItem = new System.Windows.Controls.MenuItem { Header = "Exit QAM" };
-            _hideItem.Click += (s, e) =>
+            _exitPanelItem = new System.Windows.Controls.MenuItem { Header = "Exit QAM" };
+            _exitPanelItem.Click += (s, e) =>
             {
                 // Terminate only Panel (this process)
                 System.Windows.Application.Current.Shutdown();
             };
-            contextMenu.Items.Add(_hideItem);
+            contextMenu.Items.Add(_exitPanelItem);
             contextMenu.Items.Add(new System.Windows.Controls.Separator());
 
             _exitItem = new System.Windows.Controls.MenuItem { Header = "Exit" };
@@ -256,7 +256,7 @@ namespace OverlayApp.Services
         {
             if (_showItem != null) _showItem.Header = TranslationManager.Instance.T("Toggle Panel");
             if (_openMainItem != null) _openMainItem.Header = TranslationManager.Instance.T("Open Main App");
-            if (_hideItem != null) _hideItem.Header = TranslationManager.Instance.T("Exit QAM");
+            if (_exitPanelItem != null) _exitPanelItem.Header = TranslationManager.Instance.T("Exit QAM");
             if (_exitItem != null) _exitItem.Header = TranslationManager.Instance.T("Exit");
         }
 

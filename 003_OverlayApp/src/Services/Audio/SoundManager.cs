@@ -61,7 +61,7 @@ namespace OverlayApp.Services.Audio
                 // The same level goes to the left channel (low word) and the right (high word).
                 // For example, 0.5 gives 0x7FFF and packs to 0x7FFF7FFF.
                 uint newVolume = (uint)(_volume * 0xFFFF);
-                uint vol = ((uint)(newVolume & 0xFFFF) | ((uint)(newVolume & 0xFFFF) << 16));
+                uint vol = (newVolume & 0xFFFF) | ((newVolume & 0xFFFF) << 16);
                 waveOutSetVolume(IntPtr.Zero, vol);
             }
             catch { }
