@@ -49,24 +49,8 @@ namespace OverlayApp.Pages
             IsUpdating = true;
             _settingsManager = UnifiedSettingsManager.Instance;
 
-            if (App.SignalR != null)
-            {
-                // Handler exceptions are swallowed here so a malformed payload never propagates
-                // into the SignalR client. The subscription is disposed in OnUnloaded.
-                _profileLoadedSubscription = App.SignalR.On("ProfileLoaded", data =>
-                {
-                    try { OnProfileLoaded(data); } catch (Exception) { }
-                });
-            }
-
             this.Loaded += OnLoaded;
             this.Unloaded += OnUnloaded;
-
-            if (App.SignalR != null)
-            {
-                App.SignalR.TelemetryReceived += OnTelemetryReceived;
-                App.SignalR.GameStatusReceived += OnGameStatusReceived;
-            }
         }
 
         /// <summary>
@@ -93,6 +77,18 @@ namespace OverlayApp.Pages
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
+            if (App.SignalR != null)
+            {
+                // Handler exceptions are swallowed here so a malformed payload never propagates
+                // into the SignalR client. The handlers are attached on each load and OnUnloaded
+                // detaches them, so a page shown again gets them back.
+                _profileLoadedSubscription = App.SignalR.On("ProfileLoaded", data =>
+                {
+                    try { OnProfileLoaded(data); } catch (Exception) { }
+                });
+                App.SignalR.TelemetryReceived += OnTelemetryReceived;
+                App.SignalR.GameStatusReceived += OnGameStatusReceived;
+            }
             LoadCurrentSettings();
             // The reply comes back as ProfileLoaded, which completes the first sync and releases
             // IsUpdating.

@@ -35,6 +35,7 @@ namespace OverlayApp.Pages
         private bool _isGameProfileActive = false;
         private bool _hasSyncedOnce = false;
         private IDisposable? _profileLoadedSubscription;
+        private IDisposable? _tdpStatusSubscription;
 
 
         public event PropertyChangedEventHandler? PropertyChanged;
@@ -63,11 +64,19 @@ namespace OverlayApp.Pages
             LoadSettings();
             
             Unloaded += OnUnloaded;
+            Loaded += OnLoaded;
+        }
 
+        /// <summary>
+        /// The handlers are attached on each load and OnUnloaded detaches them, so a page shown
+        /// again gets them back and asks for the current profile again.
+        /// </summary>
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
             if (App.SignalR != null)
             {
                 App.SignalR.TelemetryReceived += OnTelemetryReceived;
-                App.SignalR.On("ReceiveTdpStatus", (object data) =>
+                _tdpStatusSubscription = App.SignalR.On("ReceiveTdpStatus", (object data) =>
                 {
                     if (Application.Current == null || Application.Current.Dispatcher == null) return;
                     try
@@ -323,6 +332,7 @@ namespace OverlayApp.Pages
             if (App.SignalR != null)
             {
                 App.SignalR.TelemetryReceived -= OnTelemetryReceived;
+                _tdpStatusSubscription?.Dispose();
                 _profileLoadedSubscription?.Dispose();
             }
         }

@@ -25,12 +25,15 @@ namespace OverlayApp.Pages
             _settingsManager = UnifiedSettingsManager.Instance;
             Loaded += OnLoaded;
             Unloaded += OnUnloaded;
+        }
 
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
             if (App.SignalR != null)
             {
                 App.SignalR.TelemetryReceived += OnTelemetryReceived;
-                // Handlers are attached once per page instance, only if App.SignalR exists at
-                // construction time. OnUnloaded detaches them.
+                // Handlers are attached on each load and OnUnloaded detaches them, so a page
+                // shown again gets them back.
                 _profileLoadedSubscription = App.SignalR.On("ProfileLoaded", data =>
                 {
                     // Payload errors are swallowed here so they do not escape into the SignalR
@@ -41,10 +44,6 @@ namespace OverlayApp.Pages
                 // match the current profile. The call is not awaited.
                 App.SignalR.InvokeAsync("RequestActiveProfile");
             }
-        }
-
-        private void OnLoaded(object sender, RoutedEventArgs e)
-        {
             // Listen for external config changes (e.g. default profile from main menu)
             ConfigService.Instance.ConfigChanged += OnConfigChanged;
             LoadSettings();

@@ -14,6 +14,7 @@ namespace OverlayApp.Pages
         private readonly AudioService _audioService;
         private int _debugClickCount = 0;
         private System.IDisposable? _profileLoadedSubscription;
+        private System.IDisposable? _gameStatusSubscription;
         private readonly UpdateService _updateService;
    
 
@@ -31,14 +32,23 @@ namespace OverlayApp.Pages
             LoadMonitors();
             InitializeViewCombo();
             LoadSettings();
-            SubscribeToEvents();
 
             InitializeLogs();
 
-            ViewManager.Instance.ViewsChanged += OnViewsChanged;
+            this.Loaded += OnLoaded;
             this.Unloaded += OnUnloaded;
             // Placeholder until a ReceiveGameStatus message arrives.
             GameNameText.Text = TranslationManager.Instance.T("No Game Detected");
+        }
+
+        /// <summary>
+        /// The handlers are attached on each load and OnUnloaded detaches them, so a page shown
+        /// again gets them back and asks for the current game and profile again.
+        /// </summary>
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            SubscribeToEvents();
+            ViewManager.Instance.ViewsChanged += OnViewsChanged;
             if (App.SignalR != null)
             {
                 // Sent after SubscribeToEvents has registered the ReceiveGameStatus and
@@ -57,6 +67,7 @@ namespace OverlayApp.Pages
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
              ViewManager.Instance.ViewsChanged -= OnViewsChanged;
+             _gameStatusSubscription?.Dispose();
              _profileLoadedSubscription?.Dispose();
         }
 
@@ -366,7 +377,7 @@ namespace OverlayApp.Pages
         {
             if (App.SignalR != null)
             {
-                App.SignalR.On("ReceiveGameStatus", (object data) =>
+                _gameStatusSubscription = App.SignalR.On("ReceiveGameStatus", (object data) =>
                 {
                     System.Windows.Application.Current?.Dispatcher?.Invoke(() =>
                     {

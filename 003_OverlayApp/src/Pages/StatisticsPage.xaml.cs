@@ -45,6 +45,15 @@ namespace OverlayApp.Pages
             // Runs after InitializePlot because AddSeries returns early while _plotModel is null.
             LoadSettings();
 
+            this.Loaded += OnLoaded;
+            this.Unloaded += OnUnloaded;
+        }
+
+        /// <summary>
+        /// Attached on each load, so a page shown again after OnUnloaded is drawn again.
+        /// </summary>
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
             if (App.Statistics != null)
             {
                 App.Statistics.DataUpdated += OnDataUpdated;
@@ -52,8 +61,6 @@ namespace OverlayApp.Pages
                 // DataUpdated.
                 OnDataUpdated(); // Immediate update on load
             }
-
-            this.Unloaded += OnUnloaded;
         }
 
         /// <summary>
