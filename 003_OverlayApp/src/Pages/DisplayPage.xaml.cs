@@ -274,11 +274,14 @@ namespace OverlayApp.Pages
 
             if (FpsLimitText != null)
                 FpsLimitText.Text = $"{snapped:F0} {OverlayApp.Services.TranslationManager.Instance.T("FPS")}";
+            // Track clicks and keys are saved at once; a thumb drag is saved once, on release.
+            if (System.Windows.Input.Mouse.Captured is not System.Windows.Controls.Primitives.Thumb) FpsLimitSlider_DragCompleted(sender, null);
         }
 
         /// <summary>
-        /// Saving happens once at the end of a drag, not on every ValueChanged. The cast is exact
-        /// because the value is already a multiple of 5 or the integer maximum.
+        /// Saving happens once at the end of a drag, and for every other change through
+        /// ValueChanged. The cast is exact because the value is already a multiple of 5 or the
+        /// integer maximum.
         /// </summary>
         private void FpsLimitSlider_DragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
         {
