@@ -280,9 +280,9 @@ namespace OverlayApp
 
         private void SubscribeToSignalR()
         {
-            App.SignalR.VoiceStatusReceived += OnVoiceStatusReceived;
             if (App.SignalR != null)
             {
+                App.SignalR.VoiceStatusReceived += OnVoiceStatusReceived;
                 // The payload may arrive as a JsonElement, a plain string or another object; all
                 // are reduced to a command string. Unknown commands do nothing. SignalR handlers
                 // run off the UI thread, so window calls go through the dispatcher.
