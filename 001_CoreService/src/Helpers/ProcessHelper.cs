@@ -255,9 +255,8 @@ namespace CoreService.Helpers
             var sa = new SECURITY_ATTRIBUTES(); 
             sa.nLength = Marshal.SizeOf<SECURITY_ATTRIBUTES>(sa);
 
-            // The result is not checked, so a failed start is silent. The handle check below
-            // covers that case.
-            CreateProcess(
+            // A failed start throws, as the shell route's Process.Start does.
+            bool success = CreateProcess(
                 null,
                 cmdLine,
                 ref sa,
@@ -268,6 +267,12 @@ namespace CoreService.Helpers
                 null,
                 ref si,
                 out pi);
+
+            if (!success)
+            {
+                int err = Marshal.GetLastWin32Error();
+                throw new Exception($"CreateProcess failed with error {err}");
+            }
 
             if (pi.hProcess != IntPtr.Zero)
             {
